@@ -1,0 +1,440 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Diagnostics;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Interactivity;
+using Avalonia.Layout;
+using Avalonia.Media;
+using Caldabex.Core;
+using Resources;
+
+#pragma warning disable CS8632
+
+namespace AccountForms;
+
+/// <summary>A read-only list view over an array.</summary>
+internal sealed class ReadOnlyArrayView<T>(T[] source) : System.Collections.IList, IList<T>, IReadOnlyList<T>
+{
+    private readonly T[] items = source;
+
+    System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() { return ((System.Collections.IEnumerable)items).GetEnumerator(); }
+    int System.Collections.ICollection.Count { get { return items.Length; } }
+    bool System.Collections.ICollection.IsSynchronized { get { return false; } }
+    /// <summary>
+    /// The view itself is the sync root, so locking on it does not lock the underlying array.
+    /// </summary>
+    object System.Collections.ICollection.SyncRoot { get { return this; } }
+    void System.Collections.ICollection.CopyTo(Array array, int index) { ((System.Collections.ICollection)items).CopyTo(array, index); }
+    /// <summary>
+    /// Writes always throw, because the view is read-only. Reads fall through to the array, so a
+    /// bad index raises the array's own IndexOutOfRangeException.
+    /// </summary>
+    object? System.Collections.IList.this[int index] { get { return items[index]; } set { throw new System.NotSupportedException(); } }
+    bool System.Collections.IList.IsFixedSize { get { return true; } }
+    bool System.Collections.IList.IsReadOnly { get { return true; } }
+    int System.Collections.IList.Add(object? value) { throw new NotSupportedException(); }
+    void System.Collections.IList.Clear() { throw new NotSupportedException(); }
+    bool System.Collections.IList.Contains(object? value) { return ((System.Collections.IList)items).Contains(value); }
+    int System.Collections.IList.IndexOf(object? value) { return ((System.Collections.IList)items).IndexOf(value); }
+    void System.Collections.IList.Insert(int index, object? value) { throw new System.NotSupportedException(); }
+    void System.Collections.IList.Remove(object? value) { throw new System.NotSupportedException(); }
+    void System.Collections.IList.RemoveAt(int index) { throw new System.NotSupportedException(); }
+    IEnumerator<T> IEnumerable<T>.GetEnumerator() { return ((IEnumerable<T>)items).GetEnumerator(); }
+    int IReadOnlyCollection<T>.Count { get { return items.Length; } }
+    T IReadOnlyList<T>.this[int index] { get { return items[index]; } }
+    int ICollection<T>.Count { get { return items.Length; } }
+    bool ICollection<T>.IsReadOnly { get { return true; } }
+    void ICollection<T>.Add(T item) { throw new System.NotSupportedException(); }
+    void ICollection<T>.Clear() { throw new System.NotSupportedException(); }
+    bool ICollection<T>.Contains(T item) { return ((System.Collections.Generic.ICollection<T>)items).Contains(item); }
+    void ICollection<T>.CopyTo(T[] array, int index) { ((System.Collections.Generic.ICollection<T>)items).CopyTo(array, index); }
+    bool ICollection<T>.Remove(T item) { throw new System.NotSupportedException(); }
+    T IList<T>.this[int index] { get { return items[index]; } set { throw new System.NotSupportedException(); } }
+    int IList<T>.IndexOf(T item) { return ((System.Collections.Generic.IList<T>)items).IndexOf(item); }
+    void IList<T>.Insert(int index, T item) { throw new System.NotSupportedException(); }
+    void IList<T>.RemoveAt(int index) { throw new System.NotSupportedException(); }
+}
+
+/// <summary>A read-only list view over a list.</summary>
+internal sealed class ReadOnlyListView<T>(List<T> source) : System.Collections.IList, IList<T>, IReadOnlyList<T>
+{
+    private readonly List<T> items = source;
+
+    System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() { return ((System.Collections.IEnumerable)items).GetEnumerator(); }
+    int System.Collections.ICollection.Count { get { return items.Count; } }
+    bool System.Collections.ICollection.IsSynchronized { get { return false; } }
+    object System.Collections.ICollection.SyncRoot { get { return this; } }
+    void System.Collections.ICollection.CopyTo(Array array, int index) { ((System.Collections.ICollection)items).CopyTo(array, index); }
+    object? System.Collections.IList.this[int index] { get { return items[index]; } set { throw new System.NotSupportedException(); } }
+    /// <summary>
+    /// IsFixedSize is reported as true for bound controls, even though the wrapped List can still
+    /// change underneath through other references. Count and indexer results follow the list live.
+    /// </summary>
+    bool System.Collections.IList.IsFixedSize { get { return true; } }
+    bool System.Collections.IList.IsReadOnly { get { return true; } }
+    int System.Collections.IList.Add(object? value) { throw new NotSupportedException(); }
+    void System.Collections.IList.Clear() { throw new NotSupportedException(); }
+    bool System.Collections.IList.Contains(object? value) { return ((System.Collections.IList)items).Contains(value); }
+    int System.Collections.IList.IndexOf(object? value) { return ((System.Collections.IList)items).IndexOf(value); }
+    void System.Collections.IList.Insert(int index, object? value) { throw new System.NotSupportedException(); }
+    void System.Collections.IList.Remove(object? value) { throw new System.NotSupportedException(); }
+    void System.Collections.IList.RemoveAt(int index) { throw new System.NotSupportedException(); }
+    IEnumerator<T> IEnumerable<T>.GetEnumerator() { return ((IEnumerable<T>)items).GetEnumerator(); }
+    int IReadOnlyCollection<T>.Count { get { return items.Count; } }
+    T IReadOnlyList<T>.this[int index] { get { return items[index]; } }
+    int ICollection<T>.Count { get { return items.Count; } }
+    bool ICollection<T>.IsReadOnly { get { return true; } }
+    void ICollection<T>.Add(T item) { throw new System.NotSupportedException(); }
+    void ICollection<T>.Clear() { throw new System.NotSupportedException(); }
+    bool ICollection<T>.Contains(T item) { return items.Contains(item); }
+    void ICollection<T>.CopyTo(T[] array, int index) { items.CopyTo(array, index); }
+    bool ICollection<T>.Remove(T item) { throw new System.NotSupportedException(); }
+    T IList<T>.this[int index] { get { return items[index]; } set { throw new System.NotSupportedException(); } }
+    int IList<T>.IndexOf(T item) { return items.IndexOf(item); }
+    void IList<T>.Insert(int index, T item) { throw new System.NotSupportedException(); }
+    void IList<T>.RemoveAt(int index) { throw new System.NotSupportedException(); }
+}
+
+/// <summary>A read-only list holding exactly one item.</summary>
+internal sealed class SingleItemList<T>(T value) : System.Collections.IList, IList<T>, IReadOnlyList<T>
+{
+    private readonly T item = value;
+
+    System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() { return new SingleItemEnumerator(item); }
+    int System.Collections.ICollection.Count { get { return 1; } }
+    bool System.Collections.ICollection.IsSynchronized { get { return false; } }
+    object System.Collections.ICollection.SyncRoot { get { return this; } }
+    /// <summary>
+    /// Only one slot is written, at index. This throws if index is outside the array or if the
+    /// element type does not accept T.
+    /// </summary>
+    void System.Collections.ICollection.CopyTo(System.Array array, int index) { array.SetValue(item, index); }
+    object? System.Collections.IList.this[int index] { get { if (index != 0) throw new System.IndexOutOfRangeException(); return item; } set { throw new System.NotSupportedException(); } }
+    bool System.Collections.IList.IsFixedSize { get { return true; } }
+    bool System.Collections.IList.IsReadOnly { get { return true; } }
+    int System.Collections.IList.Add(object? value) { throw new System.NotSupportedException(); }
+    void System.Collections.IList.Clear() { throw new System.NotSupportedException(); }
+    /// <summary>
+    /// A value that is not a T makes the cast throw InvalidCastException. A null value unboxes to
+    /// default(T) when T is a reference type.
+    /// </summary>
+    bool System.Collections.IList.Contains(object? value) { return EqualityComparer<T>.Default.Equals(item, (T)value!); }
+    int System.Collections.IList.IndexOf(object? value) { return EqualityComparer<T>.Default.Equals(item, (T)value!) ? 0 : -1; }
+    void System.Collections.IList.Insert(int index, object? value) { throw new System.NotSupportedException(); }
+    void System.Collections.IList.Remove(object? value) { throw new System.NotSupportedException(); }
+    void System.Collections.IList.RemoveAt(int index) { throw new System.NotSupportedException(); }
+    IEnumerator<T> IEnumerable<T>.GetEnumerator() { return new SingleItemEnumerator(item); }
+    int IReadOnlyCollection<T>.Count { get { return 1; } }
+    T IReadOnlyList<T>.this[int index] { get { if (index != 0) throw new System.IndexOutOfRangeException(); return item; } }
+    int ICollection<T>.Count { get { return 1; } }
+    bool ICollection<T>.IsReadOnly { get { return true; } }
+    void ICollection<T>.Add(T other) { throw new System.NotSupportedException(); }
+    void ICollection<T>.Clear() { throw new System.NotSupportedException(); }
+    bool ICollection<T>.Contains(T other) { return EqualityComparer<T>.Default.Equals(item, other); }
+    void ICollection<T>.CopyTo(T[] array, int index) { array[index] = item; }
+    bool ICollection<T>.Remove(T other) { throw new System.NotSupportedException(); }
+    T IList<T>.this[int index] { get { if (index != 0) throw new System.IndexOutOfRangeException(); return item; } set { throw new System.NotSupportedException(); } }
+    int IList<T>.IndexOf(T other) { return EqualityComparer<T>.Default.Equals(item, other) ? 0 : -1; }
+    void IList<T>.Insert(int index, T other) { throw new System.NotSupportedException(); }
+    void IList<T>.RemoveAt(int index) { throw new System.NotSupportedException(); }
+    private sealed class SingleItemEnumerator(T value) : IEnumerator<T>
+    {
+        private readonly T current = value;
+        private bool moved;
+
+        object System.Collections.IEnumerator.Current { get { return current; } }
+        T IEnumerator<T>.Current { get { return current; } }
+        /// <summary>
+        /// The assignment expression sets moved and returns true in one step. The first call yields
+        /// the single item, and every later call returns false until Reset.
+        /// </summary>
+        bool System.Collections.IEnumerator.MoveNext() { if (moved) return false; return moved = true; }
+        void System.Collections.IEnumerator.Reset() { moved = false; }
+        void System.IDisposable.Dispose() { }
+    }
+}
+
+/// <summary>
+/// Small UI-kit helpers shared by the account dialogs: a uniform form
+/// layout and a few common control factories.
+/// </summary>
+internal static class ControlFactory
+{
+    /// <summary>A left-aligned row label.</summary>
+    public static TextBlock CreateTextBlock(string text)
+    {
+        TextBlock block = new() { Text = text };
+        block.VerticalAlignment = VerticalAlignment.Center;
+        block.Margin = new Thickness(0, 0, 8, 0);
+        return block;
+    }
+    /// <summary>Small grey helper text under a widget.</summary>
+    public static TextBlock CreateCaption(string text)
+    {
+        return new TextBlock { Text = text, TextWrapping = Avalonia.Media.TextWrapping.Wrap, Foreground = Avalonia.Media.Brushes.DimGray, FontSize = 12 };
+    }
+    /// <summary>A section heading inside a dialog.</summary>
+    public static TextBlock CreateHeading(string text)
+    {
+        TextBlock block = new() { Text = text, FontWeight = FontWeight.Bold };
+        block.Margin = new Thickness(0, 10, 0, 2);
+        return block;
+    }
+    /// <summary>A dialog button with default/cancel semantics.</summary>
+    public static Button CreateButton(string text, bool isDefault = false, bool isCancel = false)
+    {
+        return new Button
+        {
+            Content = text,
+            MinWidth = 96,
+            HorizontalContentAlignment = HorizontalAlignment.Center,
+            IsDefault = isDefault,
+            IsCancel = isCancel
+        };
+    }
+    /// <summary>A two-column form grid from label/control rows.</summary>
+    public static Grid CreateFormGrid(params System.ValueTuple<string, Control>[] rows)
+    {
+        // The column layout comes from the string table, and column 1 must exist because each
+        // control is placed there.
+        Grid grid = new() { ColumnDefinitions = new ColumnDefinitions(StringTable.A()) };
+        for (int i = 0; i < rows.Length; i++)
+        {
+            // There is one Auto row per input pair, and each row index matches the pair's position
+            // in rows.
+            grid.RowDefinitions.Add(new RowDefinition(GridLength.Auto));
+            TextBlock label = CreateTextBlock(rows[i].Item1);
+            Grid.SetRow(label, i);
+            // The control's Margin is overwritten, so any margin set by the caller is lost once
+            // the control is placed in a form grid.
+            rows[i].Item2.Margin = new Thickness(0, 2);
+            Grid.SetRow(rows[i].Item2, i);
+            Grid.SetColumn(rows[i].Item2, 1);
+            grid.Children.Add(label);
+            grid.Children.Add(rows[i].Item2);
+        }
+        return grid;
+    }
+    /// <summary>Transport-security selector.</summary>
+    public static ComboBox CreateProtocolCombo()
+    {
+        return new ComboBox
+        {
+            ItemsSource = new [] { StringTable.a(), StringTable.B(), StringTable.b(), StringTable.C() },
+            SelectedIndex = 0,
+            MinWidth = 120,
+        };
+    }
+    /// <summary>Incoming-protocol selector.</summary>
+    public static ComboBox CreateAuthCombo()
+    {
+        return new ComboBox
+        {
+            ItemsSource = new [] { StringTable.c(), StringTable.D(), StringTable.d() },
+            SelectedIndex = 1,
+            MinWidth = 120,
+        };
+    }
+    /// <summary>Server retention selector.</summary>
+    public static ComboBox CreateSecurityCombo()
+    {
+        return new ComboBox
+        {
+            ItemsSource = new [] { StringTable.E(), StringTable.e(), StringTable.F(), StringTable.f() },
+            SelectedIndex = 0,
+            MinWidth = 260,
+        };
+    }
+    /// <summary>Maps the keep-days combo index to days.</summary>
+    public static int GetRetentionDays(ComboBox combo)
+    {
+        // Clamp maps a missing selection (-1) or an out-of-range index onto the table. For
+        // example, -1 gives 0 days, and index 7 gives the last entry, 90.
+        return RetentionDays[System.Math.Clamp(combo.SelectedIndex, 0, RetentionDays.Length - 1)];
+    }
+    /// <summary>Maps days to the keep-days combo index.</summary>
+    public static void SetRetentionDays(ComboBox combo, int days)
+    {
+        // A day count not in the table, such as 45, makes IndexOf return -1. The Max then selects
+        // index 0, which corresponds to 0 days.
+        combo.SelectedIndex = System.Math.Max(0, System.Array.IndexOf(RetentionDays, days));
+    }
+    /// <summary>Opens a URL in the system browser.</summary>
+    public static void OpenInBrowser(string url)
+    {
+        // UseShellExecute hands the URL to the operating system so it opens with the default
+        // handler. Failures to start a process are swallowed, so a missing browser causes no error
+        // for the caller.
+        try { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }); }
+        catch (System.Exception ex) when (ex is Win32Exception or InvalidOperationException) { }
+    }
+    /// <summary>Horizontal row of controls.</summary>
+    public static StackPanel CreateStack(params Control[] controls)
+    {
+        StackPanel panel = new() { Orientation = Orientation.Horizontal, Spacing = 6 };
+        panel.Children.AddRange(controls);
+        return panel;
+    }
+    /// <summary>
+    /// The order must match the items of the keep-days combo, because index i in the combo means
+    /// RetentionDays[i].
+    /// </summary>
+    private static readonly int[] RetentionDays = { 0, 14, 30, 90 };
+}
+
+/// <summary>
+/// The editable part of one account: the incoming server settings,
+/// then the outgoing server settings.
+/// </summary>
+internal sealed class AccountEditorView
+{
+    /// <summary>
+    /// The factory names do not match what they build. CreateAuthCombo supplies the
+    /// incoming-protocol list with index 1 preselected, and CreateSecurityCombo supplies the
+    /// keep-days list.
+    /// </summary>
+    public readonly ComboBox ProtocolBox = ControlFactory.CreateAuthCombo();
+    public readonly TextBox InHostBox = new() { Watermark = StringTable.G() };
+    public readonly TextBox InPortBox = new() { Text = StringTable.g(), Width = 70 };
+    public readonly ComboBox InSecurityBox = ControlFactory.CreateProtocolCombo();
+    public readonly TextBox InUserBox = new() { Watermark = StringTable.H() };
+    public readonly CheckBox LeaveOnServerCheck = new() { Content = StringTable.h(), IsChecked = true };
+    public readonly ComboBox KeepDaysBox = ControlFactory.CreateSecurityCombo();
+    // OUTGOING sheet
+    public readonly TextBox SmtpHostBox = new() { Watermark = StringTable.G() };
+    public readonly TextBox SmtpPortBox = new() { Text = StringTable.I(), Width = 70 };
+    public readonly ComboBox SmtpSecurityBox = ControlFactory.CreateProtocolCombo();
+    public readonly TextBox SmtpUserBox = new() { Watermark = StringTable.i() };
+    public readonly TextBox SmtpPasswordBox = new() { PasswordChar = '●', Watermark = StringTable.i() };
+    /// <summary>Builds and wires the controls once.</summary>
+    public AccountEditorView()
+    {
+        // Both handlers feed UpdateRetentionState, so the enabled state of the retention controls
+        // follows either change.
+        ProtocolBox.SelectionChanged += OnProtocolChanged;
+        LeaveOnServerCheck.IsCheckedChanged += OnLeaveOnServerChanged;
+        ToolTip.SetTip(KeepDaysBox, StringTable.J());
+    }
+    private void UpdateRetentionState()
+    {
+        // Only protocol index 1 enables the leave-on-server option. The keep-days box also
+        // requires the check to be ticked. A null (indeterminate) check counts as unticked.
+        bool leaving = ProtocolBox.SelectedIndex == 1;
+        LeaveOnServerCheck.IsEnabled = leaving;
+        KeepDaysBox.IsEnabled = leaving && (LeaveOnServerCheck.IsChecked ?? false);
+    }
+    /// <summary>Builds the form, optionally with the retention row.</summary>
+    public Control BuildLayout(bool includeRetention = true)
+    {
+        StackPanel stack = new();
+        stack.Children.Add(ControlFactory.CreateHeading(StringTable.j()));
+        List<(string, Control)> incomingRows = new()
+        {
+            (StringTable.K(), ProtocolBox),
+            (StringTable.k(), InHostBox),
+            (StringTable.L(), ControlFactory.CreateStack(InPortBox, InSecurityBox)),
+            (StringTable.l(), InUserBox),
+            (StringTable.M(), LeaveOnServerCheck),
+        };
+        // Leaving the retention row out only hides KeepDaysBox. ValidateAndApply still reads it,
+        // so the account then receives whatever value the box holds.
+        if (includeRetention)
+            incomingRows.Add((StringTable.M(), KeepDaysBox));
+        stack.Children.Add(ControlFactory.CreateFormGrid(incomingRows.ToArray()));
+        stack.Children.Add(ControlFactory.CreateHeading(StringTable.m()));
+        stack.Children.Add(ControlFactory.CreateFormGrid(
+            (StringTable.k(), SmtpHostBox),
+            (StringTable.L(), ControlFactory.CreateStack(SmtpPortBox, SmtpSecurityBox)),
+            (StringTable.l(), SmtpUserBox),
+            (StringTable.N(), SmtpPasswordBox)));
+        return stack;
+    }
+    /// <summary>Loads account values onto the controls.</summary>
+    public void LoadAccount(Account account)
+    {
+        // The enum values are assumed to match the combo item order. A value outside the item
+        // range makes SelectedIndex invalid, and the Math.Max guards in ValidateAndApply then read
+        // it back as 0.
+        ProtocolBox.SelectedIndex = (int)account.Protocol;
+        InHostBox.Text = account.InHost;
+        InPortBox.Text = account.InPort.ToString();
+        InSecurityBox.SelectedIndex = (int)account.InSecurity;
+        InUserBox.Text = account.InUser;
+        LeaveOnServerCheck.IsChecked = account.LeaveOnServer;
+        ControlFactory.SetRetentionDays(KeepDaysBox, account.ServerKeepDays);
+        // Called after both the protocol and the check are loaded, because it reads both. The
+        // event handlers may already have run during loading, but they can have seen a half-loaded
+        // state.
+        UpdateRetentionState();
+        SmtpHostBox.Text = account.SmtpHost;
+        SmtpPortBox.Text = account.SmtpPort.ToString();
+        SmtpSecurityBox.SelectedIndex = (int)account.SmtpSecurity;
+        SmtpUserBox.Text = account.SmtpUser;
+        SmtpPasswordBox.Text = account.SmtpPassword;
+    }
+    /// <summary>Validates and writes the controls back to the account.</summary>
+    public string? ValidateAndApply(Account account)
+    {
+        // Every field is written to the account before any check runs. When validation returns an
+        // error, the account already holds the edited values for the fields assigned above, but
+        // not the ports.
+        account.Protocol = (IncomingProtocol)System.Math.Max(0, ProtocolBox.SelectedIndex);
+        account.InHost = (InHostBox.Text ?? StringTable.M()).Trim();
+        account.InSecurity = (SecureMode)System.Math.Max(0, InSecurityBox.SelectedIndex);
+        account.InUser = (InUserBox.Text ?? StringTable.M()).Trim();
+        account.LeaveOnServer = LeaveOnServerCheck.IsChecked ?? false;
+        account.ServerKeepDays = ControlFactory.GetRetentionDays(KeepDaysBox);
+        account.SmtpHost = (SmtpHostBox.Text ?? StringTable.M()).Trim();
+        account.SmtpSecurity = (SecureMode)System.Math.Max(0, SmtpSecurityBox.SelectedIndex);
+        account.SmtpUser = (SmtpUserBox.Text ?? StringTable.M()).Trim();
+        // The password is stored exactly as entered, without Trim, because leading and trailing
+        // spaces can be part of it.
+        account.SmtpPassword = SmtpPasswordBox.Text ?? StringTable.M();
+        // With IncomingProtocol.None the incoming host, port and login are not checked at all. The
+        // account must then have an outgoing host, or the else branch below rejects it.
+        if (account.Protocol != IncomingProtocol.None)
+        {
+            if (account.InHost.Length == 0)
+                return StringTable.n();
+            // The incoming port is parsed and range-checked only when an incoming protocol is
+            // selected. Text that fails to parse, or falls outside 1..65535, returns an error
+            // before InPort is written, so the account keeps its previous port.
+            if (!int.TryParse(InPortBox.Text, out int port) || port < 1 || port > 65535)
+                return StringTable.O();
+            account.InPort = port;
+            // An empty login falls back to the account's Email. The fallback is applied only when
+            // an incoming protocol is set, so the outgoing login gets no such default.
+            if (account.InUser.Length == 0)
+                account.InUser = account.Email; // common case: login is the address
+        }
+        if (account.SmtpHost.Length > 0)
+        {
+            if (!int.TryParse(SmtpPortBox.Text, out int port) || port < 1 || port > 65535)
+                return StringTable.o();
+            account.SmtpPort = port;
+        }
+        else if (account.Protocol == IncomingProtocol.None)
+        {
+            return StringTable.P();
+        }
+        return null;
+    }
+    private void OnProtocolChanged(object? sender, SelectionChangedEventArgs e)
+    {
+        // Swaps the default port only while the port box still holds one of the known defaults for
+        // the other protocol, so a port the user typed is never overwritten. Index 0 and 1 are the
+        // first two entries of the protocol combo.
+        if (ProtocolBox.SelectedIndex == 0 && (InPortBox.Text == StringTable.g() || InPortBox.Text == StringTable.p()))
+            InPortBox.Text = StringTable.Q();
+        else if (ProtocolBox.SelectedIndex == 1 && (InPortBox.Text == StringTable.Q() || InPortBox.Text == StringTable.q()))
+            InPortBox.Text = StringTable.g();
+        UpdateRetentionState();
+    }
+    private void OnLeaveOnServerChanged(object? sender, RoutedEventArgs e)
+    {
+        UpdateRetentionState();
+    }
+}

@@ -1,0 +1,335 @@
+using Avalonia.Controls;
+using Avalonia.Interactivity;
+using Avalonia.Media;
+using Avalonia.Platform.Storage;
+using Avalonia.Threading;
+using MimeKit;
+using Caldabex.App.ViewModels;
+using Caldabex.Core;
+using Resources;
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+
+namespace Caldabex.App;
+
+public partial class MainWindow : Window
+{
+    private sealed class DelegateCache
+    {
+        public static readonly DelegateCache Instance = new DelegateCache();
+
+        public static Func<Account, bool>? AccountFilter;
+        public static Func<Account, bool>? AccountSendFilter;
+        public static Func<Folder, int>? FolderKindSelector;
+        public static Func<Folder, string>? FolderNameSelector;
+        public static Func<Account, bool>? AccountSendCheck;
+        public static Func<Contact, string>? ContactLabelSelector;
+        public static Func<FontFamily, string>? FontFamilyNameSelector;
+        public static Func<string, string>? StringIdentity;
+        public static Func<IStorageFile, string?>? StorageFileLocalPath;
+        public static Func<char, char>? InvalidFileCharFilter;
+        public static Func<IStorageFile, string?>? StorageFileLocalPathSelector;
+
+        internal bool CanSendAccount(Account account) => account.CanSend;
+
+        internal bool IsAccountSendable(Account account) => account.CanSend;
+
+        /// <summary>
+        /// Any non-default folder kind maps to 1 and the default kind to 0, giving a two-way sort
+        /// key.
+        /// </summary>
+        internal int GetFolderKindIndex(Folder folder) => folder.Kind != default ? 1 : 0;
+
+        internal string GetFolderDisplayName(Folder folder) => folder.DisplayName;
+
+        internal bool HasSendRight(Account account) => account.CanSend;
+
+        internal string FormatMailbox(Contact contact) => new MailboxAddress(contact.Name, contact.Email).ToString();
+
+        internal string GetFontName(FontFamily font) => font.Name;
+
+        internal string Identity(string value) => value;
+
+        internal string? GetLocalPath(IStorageFile file) => file.TryGetLocalPath();
+
+        internal char SanitizeFileChar(char c)
+        {
+            // Control characters below space and any character the OS forbids in file names become
+            // '_'; for example, "a/b" becomes "a_b" where '/' is invalid.
+            if (!Path.GetInvalidFileNameChars().Contains(c) && c >= ' ')
+                return c;
+            return '_';
+        }
+
+        internal string? ResolveLocalPath(IStorageFile file) => file.TryGetLocalPath();
+    }
+
+    private sealed class MessageEventHandlers
+    {
+        public MainWindow Owner;
+        public MainViewModel ViewModel;
+
+        internal void OnClosing(object? sender, CancelEventArgs e)
+        {
+            Owner.RebuildMoveMenu();
+        }
+
+        internal void OnMessageAdded(MessageRow row)
+        {
+            // Posted at Background priority so the list has laid out the new row before scrolling;
+            // scrolling at once can target a row with no container yet.
+            Dispatcher.UIThread.Post(() => Owner.MessageList.ScrollIntoView(row), DispatcherPriority.Background);
+        }
+
+        internal void OnViewModelPropertyChanged(object? sender, PropertyChangedEventArgs e)
+        {
+            string? name = e.PropertyName;
+            // Each pair of property names triggers one refresh: the first pair re-renders the
+            // body, the second reapplies the body font. Changing one of these names in the view
+            // model silently stops the matching refresh.
+            if (name == StringTable.GetString522() || name == StringTable.GetString521())
+            {
+                Owner.RefreshBody();
+                return;
+            }
+            if (name == StringTable.GetString523() || name == StringTable.GetString524())
+            {
+                Owner.ApplyBodyFont();
+                return;
+            }
+            if (name == StringTable.GetString533())
+            {
+                // SelectedMessage may be null after a selection is cleared; ScrollIntoView is
+                // skipped then.
+                if (ViewModel.SelectedMessage != null)
+                    Owner.MessageList.ScrollIntoView(ViewModel.SelectedMessage);
+            }
+        }
+
+        internal void RefreshLayout()
+        {
+            Dispatcher.UIThread.Post(Owner.OnStartupAsync);
+        }
+
+        internal async void OnLoaded(object? sender, EventArgs e)
+        {
+            // Not awaited, so the licence recheck and its dialog run alongside account setup or
+            // the first receive rather than before them.
+            Owner.LoadFoldersAsync();
+            // With no accounts, setup opens first instead of receiving mail.
+            if (ViewModel.Accounts.Count == 0)
+                await Owner.EditAccountAsync(null);
+            else
+                await ViewModel.ReceiveAsync(true, true);
+        }
+    }
+
+    private sealed class HitTestFilter
+    {
+        public TextHitTestResult HitResult;
+
+        internal bool IsInRange((int Start, int Length, string Target) link)
+        {
+            // Half-open range: Start is inside the link, Start + Length is not.
+            return HitResult.TextPosition >= link.Start && HitResult.TextPosition < link.Start + link.Length;
+        }
+    }
+
+    private sealed class DraftLookup
+    {
+        public MessageRow Row;
+
+        internal bool MatchesDraft(ComposeWindow window) => window.DraftId == Row.Header.Id;
+
+        internal bool MatchesAccount(Account account) => account.Id == Row.Header.AccountId;
+    }
+
+    private sealed class FolderFilter
+    {
+        public List<MessageRow> Rows;
+        public MainWindow Owner;
+        public Func<Folder, bool>? Predicate;
+
+        /// <summary>
+        /// Compares against the first row's folder only, so this assumes every row in Rows shares
+        /// that folder and Rows is not empty.
+        /// </summary>
+        internal bool IsOtherFolder(Folder folder) => folder.Id != Rows[0].Header.FolderId;
+    }
+
+    private sealed class FolderMenuItemState
+    {
+        public Folder Folder;
+        public FolderFilter Filter;
+
+        internal void OnMoveClicked(object? sender, RoutedEventArgs e)
+        {
+            Filter.Owner.viewModel.MoveTo(Filter.Owner.SelectedMessages(), Folder);
+        }
+    }
+
+    private sealed class AccountMatchFilter
+    {
+        public MessageRow Row;
+
+        internal bool MatchesRowAccount(Account account) => account.Id == Row.Header.AccountId;
+    }
+
+    private sealed class FontDialogContext
+    {
+        public MainWindow Owner;
+        public ComboBox FontComboBox;
+        public NumericUpDown SizeBox;
+        public Window Dialog;
+
+        internal void OnOkClicked(object? sender, RoutedEventArgs e)
+        {
+            MainViewModel vm = Owner.viewModel;
+            string? selected = FontComboBox.SelectedItem as string;
+            // A null selection or the placeholder entry both fall back to the default view font,
+            // so ViewFont is never set to that placeholder text.
+            vm.ViewFont = selected != null && selected != StringTable.GetString631() ? selected : StringTable.DefaultViewFont();
+            // An empty size box yields 14 points; for example, a cleared box with Value null gives
+            // ViewFontSize 14.0.
+            Owner.viewModel.ViewFontSize = (double)SizeBox.Value.GetValueOrDefault(14m);
+            Dialog.Close();
+        }
+
+        internal void OnCancelClicked(object? sender, RoutedEventArgs e)
+        {
+            Dialog.Close();
+        }
+    }
+
+    private sealed class FolderNameMatcher
+    {
+        public string TargetName;
+
+        internal bool Matches(Folder folder)
+        {
+            // The folder's Name matches ignoring case in the current culture, while DisplayName
+            // must match exactly.
+            return folder.Name.Equals(TargetName, StringComparison.CurrentCultureIgnoreCase) || folder.DisplayName == TargetName;
+        }
+    }
+
+    private sealed class FolderExactNameMatcher
+    {
+        public string TargetName;
+
+        internal bool MatchesName(Folder folder)
+        {
+            return folder.Name.Equals(TargetName, StringComparison.CurrentCultureIgnoreCase);
+        }
+    }
+
+    private sealed class AttachmentPicker
+    {
+        public MainWindow Owner;
+        public string Path;
+
+        internal void Run()
+        {
+            Owner.viewModel.Store.BackupTo(Path);
+        }
+    }
+
+    private sealed class BackupFileCheck
+    {
+        public string Path;
+
+        internal bool IsBackup() => MailStore.IsBackupFile(Path);
+    }
+
+    private async Task LoadFoldersAsync()
+    {
+        // Counts refresh and the notice shows only when the recheck returns true.
+        if (await viewModel.License.RecheckAsync(DateTimeOffset.Now))
+        {
+            viewModel.RefreshCounts();
+            await Dialogs.Info(this, StringTable.LicenseTitle(), StringTable.GetString632());
+        }
+    }
+
+    private async Task SetReadStateAsync(List<MessageRow> rows, int mode)
+    {
+        // An empty selection returns before any dialog or delete call, so nothing is prompted or
+        // changed.
+        if (rows.Count == 0)
+            return;
+        // Asks for confirmation only when at least one selected row is already in the trash; the
+        // count in the prompt covers every selected row, not just the trashed ones.
+        if (rows.Any(viewModel.IsInTrash)
+            && !await Dialogs.Confirm(this, StringTable.DeleteLabel(), $"{rows.Count}{StringTable.GetString633()}", StringTable.DeleteLabel()))
+            return;
+        viewModel.Delete(rows, mode);
+    }
+
+    private async Task SyncAccountAsync(int mode)
+    {
+        await SetReadStateAsync(SelectedMessages(), mode);
+    }
+
+    private async Task ReloadAccountAsync(Account? account)
+    {
+        var dialog = new AccountWindow(viewModel.Store, account);
+        // The tree reloads and mail is received only when the dialog returns true.
+        if (await dialog.ShowDialog<bool>(this))
+        {
+            viewModel.ReloadTree(null);
+            // Receiving right after the reload picks up the new or edited account's mail.
+            await viewModel.ReceiveAsync(true, false);
+        }
+    }
+
+    /// <summary>
+    /// The tree is reloaded even when the dialog is cancelled, so changes saved before cancelling
+    /// still show.
+    /// </summary>
+    private async Task EditAccountAsync(Account? account)
+    {
+        bool saved = await new MigrationWindow(viewModel.Store, account).ShowDialog<bool>(this);
+        viewModel.ReloadTree(null);
+        if (saved)
+            await viewModel.ReceiveAsync(true, false);
+        else if (viewModel.Accounts.Count == 0)
+            viewModel.Status = StringTable.GetString634();
+    }
+
+    private async void OnAboutClicked(object? sender, RoutedEventArgs e)
+    {
+        // ToString(3) shows major.minor.build only; if no version is available the text is left
+        // blank.
+        await Dialogs.Info(this, StringTable.GetString635(),
+            $"{StringTable.GetString636()}{typeof(MainWindow).Assembly.GetName().Version?.ToString(3)}{StringTable.GetString637()}{viewModel.LicenseSummary()}{StringTable.GetString638()}{viewModel.Store.DataDir}");
+    }
+
+    private async void OnDeleteAccountClicked(object? sender, RoutedEventArgs e)
+    {
+        Account? account = viewModel.CurrentAccount;
+        if (account == null)
+            return;
+        if (!await Dialogs.Confirm(this, StringTable.DeleteAccountTitle(),
+                $"{StringTable.GetString639()}{account}{StringTable.GetString640()}", StringTable.GetString641()))
+            return;
+        // The account is removed from the store before the tree reloads, so the tree no longer
+        // lists it.
+        viewModel.Store.DeleteAccount(account.Id);
+        viewModel.ReloadTree(null);
+    }
+
+    private async void OnAccountSettingsClicked(object? sender, RoutedEventArgs e)
+    {
+        Account? account = viewModel.CurrentAccount;
+        // Both branches make the same call, so settings open with the current account or, when
+        // there is none, with null.
+        if (account != null)
+            await ReloadAccountAsync(account);
+        else
+            await ReloadAccountAsync(null);
+    }
+}

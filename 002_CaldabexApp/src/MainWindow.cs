@@ -1,0 +1,140 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Caldabex.Core;
+using Avalonia.Controls;
+using Avalonia.Platform.Storage;
+using Resources;
+
+namespace Caldabex.App;
+
+public partial class MainWindow : Window
+{
+    /// <summary>
+    /// async void methods are event-style entry points; exceptions from the awaited call are not
+    /// returned to a caller.
+    /// </summary>
+    private async void ReloadAccountsAsync()
+    {
+        await ReloadAccountAsync(null);
+    }
+
+    /// <summary>Copies the selected text of the message body.</summary>
+    private async void CopySelectionAsync()
+    {
+        string sel = BodyText.SelectedText;
+        // Empty selection or no clipboard leaves the clipboard untouched.
+        if (!string.IsNullOrEmpty(sel) && Clipboard != null) await Clipboard.SetTextAsync(sel);
+    }
+
+    private async void CopyMessageAsync()
+    {
+        if (xj.CurrentMessage != null && Clipboard != null)
+            await Clipboard.SetTextAsync(xj.ViewHeader + StringTable.GetString658() + xj.ViewBody);
+    }
+
+    private async void ComposeToContactsAsync()
+    {
+        var contacts = await new ContactsWindow(xj.Store, StringTable.GetString657()).ShowDialog<List<Contact>?>(this);
+        // A cancelled dialog returns null and an empty pick returns an empty list; both end here
+        // without opening a compose window.
+        if (contacts == null || contacts.Count == 0 || !HasAccounts()) return;
+        // Prefers the current account when it can send, otherwise the first account that can;
+        // First throws if no account can send, so this relies on HasAccounts having passed.
+        Account ordinal = xj.CurrentAccount is { CanSend: true } current
+            ? current : xj.Accounts.First(a => a.CanSend);
+        Draft draft = Compose.New(ordinal);
+        draft.To = string.Join(StringTable.GetString259(), contacts.Select(c => c.Address));
+        new ComposeWindow(xj, draft, null, 0L).Show(this);
+    }
+
+    private async void CheckMailAsync()
+    {
+        await SyncAccountAsync(1);
+    }
+
+    private async void EmptyFolderAsync()
+    {
+        Folder? folder = xj.CurrentFolder;
+        if (folder == null)
+            return;
+        // Trash gets a different closing text from other folders; the rest of the confirmation is
+        // shared.
+        string message = folder.Kind == FolderKind.Trash
+            ? StringTable.GetString659() + folder.DisplayName + StringTable.GetString661()
+            : StringTable.GetString659() + folder.DisplayName + StringTable.GetString660();
+        if (await Dialogs.Confirm(this, StringTable.GetString662(), message, StringTable.GetString115()))
+            xj.EmptyFolder(folder);
+    }
+
+    private async void ExportFolderAsync()
+    {
+        Folder? folder = xj.CurrentFolder;
+        if (folder == null)
+        {
+            xj.Status = StringTable.GetString663();
+            return;
+        }
+
+        IStorageProvider sp = StorageProvider;
+        var options = new FilePickerSaveOptions
+        {
+            Title = StringTable.GetString664(),
+            SuggestedFileName = MakeSafeFileName(folder.DisplayName) + StringTable.GetString665(),
+            FileTypeChoices = [MessageFileType],
+        };
+        IStorageFile? file = await sp.SaveFilePickerAsync(options);
+        // The picked file may have no local path, in which case nothing is exported.
+        string? path = file?.TryGetLocalPath();
+        if (path != null) await xj.ExportFolderAsync(folder, path);
+    }
+
+    private async void CreateFolderAsync()
+    {
+        Account? account = xj.CurrentAccount;
+        if (account == null) return;
+        string? name = await Dialogs.Prompt(this, StringTable.GetString668(), StringTable.GetString669(), StringTable.M());
+        if (name == null) return;
+        // Duplicate check compares Name exactly, so names differing only in case are treated as
+        // distinct.
+        if (xj.FoldersOf(account.Id).Any(f => f.Name == name))
+        {
+            await Dialogs.Info(this, StringTable.GetString668(), StringTable.GetString670());
+            return;
+        }
+
+        // ReloadTree gets the new folder's Id, and after a rename the same Id; delete reloads with
+        // no Id since the folder no longer exists.
+        Folder folder = xj.Store.EnsureFolder(account.Id, name, null, FolderKind.Normal);
+        xj.ReloadTree(folder.Id);
+    }
+
+    private async void RenameFolderAsync()
+    {
+        Folder? folder = await LoadFolderAsync(StringTable.GetString671());
+        if (folder == null) return;
+        string? name = await Dialogs.Prompt(this, StringTable.GetString671(), StringTable.GetString669(), folder.Name);
+        // Renaming to the unchanged name returns early; without this the duplicate check would
+        // find the folder itself and report a clash.
+        if (name == null || name == folder.Name) return;
+        if (xj.FoldersOf(folder.AccountId).Any(f => f.Name == name))
+        {
+            await Dialogs.Info(this, StringTable.GetString671(), StringTable.GetString670());
+            return;
+        }
+
+        xj.Store.RenameFolder(folder.Id, name);
+        xj.ReloadTree(folder.Id);
+    }
+
+    private async void DeleteFolderAsync()
+    {
+        Folder? folder = await LoadFolderAsync(StringTable.GetString666());
+        if (folder == null) return;
+        if (!await Dialogs.Confirm(this, StringTable.GetString666(),
+                StringTable.GetString659() + folder.Name + StringTable.GetString667(), StringTable.GetString115())) return;
+
+        xj.Store.DeleteFolder(folder.Id);
+        xj.ReloadTree();
+    }
+}
