@@ -10,7 +10,7 @@ public sealed class Account
 	public IncomingProtocol Protocol { get; set; } = IncomingProtocol.Imap;
 	public string InHost { get; set; } = "";
 	public int InPort { get; set; } = 993;
-	public SecureMode InSecurity { get; set; } = SecureMode.Tls;
+	public SecureMode InSecurity { get; set; } = SecureMode.SslOnConnect;
 	public string InUser { get; set; } = "";
 	public string InPassword { get; set; } = "";
 	public bool LeaveOnServer { get; set; } = true;
@@ -22,7 +22,7 @@ public sealed class Account
 	public bool UseOAuth { get; set; } = false;
 	public string SmtpHost { get; set; } = "";
 	public int SmtpPort { get; set; } = 465;
-	public SecureMode SmtpSecurity { get; set; } = SecureMode.Tls;
+	public SecureMode SmtpSecurity { get; set; } = SecureMode.SslOnConnect;
 	public string SmtpUser { get; set; } = "";
 	public string SmtpPassword { get; set; } = "";
 	public string BccAddress { get; set; } = "";

@@ -57,6 +57,8 @@ public sealed class MailStore : IDisposable
         db.Open();
         Exec("PRAGMA journal_mode=WAL");
         Exec("PRAGMA synchronous=NORMAL");
+        Exec("PRAGMA foreign_keys=ON");
+        CreateSchema();
 
         AddColumnIfMissing("accounts", "servertrash", "INTEGER NOT NULL DEFAULT 0");
         // The backfill only runs on the start that adds the column. Later starts leave existing
@@ -69,6 +71,38 @@ public sealed class MailStore : IDisposable
         AddColumnIfMissing("accounts", "oauth", "INTEGER NOT NULL DEFAULT 0");
 
         PrepareContacts();
+    }
+
+    /// <summary>Creates the tables a new database lacks; user_version 4 marks the layout that backups are checked for</summary>
+    private void CreateSchema()
+    {
+        Exec("CREATE TABLE IF NOT EXISTS settings(name TEXT PRIMARY KEY,value TEXT)");
+        Exec("CREATE TABLE IF NOT EXISTS accounts(id INTEGER PRIMARY KEY,name TEXT NOT NULL DEFAULT '',email TEXT NOT NULL DEFAULT ''," +
+            "display TEXT NOT NULL DEFAULT '',protocol INTEGER NOT NULL DEFAULT 0,inhost TEXT NOT NULL DEFAULT '',inport INTEGER NOT NULL DEFAULT 0," +
+            "insecurity INTEGER NOT NULL DEFAULT 0,inuser TEXT NOT NULL DEFAULT '',inpassword TEXT NOT NULL DEFAULT '',leave INTEGER NOT NULL DEFAULT 1," +
+            "smtphost TEXT NOT NULL DEFAULT '',smtpport INTEGER NOT NULL DEFAULT 0,smtpsecurity INTEGER NOT NULL DEFAULT 0,smtpuser TEXT NOT NULL DEFAULT ''," +
+            "smtppassword TEXT NOT NULL DEFAULT '',signature TEXT NOT NULL DEFAULT '',sort INTEGER NOT NULL DEFAULT 0,bcc TEXT NOT NULL DEFAULT '')");
+        Exec("CREATE TABLE IF NOT EXISTS folders(id INTEGER PRIMARY KEY,account_id INTEGER NOT NULL REFERENCES accounts(id) ON DELETE CASCADE," +
+            "name TEXT NOT NULL,path TEXT,kind INTEGER NOT NULL DEFAULT 0,uidvalidity INTEGER NOT NULL DEFAULT 0)");
+        Exec("CREATE TABLE IF NOT EXISTS messages(id INTEGER PRIMARY KEY,account_id INTEGER NOT NULL," +
+            "folder_id INTEGER NOT NULL REFERENCES folders(id) ON DELETE CASCADE,uid INTEGER NOT NULL DEFAULT 0,message_id TEXT NOT NULL DEFAULT ''," +
+            "in_reply_to TEXT NOT NULL DEFAULT '',refs TEXT NOT NULL DEFAULT '',subject TEXT NOT NULL DEFAULT '',from_name TEXT NOT NULL DEFAULT ''," +
+            "from_addr TEXT NOT NULL DEFAULT '',to_list TEXT NOT NULL DEFAULT '',cc_list TEXT NOT NULL DEFAULT '',date INTEGER NOT NULL DEFAULT 0," +
+            "size INTEGER NOT NULL DEFAULT 0,is_read INTEGER NOT NULL DEFAULT 0,is_flagged INTEGER NOT NULL DEFAULT 0,has_attach INTEGER NOT NULL DEFAULT 0," +
+            "preview TEXT NOT NULL DEFAULT '')");
+        Exec("CREATE INDEX IF NOT EXISTS messages_folder ON messages(folder_id,date)");
+        Exec("CREATE INDEX IF NOT EXISTS messages_msgid ON messages(account_id,message_id)");
+        Exec("CREATE TABLE IF NOT EXISTS message_raw(id INTEGER PRIMARY KEY REFERENCES messages(id) ON DELETE CASCADE,raw BLOB NOT NULL)");
+        Exec("CREATE VIRTUAL TABLE IF NOT EXISTS message_fts USING fts5(subject,people,recipients,body,tokenize='trigram')");
+        Exec("CREATE TABLE IF NOT EXISTS seen(folder_id INTEGER NOT NULL REFERENCES folders(id) ON DELETE CASCADE,mkey TEXT NOT NULL," +
+            "PRIMARY KEY(folder_id,mkey))");
+        Exec("CREATE TABLE IF NOT EXISTS pending_ops(id INTEGER PRIMARY KEY,account_id INTEGER NOT NULL REFERENCES accounts(id) ON DELETE CASCADE," +
+            "path TEXT NOT NULL,uid INTEGER NOT NULL,kind INTEGER NOT NULL)");
+        Exec("CREATE TABLE IF NOT EXISTS rules(id INTEGER PRIMARY KEY,account_id INTEGER NOT NULL REFERENCES accounts(id) ON DELETE CASCADE," +
+            "field INTEGER NOT NULL DEFAULT 0,pattern TEXT NOT NULL DEFAULT '',folder_id INTEGER NOT NULL DEFAULT 0,sort INTEGER NOT NULL DEFAULT 0)");
+        Exec("CREATE TABLE IF NOT EXISTS templates(id INTEGER PRIMARY KEY,name TEXT NOT NULL DEFAULT '',subject TEXT NOT NULL DEFAULT ''," +
+            "body TEXT NOT NULL DEFAULT '',sort INTEGER NOT NULL DEFAULT 0)");
+        Exec("PRAGMA user_version=4");
     }
 
     /// <summary>Adds a column older databases lack</summary>
@@ -94,7 +128,9 @@ public sealed class MailStore : IDisposable
         lock (gate)
         {
             if (File.Exists(path)) { File.Delete(path); } // backup start replaces the target otherwise...
-            Exec("BACKUP TO @p", ("p", path));
+            using SqliteConnection target = new(new SqliteConnectionStringBuilder { DataSource = path, Pooling = false }.ToString());
+            target.Open();
+            db.BackupDatabase(target);
         }
     }
 

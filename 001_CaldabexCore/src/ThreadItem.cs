@@ -4,7 +4,6 @@ using fa;
 
 using static fa.fx;
 
-using SA = fa.r<string>;
 using SB = System.Text.StringBuilder;
 
 #nullable enable

@@ -5,7 +5,6 @@ using fa;
 
 using static fa.fx;
 
-using SA = fa.r<string>;
 using SB = System.Text.StringBuilder;
 
 #nullable enable

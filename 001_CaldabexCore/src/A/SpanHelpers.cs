@@ -20,10 +20,7 @@ using System.Xml.XPath;
 using MimeKit;
 using fa;
 using static fa.fx;
-using static Caldabex.Core.A.StringExtensions;
-using SA = fa.r<string>;
 using SB = System.Text.StringBuilder;
-using FX = Caldabex.Core.A.ExternC;
 
 
 
