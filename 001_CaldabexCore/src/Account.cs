@@ -40,5 +40,7 @@ public sealed class Account
 	/// checked.
 	/// </summary>
 	public bool CanSend => !string.IsNullOrWhiteSpace(SmtpHost);
+	/// <summary>True when a message row's FolderPath ("accountId/folderId") belongs to this account.</summary>
+	public bool Matches(string folderPath) => folderPath.StartsWith(Id + "/", StringComparison.Ordinal);
 	public override string ToString() => string.IsNullOrEmpty(Name) ? Email : Name;
 }

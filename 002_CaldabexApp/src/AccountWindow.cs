@@ -182,8 +182,8 @@ public sealed class AccountWindow : Window
                 _settings.LoadAccount(new Account
                 {
                     Protocol = IncomingProtocol.Imap,
-                    InHost = "imap.gmail.com", InPort = 993, InSecurity = SecureMode.SslTls, InUser = email,
-                    SmtpHost = "smtp.gmail.com", SmtpPort = 465, SmtpSecurity = SecureMode.SslTls,
+                    InHost = "imap.gmail.com", InPort = 993, InSecurity = SecureMode.SslOnConnect, InUser = email,
+                    SmtpHost = "smtp.gmail.com", SmtpPort = 465, SmtpSecurity = SecureMode.SslOnConnect,
                 });
             }
             Say("Signed in to Google - every choice it asked about is saved (see log.txt)");

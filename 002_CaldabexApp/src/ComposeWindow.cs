@@ -378,6 +378,57 @@ public sealed partial class ComposeWindow : Window
         return true;
     }
 
+    /// <summary>
+    /// sends the message: asks first when ConfirmSend is on, sends through
+    /// <see cref="MailSync.SendAsync"/>, then drops the draft and closes the window.
+    /// </summary>
+    async Task SendAsync()
+    {
+        if (sending || sent || fromBox.SelectedItem is not Account from)
+        {
+            return;
+        }
+        ApplyFields(from);
+        MimeMessage message;
+        try
+        {
+            message = Compose.Build(draft);
+        }
+        catch (FormatException ex)
+        {
+            statusText.Text = ex.Message;
+            return;
+        }
+        using (message)
+        {
+            if (viewModel.ConfirmSend && !await Dialogs.ConfirmSend(this, message.From.ToString(), from.SmtpHost,
+                    message.To.ToString(), message.Cc.ToString(), message.Bcc.ToString(), message.Subject ?? "",
+                    string.Join(", ", message.Attachments.Select(a => new ViewModels.AttachmentItem(a).Name))))
+            {
+                return;
+            }
+            sending = true;
+            statusText.Text = "Sending…";
+            try
+            {
+                await viewModel.Sync.SendAsync(from, message);
+            }
+            catch (Exception ex)
+            {
+                statusText.Text = "Sending failed: " + MailSync.Explain(ex);
+                return;
+            }
+            finally
+            {
+                sending = false;
+            }
+        }
+        sent = true;
+        viewModel.Store.DeleteDraft(draftMessageId);
+        RefreshFolder(viewModel.CurrentFolder?.Kind == FolderKind.Drafts ? FolderKind.Drafts : FolderKind.Sent);
+        Close();
+    }
+
     void RefreshFolder(FolderKind kind)
     {
         // The list is reloaded only when the folder being shown is of the refreshed kind; the

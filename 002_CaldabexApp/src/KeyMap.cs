@@ -49,6 +49,22 @@ public sealed class KeyMap
         ("multiSelect", "Toggle multi-select", ["Insert"]),
         ("extendMultiSelect", "Extend multi-select range", ["shift+Up", "shift+Down"]),
         ("quit", "Quit", ["ctrl+Q", "ctrl+W", "F10"]),
+        ("cancel", "Cancel receiving", []),
+        ("junk", "Mark as junk", []),
+        ("notJunk", "Mark as not junk", []),
+        ("markUnread", "Mark unread", []),
+        ("markRead", "Mark read", []),
+        ("nextUnread", "Next unread message", []),
+        ("prevUnread", "Previous unread message", []),
+        ("delete", "Delete", []),
+        ("trash", "Move to trash", []),
+        ("print", "Print", []),
+        ("selectThread", "Select thread", []),
+        ("markThreadRead", "Mark thread read", []),
+        ("moveMenu", "Move to folder", []),
+        ("headers", "Show headers", []),
+        ("source", "Show source", []),
+        ("focusMode", "Focus mode", []),
     ];
 
     static readonly JsonSerializerOptions Options = new()

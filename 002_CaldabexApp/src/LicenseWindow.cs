@@ -26,9 +26,9 @@ public sealed class LicenseWindow : Window
         // empty so the user can type one.
         var keyBox = new TextBox { Watermark = StringTable.GetString134(), Text = vm.License.IsLicensed ? vm.License.LicenseKey : StringTable.GetString24() };
         var resultText = new TextBlock { TextWrapping = Avalonia.Media.TextWrapping.Wrap };
-        var registerButton = ControlFactory.CreateButton(StringTable.GetString135(), primary: true);
+        var registerButton = ControlFactory.CreateButton(StringTable.GetString135(), isDefault: true);
         var buyButton = ControlFactory.CreateButton(StringTable.GetString136());
-        var closeButton = ControlFactory.CreateButton(StringTable.GetString116(), destructive: true);
+        var closeButton = ControlFactory.CreateButton(StringTable.GetString116(), isCancel: true);
         var actions = new DockPanel { Margin = new Avalonia.Thickness(0, 12, 0, 0) };
         var confirmButtons = ControlFactory.CreateStack(registerButton, closeButton);
         DockPanel.SetDock(confirmButtons, Avalonia.Controls.Dock.Right);

@@ -56,6 +56,18 @@ public partial class MainWindow : Window
             OpenBrowser(e.Request);
     }
 
+    // Hands a link to the system's browser.
+    private void OpenBrowser(Uri uri)
+    {
+        try
+        {
+            Process.Start(new ProcessStartInfo(uri.AbsoluteUri) { UseShellExecute = true });
+            viewModel.Status = Strings.Tr("OpenedUrl") + uri;
+        }
+        catch (Exception ex) when (ex is Win32Exception or InvalidOperationException)
+        { viewModel.Status = Strings.Tr("LinkOpenFailed") + ex.Message; }
+    }
+
     private bool IsSelectedMessageAccount(Account account)
     {
         return account.Id == viewModel.SelectedMessage!.Header.AccountId;

@@ -32,15 +32,15 @@ public partial class MainWindow : Window
     private async Task<Folder?> LoadFolderAsync(string message)
     {
         var folder = viewModel.CurrentFolder;
-        // Only a selected folder of kind All with no server path is accepted. Anything else,
+        // Only a selected user folder (kind Normal) with no server path is accepted. Anything else,
         // including no selection, shows the message and yields null.
-        if (folder is not null && folder.ServerPath is null && folder.Kind == FolderKind.All)
+        if (folder is not null && folder.ServerPath is null && folder.Kind == FolderKind.Normal)
             return folder;
         await Dialogs.Info(this, message, StringTable.GetString693());
         return null;
     }
 
-    private async Task RunShortcutAsync(string command)
+    private async Task RunViewShortcutAsync(string command)
     {
         if (command == StringTable.bd())
         {
@@ -112,7 +112,7 @@ public partial class MainWindow : Window
         else if (command == StringTable.Cd()) viewModel.MarkAllRead();
         else if (command == StringTable.Ce()) OnShowHeadersClicked(null, null);
         else if (command == StringTable.CG()) OnSelectThreadClicked(null, null);
-        else if (command == StringTable.CH()) OnSyncAllClicked(null, null);
+        else if (command == StringTable.CH()) OnMarkThread(null, null!);
         else if (command == StringTable.Ci()) OnMarkThreadReadClicked(null, null);
         else if (command == StringTable.Cj()) viewModel.OpenThreadLeader(-1);
         else if (command == StringTable.CL()) viewModel.OpenThreadLeader(1);
@@ -122,12 +122,14 @@ public partial class MainWindow : Window
         else if (command == StringTable.Cp()) OnForwardClicked(null, null);
         else if (command == StringTable.Cq()) await viewModel.ReceiveAsync(false, false);
         else if (command == StringTable.CR()) await viewModel.ReceiveAsync(true, false);
-        else if (command == StringTable.Cs()) OnCheckMailClickedAsync(null, null);
+        else if (command == StringTable.Cs()) OnCreateRule(null, null!);
         else if (command == StringTable.Ct()) OnShowToolbarClicked(null, null);
         else if (command == StringTable.CV()) FolderTree.Focus();
         else if (command == StringTable.CW()) MessageList.Focus();
         else if (command == StringTable.CY()) ToggleFocusMode();
     }
+
+    private bool isInitialized;
 
     private async void CheckTrial()
     {

@@ -7,6 +7,7 @@ using Avalonia.Data;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
+using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using Avalonia.Styling;
@@ -216,26 +217,26 @@ public partial class MainWindow : Window
             Header = StringTable.GetString81(),
             Items =
             {
-                Item(StringTable.GetString324(), window.OnAddAccountClickedAsync),
+                Item(StringTable.GetString324(), (_, _) => window.ReloadAccountsAsync()),
                 new Separator(),
-                Item(StringTable.GetString325(), window.OnDeleteClickedAsync),
-                Item(StringTable.GetString326(), window.OnReplyAllClickedAsync),
+                Item(StringTable.GetString325(), window.OnDeleteAccountClicked),
+                Item(StringTable.GetString326(), window.OnAccountSettingsClicked),
                 new Separator(),
-                Item(StringTable.GetString327(), window.OnMoveClickedAsync),
-                Item(StringTable.GetString328(), window.OnSpamClickedAsync),
-                Item(StringTable.GetString329(), window.OnArchiveClickedAsync),
+                Item(StringTable.GetString327(), (_, _) => window.CreateFolderAsync()),
+                Item(StringTable.GetString328(), (_, _) => window.RenameFolderAsync()),
+                Item(StringTable.GetString329(), (_, _) => window.DeleteFolderAsync()),
                 Item(StringTable.GetString330(), window.OnMarkAllReadClicked),
-                Item(StringTable.GetString331(), window.OnExportClickedAsync),
+                Item(StringTable.GetString331(), (_, _) => window.ExportFolderAsync()),
                 new Separator(),
-                Item(StringTable.GetString332(), window.OnPrintClickedAsync),
-                Item(StringTable.GetString333(), window.OnFlagClickedAsync),
-                Item(StringTable.GetString334(), window.OnCheckMailClickedAsync),
+                Item(StringTable.GetString332(), window.OnOpenInBrowserClicked),
+                Item(StringTable.GetString333(), window.OnImport),
+                Item(StringTable.GetString334(), window.OnCreateRule),
                 new Separator(),
                 Item(StringTable.GetString335(), window.OnSendOutboxClicked),
                 Item(StringTable.GetString336(), window.OnCancelReceiveClicked),
                 new Separator(),
-                Item(StringTable.GetString337(), window.OnAttachClickedAsync),
-                Item(StringTable.GetString338(), window.OnSyncClickedAsync),
+                Item(StringTable.GetString337(), window.OnBackupClicked),
+                Item(StringTable.GetString338(), window.OnRestoreClicked),
                 Item(StringTable.GetString339(), window.OnOpenDataFolderClicked),
                 new Separator(),
                 Item(StringTable.GetString340(), window.OnExitClicked),
@@ -246,20 +247,20 @@ public partial class MainWindow : Window
             Header = StringTable.GetString341(),
             Items =
             {
-                Item(StringTable.GetString342(), window.OnRefreshClicked),
+                Item(StringTable.GetString342(), window.OnCheckNewMail),
                 new Separator(),
                 Item(StringTable.GetString343(), window.OnNewMessageClicked),
                 Item(StringTable.GetString344(), window.OnReplyClicked),
                 Item(StringTable.GetString345(), window.OnReplyAllClicked),
                 Item(StringTable.GetString346(), window.OnForwardClicked),
                 Item(StringTable.GetString347(), window.OnEditDraftClicked),
-                Item(StringTable.GetString348(), window.OnRefreshClickedAsync),
+                Item(StringTable.GetString348(), window.OnCheckMail),
                 new Separator(),
                 Item(StringTable.GetString349(), window.OnMarkUnreadClicked),
                 Item(StringTable.GetString350(), window.OnMarkReadClicked),
-                Item(StringTable.GetString351(), window.OnCheckMailClicked),
+                Item(StringTable.GetString351(), (_, _) => window.CheckMailAsync()),
                 new Separator(),
-                Item(StringTable.GetString223(), window.OnSyncAllClicked),
+                Item(StringTable.GetString223(), window.OnMarkThread),
                 Item(StringTable.GetString226(), window.OnMarkThreadReadClicked),
             }
         });
@@ -268,8 +269,8 @@ public partial class MainWindow : Window
             Header = StringTable.GetString352(),
             Items =
             {
-                Item(StringTable.GetString353(), window.OnWindowOpenedAsync, StringTable.GetString354()),
-                Item(StringTable.GetString355(), window.OnMessageSelectedAsync),
+                Item(StringTable.GetString353(), (_, _) => window.CopySelectionAsync(), StringTable.GetString354()),
+                Item(StringTable.GetString355(), (_, _) => window.CopyMessageAsync()),
                 Item(StringTable.GetString356(), window.OnSelectAllRequested, StringTable.GetString357()),
             }
         });
@@ -303,7 +304,7 @@ public partial class MainWindow : Window
                         Toggle(StringTable.GetString370(), MenuItemToggleType.CheckBox, new Binding("Ascending")),
                     }
                 },
-                Item(StringTable.GetString371(), window.OnImportClickedAsync),
+                Item(StringTable.GetString371(), window.OnFont),
                 new Separator(),
                 Item(StringTable.GetString372(), window.OnShowHeadersClicked),
                 Item(StringTable.GetString373(), window.OnShowSourceClicked),
@@ -315,12 +316,12 @@ public partial class MainWindow : Window
             Header = StringTable.GetString375(),
             Items =
             {
-                Item(StringTable.GetString376(), window.OnSendClickedAsync),
+                Item(StringTable.GetString376(), window.OnSend),
                 Toggle(StringTable.GetString377(), MenuItemToggleType.CheckBox, new Binding("ConfirmSend")),
-                Item(StringTable.GetString378(), window.OnNewMessageClickedAsync),
-                Item(StringTable.GetString379(), window.OnForwardClickedAsync),
+                Item(StringTable.GetString378(), window.OnTemplatesClicked),
+                Item(StringTable.GetString379(), window.OnDataFileInfo),
                 Toggle(StringTable.GetString380(), MenuItemToggleType.CheckBox, new Binding("ShowHtml")),
-                Item(StringTable.GetString381(), window.OnRuleClickedAsync),
+                Item(StringTable.GetString381(), window.OnEditRules),
             }
         });
         menu.Items.Add(new MenuItem
@@ -329,8 +330,8 @@ public partial class MainWindow : Window
             Items =
             {
                 Item(StringTable.GetString383(), window.OnHelpClicked),
-                Item(StringTable.GetString384(), window.OnRulesClickedAsync),
-                Item(StringTable.GetString385(), window.OnFindClickedAsync),
+                Item(StringTable.GetString384(), window.OnAccounts),
+                Item(StringTable.GetString385(), window.OnAboutClicked),
             }
         });
 
@@ -368,13 +369,13 @@ public partial class MainWindow : Window
                     Margin = new Thickness(2, 1, 2, 1),
                     Children =
                     {
-                        ToolButton(StringTable.GetString387(), StringTable.GetString388(), StringTable.GetString19(), window.OnRefreshClicked),
+                        ToolButton(StringTable.GetString387(), StringTable.GetString388(), StringTable.GetString19(), window.OnCheckNewMail),
                         ToolButton(StringTable.GetString389(), StringTable.GetString390(), StringTable.GetString243(), window.OnSendOutboxClicked),
                         ToolButton(StringTable.GetString391(), StringTable.GetString392(), StringTable.GetString234(), window.OnNewMessageClicked),
                         ToolButton(StringTable.GetString393(), StringTable.GetString394(), StringTable.GetString236(), window.OnReplyClicked),
                         ToolButton(StringTable.GetString395(), StringTable.GetString396(), StringTable.GetString240(), window.OnForwardClicked),
                         ToolButton(StringTable.GetString397(), StringTable.GetString398(), StringTable.GetString399(), window.OnShowToolbarClicked),
-                        ToolButton(StringTable.GetString400(), StringTable.GetString401(), StringTable.GetString115(), window.OnCheckMailClicked),
+                        ToolButton(StringTable.GetString400(), StringTable.GetString401(), StringTable.GetString115(), (_, _) => window.CheckMailAsync()),
                     }
                 },
             }
@@ -414,22 +415,22 @@ public partial class MainWindow : Window
         // Each node's content comes from the factory, and the node becomes its DataContext.
         // node.Children supplies the next level, so the tree's depth follows the data.
         folderTree.ItemTemplate = new FuncTreeDataTemplate<FolderNode>(
-            (node, _) => (Control)MainWindowContentFactory.CreateFolderNodeContent(services),
+            (node, _) => (Control)MainWindowContentFactory.BuildFolderItem(services),
             node => node.Children);
         folderTree.ContextMenu = new ContextMenu
         {
             Items =
             {
-                Item(StringTable.GetString342(), window.OnRefreshClicked),
+                Item(StringTable.GetString342(), window.OnCheckNewMail),
                 Item(StringTable.GetString343(), window.OnNewMessageClicked),
                 new Separator(),
-                Item(StringTable.GetString327(), window.OnMoveClickedAsync),
-                Item(StringTable.GetString328(), window.OnSpamClickedAsync),
-                Item(StringTable.GetString329(), window.OnArchiveClickedAsync),
+                Item(StringTable.GetString327(), (_, _) => window.CreateFolderAsync()),
+                Item(StringTable.GetString328(), (_, _) => window.RenameFolderAsync()),
+                Item(StringTable.GetString329(), (_, _) => window.DeleteFolderAsync()),
                 Item(StringTable.GetString330(), window.OnMarkAllReadClicked),
-                Item(StringTable.GetString331(), window.OnExportClickedAsync),
+                Item(StringTable.GetString331(), (_, _) => window.ExportFolderAsync()),
                 new Separator(),
-                Item(StringTable.GetString402(), window.OnSendClickedAsync),
+                Item(StringTable.GetString402(), (_, _) => window.EmptyFolderAsync()),
             }
         };
 
@@ -469,28 +470,28 @@ public partial class MainWindow : Window
         ScrollViewer.SetHorizontalScrollBarVisibility(messageList, ScrollBarVisibility.Disabled);
         messageList.DoubleTapped += window.OnDraftTapped;
         messageList.ItemTemplate = new FuncDataTemplate<MessageRow>(
-            (row, _) => (Control)MainWindowContentFactory.CreateMessageRowContent(services));
+            (row, _) => (Control)MainWindowContentFactory.BuildMessageRow(services));
         messageList.ContextMenu = Named(new ContextMenu
         {
             Items =
             {
                 Item(StringTable.GetString349(), window.OnMarkUnreadClicked),
                 Item(StringTable.GetString407(), window.OnMarkReadClicked),
-                Item(StringTable.GetString351(), window.OnCheckMailClicked),
+                Item(StringTable.GetString351(), (_, _) => window.CheckMailAsync()),
                 new Separator(),
                 Item(StringTable.GetString344(), window.OnReplyClicked),
                 Item(StringTable.GetString345(), window.OnReplyAllClicked),
                 Item(StringTable.GetString408(), window.OnForwardClicked),
                 new Separator(),
-                Item(StringTable.GetString409(), window.OnReplyClickedAsync),
+                Item(StringTable.GetString409(), (_, _) => window.ComposeToContactsAsync()),
                 Item(StringTable.GetString410(), window.OnSaveContactClicked),
                 new Separator(),
                 Item(StringTable.GetString411(), window.OnSelectThreadClicked),
-                Item(StringTable.GetString223(), window.OnSyncAllClicked),
+                Item(StringTable.GetString223(), window.OnMarkThread),
                 Item(StringTable.GetString412(), window.OnMarkThreadReadClicked),
                 new Separator(),
                 Named(new MenuItem { Header = StringTable.GetString413() }, StringTable.GetString298()),
-                Item(StringTable.GetString414(), window.OnCheckMailClickedAsync),
+                Item(StringTable.GetString414(), window.OnCreateRule),
                 Item(StringTable.GetString374(), window.OnToggleFocusClicked),
             }
         }, StringTable.GetString297());
@@ -560,14 +561,14 @@ public partial class MainWindow : Window
         {
             Items =
             {
-                Item(StringTable.GetString353(), window.OnWindowOpenedAsync),
+                Item(StringTable.GetString353(), (_, _) => window.CopySelectionAsync()),
                 Item(StringTable.GetString356(), window.OnSelectAllRequested),
                 new Separator(),
                 Item(StringTable.GetString344(), window.OnReplyClicked),
                 Item(StringTable.GetString408(), window.OnForwardClicked),
                 new Separator(),
-                Item(StringTable.GetString419(), window.OnMessageSelectedAsync),
-                Item(StringTable.GetString334(), window.OnCheckMailClickedAsync),
+                Item(StringTable.GetString419(), (_, _) => window.CopyMessageAsync()),
+                Item(StringTable.GetString334(), window.OnCreateRule),
                 Item(StringTable.GetString420(), window.OnShowHeadersClicked),
                 Item(StringTable.GetString374(), window.OnToggleFocusClicked),
             }
@@ -595,7 +596,7 @@ public partial class MainWindow : Window
         {
             Margin = new Thickness(4, 2, 4, 2),
             ItemsPanel = new FuncTemplate<Panel?>(
-                () => (Panel)MainWindowContentFactory.CreateAttachmentPanel(services)),
+                () => (Panel)MainWindowContentFactory.BuildItemsPanel(services)),
             ItemTemplate = new FuncDataTemplate<AttachmentItem>(
                 (item, _) => (Control)MainWindowContentFactory.CreateContent(services)),
         };
@@ -636,5 +637,50 @@ public partial class MainWindow : Window
         // Completing the scope ends registration. Lookups by name work against the finished set
         // from here on.
         names.Complete();
+    }
+
+    private ListBox MessageList = null!;
+    private TreeView FolderTree = null!;
+    private SelectableTextBlock BodyText = null!;
+    private ScrollViewer ReaderScroller = null!;
+    private Grid RootGrid = null!;
+    private Grid ContentGrid = null!;
+    private TextBox SearchBox = null!;
+    private Button SearchButton = null!;
+    private Button RefreshButton = null!;
+    private TextBlock StatusText = null!;
+    private Panel SidePanel = null!;
+    private Border DetailBorder = null!;
+    private ContextMenu ListContextMenu = null!;
+    private MenuItem ListMenuItem = null!;
+
+    // Builds the window and takes the named controls from its name scope, by the names they were
+    // registered under.
+    private void InitializeComponent()
+    {
+        BuildWindowContent(new RootObjectServices(this), this);
+        var names = NameScope.GetNameScope(this)!;
+        MessageList = names.Find<ListBox>(StringTable.GetString296())!;
+        FolderTree = names.Find<TreeView>(StringTable.GetString294())!;
+        BodyText = names.Find<SelectableTextBlock>(StringTable.GetString306())!;
+        ReaderScroller = names.Find<ScrollViewer>(StringTable.GetString304())!;
+        RootGrid = names.Find<Grid>(StringTable.GetString293())!;
+        ContentGrid = names.Find<Grid>(StringTable.GetString295())!;
+        SearchBox = names.Find<TextBox>(StringTable.GetString292())!;
+        SearchButton = names.Find<Button>(StringTable.GetString302())!;
+        RefreshButton = names.Find<Button>(StringTable.GetString301())!;
+        StatusText = names.Find<TextBlock>(StringTable.GetString300())!;
+        SidePanel = names.Find<Panel>(StringTable.GetString303())!;
+        DetailBorder = names.Find<Border>(StringTable.GetString299())!;
+        ListContextMenu = names.Find<ContextMenu>(StringTable.GetString297())!;
+        ListMenuItem = names.Find<MenuItem>(StringTable.GetString298())!;
+    }
+
+    /// <summary>The services the content factory reads: the window as the root object.</summary>
+    private sealed class RootObjectServices(MainWindow window) : IServiceProvider, IRootObjectProvider
+    {
+        public object RootObject => window;
+        public object IntermediateRootObject => window;
+        public object? GetService(Type serviceType) => serviceType == typeof(IRootObjectProvider) ? this : null;
     }
 }

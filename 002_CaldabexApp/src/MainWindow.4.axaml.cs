@@ -112,7 +112,7 @@ public partial class MainWindow : Window
 
         internal void RefreshLayout()
         {
-            Dispatcher.UIThread.Post(Owner.OnStartupAsync);
+            Dispatcher.UIThread.Post(Owner.CheckTrial);
         }
 
         internal async void OnLoaded(object? sender, EventArgs e)
@@ -331,5 +331,48 @@ public partial class MainWindow : Window
             await ReloadAccountAsync(account);
         else
             await ReloadAccountAsync(null);
+    }
+
+    // Writes a copy of the database to a file the user picks.
+    private async void OnBackupClicked(object? sender, RoutedEventArgs e)
+    {
+        var file = await StorageProvider.SaveFilePickerAsync(new FilePickerSaveOptions { SuggestedFileName = MailStore.DbFileName });
+        string? path = file?.TryGetLocalPath();
+        if (path == null) return;
+        await Task.Run(new AttachmentPicker { Owner = this, Path = path }.Run);
+        viewModel.Status = StringTable.BackupSaved() + path;
+    }
+
+    // Stages a picked backup; the store swaps it in at the next start.
+    private async void OnRestoreClicked(object? sender, RoutedEventArgs e)
+    {
+        var files = await StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions());
+        string? path = files.Count > 0 ? files[0].TryGetLocalPath() : null;
+        if (path == null) return;
+        if (!await Task.Run(new BackupFileCheck { Path = path }.IsBackup))
+        {
+            await Dialogs.Info(this, StringTable.RestoreTitle(), StringTable.RestoreInvalid());
+            return;
+        }
+        viewModel.Store.ScheduleRestore(path);
+        await Dialogs.Info(this, StringTable.RestoreTitle(), StringTable.RestoreScheduled());
+    }
+
+    // Saves the clicked attachment's decoded content to a file the user picks.
+    private async void OnSaveAttachmentClicked(object? sender, RoutedEventArgs e)
+    {
+        if ((sender as Control)?.DataContext is not AttachmentItem item) return;
+        var file = await StorageProvider.SaveFilePickerAsync(new FilePickerSaveOptions { SuggestedFileName = MakeSafeFileName(item.Name) });
+        if (file == null) return;
+        try
+        {
+            await using var stream = await file.OpenWriteAsync();
+            if (item.Entity is MimePart { Content: { } content }) await content.DecodeToAsync(stream);
+            else if (item.Entity is MessagePart { Message: { } message }) await message.WriteToAsync(stream);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            viewModel.Status = ex.Message;
+        }
     }
 }

@@ -21,7 +21,7 @@ public partial class MainWindow : Window
         var picker = new ComboBox { ItemsSource = fonts, SelectedItem = fonts.Contains(viewModel.ViewFont) ? viewModel.ViewFont : StringTable.GetString631(),
             HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Stretch, MaxDropDownHeight = 320 };
         // Sizes outside 8 to 36 cannot be entered here; the spinner clamps to that range.
-        var size = new NumericUpDown { Minimum = 8, Maximum = 36, Increment = 1, Value = viewModel.ViewFontSize, FormatString = StringTable.GetString493() };
+        var size = new NumericUpDown { Minimum = 8, Maximum = 36, Increment = 1, Value = (decimal)viewModel.ViewFontSize, FormatString = StringTable.GetString493() };
         var ok = new Button { Content = StringTable.OK(), MinWidth = 88, IsDefault = true, HorizontalContentAlignment = Avalonia.Layout.HorizontalAlignment.Center };
         var cancel = new Button { Content = StringTable.Cancel(), MinWidth = 88, IsCancel = true, HorizontalContentAlignment = Avalonia.Layout.HorizontalAlignment.Center };
         var win = new Window { Title = StringTable.GetString672(), Width = 360, SizeToContent = SizeToContent.Height, CanResize = false,

@@ -10,10 +10,10 @@ namespace Caldabex.App;
 public partial class MainWindow : Window
 {
     /// <summary>
-    /// Builds the toolbar settings button by hand; the caller passes a service provider whose root
+    /// Builds an attachment's button by hand; the caller passes a service provider whose root
     /// object must be a MainWindow, or the cast throws.
     /// </summary>
-    private class MainWindowContentFactory
+    private partial class MainWindowContentFactory
     {
         public static object CreateContent(IServiceProvider serviceProvider)
         {
@@ -25,8 +25,8 @@ public partial class MainWindow : Window
                 Margin = new Thickness(2d, 2d, 2d, 2d),
                 Padding = new Thickness(6d, 2d, 6d, 2d)
             };
-            // Handler is taken from the root window, so clicks reach that window's settings logic.
-            button.Click += owner.OnSettingsClickedAsync;
+            // Handler is taken from the root window, so clicks reach that window's attachment saving.
+            button.Click += owner.OnSaveAttachmentClicked;
             ToolTip.SetTip(button, global::Resources.StringTable.GetString698());
 
             var panel = new StackPanel
@@ -47,8 +47,8 @@ public partial class MainWindow : Window
             var valueText = new TextBlock();
             panel.Children.Add(valueText);
             // The binding has no source, so it resolves against the button's inherited
-            // DataContext; the text stays empty until that context exposes AttachmentName.
-            valueText.Bind(TextBlock.TextProperty, new Binding("AttachmentName"));
+            // DataContext, the attachment item.
+            valueText.Bind(TextBlock.TextProperty, new Binding("Name"));
 
             return button;
         }

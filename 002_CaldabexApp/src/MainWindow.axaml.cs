@@ -50,15 +50,16 @@ public partial class MainWindow : Window
         // Keyboard shortcuts fire regardless of which control has focus; the handler ignores
         // keys while an editable text box is focused so normal typing is unaffected.
         AddHandler(KeyDownEvent, OnKeyDown, RoutingStrategies.Tunnel);
+        var handlers = new MessageEventHandlers { Owner = this, ViewModel = vm };
         // The move submenu is rebuilt every time the menu opens, so it always reflects the current
         // selection.
-        ListContextMenu.Opening += (_, _) => RebuildMoveMenu();
-        viewModel.ScrollRequested += row => MessageList.ScrollIntoView(row);
-        viewModel.PropertyChanged += OnVmPropertyChanged;
+        ListContextMenu.Opening += handlers.OnClosing;
+        viewModel.ScrollRequested += handlers.OnMessageAdded;
+        viewModel.PropertyChanged += handlers.OnViewModelPropertyChanged;
         ApplyBodyFont();
-        viewModel.TrialExpiredNotice += async () => await MessageBoxWindow.ShowAsync(
-            this, Strings.Tr("TrialExpiredTitle"), Strings.Tr("TrialExpiredBody"));
-        Opened += async (_, _) => await CheckForTrialExpiredAsync();
+        viewModel.TrialExpiredNotice += handlers.RefreshLayout;
+        Opened += handlers.OnLoaded;
+        Opened += (_, _) => CheckTrial();
     }
 
     // Apply the font settings to the lower pane: a user font (if set) in front of the
@@ -169,7 +170,7 @@ public partial class MainWindow : Window
         RefreshBody();
     }
 
-    private bool IsHtmlShown => htmlView is not null && htmlView.IsVisible;
+    private bool IsHtmlShown() => htmlView is not null && htmlView.IsVisible;
 
     private bool RenderHtml(MimeKit.MimeMessage m)
     {
@@ -321,14 +322,15 @@ public partial class MainWindow : Window
             case Cmd.Delete: await viewModel.DeleteMessageAsync(); break;
             case Cmd.Flag: await viewModel.ToggleFlagAsync(); break;
             case Cmd.TrashNotInbox: await viewModel.MoveSelectionAsync(FolderKind.Trash); break;
-            case Cmd.ArchiveDel: OnArchive(null, null!); break;
-            case Cmd.Print: await PrintCurrentAsync(true); break;
+            case Cmd.ArchiveDel: CheckMailAsync(); break;
+            case Cmd.Print: OpenInBrowser(remoteAllowed); break;
             case Cmd.MarkThread: OnSelectThreadClicked(null, null!); break;
             case Cmd.ThreadRead: OnMarkThreadReadClicked(null, null!); break;
             case Cmd.MoveMenu: OnMoveMenu(); break;
             case Cmd.Headers: OnShowHeadersClicked(null, null!); break;
             case Cmd.Source: OnShowSourceClicked(null, null!); break;
             case Cmd.LockRight: ToggleFocusMode(); break;
+            default: await RunViewShortcutAsync(cmd); break;
         }
     }
 
@@ -402,7 +404,7 @@ public partial class MainWindow : Window
         if (viewModel.Store.GetFolder(row.Header.FolderId)?.Kind != FolderKind.Drafts) return false;
 
         // Reopening the same draft must focus the existing window, not fork a diverging twin.
-        if (OwnedWindows.OfType<ComposeWindow>().FirstOrDefault(w => w.SourceId == row.Header.Id) is { } open)
+        if (OwnedWindows.OfType<ComposeWindow>().FirstOrDefault(w => w.DraftId == row.Header.Id) is { } open)
         {
             open.Activate();
             return true;
@@ -478,10 +480,10 @@ public partial class MainWindow : Window
         if (rows.Count > 0)
         {
             // Targets come from the first selected row's account, leaving out its current folder
-            // and Drafts. Inbox comes first, then Unmatched, then the rest sorted by name.
+            // and Drafts. Inbox comes first, then the user folders, then the rest sorted by name.
             var candidates = viewModel.FoldersOf(rows[0].Header.AccountId)
                 .Where(f => f.Id != rows[0].Header.FolderId && f.Kind != FolderKind.Drafts)
-                .OrderBy(f => f.Kind == FolderKind.Inbox ? 0 : f.Kind == FolderKind.Unmatched ? 1 : 2)
+                .OrderBy(f => f.Kind == FolderKind.Inbox ? 0 : f.Kind == FolderKind.Normal ? 1 : 2)
                 .ThenBy(f => f.Name);
             foreach (var folder in candidates)
             {
@@ -496,6 +498,13 @@ public partial class MainWindow : Window
         }
         ListMenuItem.ItemsSource = items;                 // replaces — no duplication
         ListMenuItem.IsEnabled = items.Count > 0;
+    }
+
+    // Opens the list's context menu with its move submenu, for the move key.
+    private void OnMoveMenu()
+    {
+        ListContextMenu.Open(MessageList);
+        ListMenuItem.Open();
     }
 
     private void OnShowHeadersClicked(object? s, RoutedEventArgs e)

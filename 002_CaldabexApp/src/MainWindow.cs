@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Caldabex.Core;
 using Avalonia.Controls;
+using Avalonia.Input.Platform;
 using Avalonia.Platform.Storage;
 using Resources;
 
@@ -29,23 +30,23 @@ public partial class MainWindow : Window
 
     private async void CopyMessageAsync()
     {
-        if (xj.CurrentMessage != null && Clipboard != null)
-            await Clipboard.SetTextAsync(xj.ViewHeader + StringTable.GetString658() + xj.ViewBody);
+        if (viewModel.CurrentMessage != null && Clipboard != null)
+            await Clipboard.SetTextAsync(viewModel.ViewHeader + StringTable.GetString658() + viewModel.ViewBody);
     }
 
     private async void ComposeToContactsAsync()
     {
-        var contacts = await new ContactsWindow(xj.Store, StringTable.GetString657()).ShowDialog<List<Contact>?>(this);
+        var contacts = await new ContactsWindow(viewModel.Store, StringTable.GetString657()).ShowDialog<List<Contact>?>(this);
         // A cancelled dialog returns null and an empty pick returns an empty list; both end here
         // without opening a compose window.
         if (contacts == null || contacts.Count == 0 || !HasAccounts()) return;
         // Prefers the current account when it can send, otherwise the first account that can;
         // First throws if no account can send, so this relies on HasAccounts having passed.
-        Account ordinal = xj.CurrentAccount is { CanSend: true } current
-            ? current : xj.Accounts.First(a => a.CanSend);
+        Account ordinal = viewModel.CurrentAccount is { CanSend: true } current
+            ? current : viewModel.Accounts.First(a => a.CanSend);
         Draft draft = Compose.New(ordinal);
-        draft.To = string.Join(StringTable.GetString259(), contacts.Select(c => c.Address));
-        new ComposeWindow(xj, draft, null, 0L).Show(this);
+        draft.To = string.Join(StringTable.GetString259(), contacts.Select(DelegateCache.Instance.FormatMailbox));
+        new ComposeWindow(viewModel, draft, null, 0L).Show(this);
     }
 
     private async void CheckMailAsync()
@@ -55,7 +56,7 @@ public partial class MainWindow : Window
 
     private async void EmptyFolderAsync()
     {
-        Folder? folder = xj.CurrentFolder;
+        Folder? folder = viewModel.CurrentFolder;
         if (folder == null)
             return;
         // Trash gets a different closing text from other folders; the rest of the confirmation is
@@ -64,15 +65,15 @@ public partial class MainWindow : Window
             ? StringTable.GetString659() + folder.DisplayName + StringTable.GetString661()
             : StringTable.GetString659() + folder.DisplayName + StringTable.GetString660();
         if (await Dialogs.Confirm(this, StringTable.GetString662(), message, StringTable.GetString115()))
-            xj.EmptyFolder(folder);
+            viewModel.EmptyFolder(folder);
     }
 
     private async void ExportFolderAsync()
     {
-        Folder? folder = xj.CurrentFolder;
+        Folder? folder = viewModel.CurrentFolder;
         if (folder == null)
         {
-            xj.Status = StringTable.GetString663();
+            viewModel.Status = StringTable.GetString663();
             return;
         }
 
@@ -86,18 +87,18 @@ public partial class MainWindow : Window
         IStorageFile? file = await sp.SaveFilePickerAsync(options);
         // The picked file may have no local path, in which case nothing is exported.
         string? path = file?.TryGetLocalPath();
-        if (path != null) await xj.ExportFolderAsync(folder, path);
+        if (path != null) await viewModel.ExportFolderAsync(folder, path);
     }
 
     private async void CreateFolderAsync()
     {
-        Account? account = xj.CurrentAccount;
+        Account? account = viewModel.CurrentAccount;
         if (account == null) return;
         string? name = await Dialogs.Prompt(this, StringTable.GetString668(), StringTable.GetString669(), StringTable.M());
         if (name == null) return;
         // Duplicate check compares Name exactly, so names differing only in case are treated as
         // distinct.
-        if (xj.FoldersOf(account.Id).Any(f => f.Name == name))
+        if (viewModel.FoldersOf(account.Id).Any(f => f.Name == name))
         {
             await Dialogs.Info(this, StringTable.GetString668(), StringTable.GetString670());
             return;
@@ -105,8 +106,8 @@ public partial class MainWindow : Window
 
         // ReloadTree gets the new folder's Id, and after a rename the same Id; delete reloads with
         // no Id since the folder no longer exists.
-        Folder folder = xj.Store.EnsureFolder(account.Id, name, null, FolderKind.Normal);
-        xj.ReloadTree(folder.Id);
+        Folder folder = viewModel.Store.EnsureFolder(account.Id, name, null, FolderKind.Normal);
+        viewModel.ReloadTree(folder.Id);
     }
 
     private async void RenameFolderAsync()
@@ -117,14 +118,14 @@ public partial class MainWindow : Window
         // Renaming to the unchanged name returns early; without this the duplicate check would
         // find the folder itself and report a clash.
         if (name == null || name == folder.Name) return;
-        if (xj.FoldersOf(folder.AccountId).Any(f => f.Name == name))
+        if (viewModel.FoldersOf(folder.AccountId).Any(f => f.Name == name))
         {
             await Dialogs.Info(this, StringTable.GetString671(), StringTable.GetString670());
             return;
         }
 
-        xj.Store.RenameFolder(folder.Id, name);
-        xj.ReloadTree(folder.Id);
+        viewModel.Store.RenameFolder(folder.Id, name);
+        viewModel.ReloadTree(folder.Id);
     }
 
     private async void DeleteFolderAsync()
@@ -134,7 +135,7 @@ public partial class MainWindow : Window
         if (!await Dialogs.Confirm(this, StringTable.GetString666(),
                 StringTable.GetString659() + folder.Name + StringTable.GetString667(), StringTable.GetString115())) return;
 
-        xj.Store.DeleteFolder(folder.Id);
-        xj.ReloadTree();
+        viewModel.Store.DeleteFolder(folder.Id);
+        viewModel.ReloadTree();
     }
 }

@@ -39,6 +39,40 @@ public sealed class RecipientBox : Border
     /// Fires when the recipients or the typed text change.
     public event Action? Changed;
 
+    public RecipientBox(MailStore store)
+    {
+        _store = store;
+        _input = new TextBox
+        {
+            MinWidth = 120,
+            BorderThickness = new Thickness(0),
+            Background = Brushes.Transparent,
+            VerticalAlignment = VerticalAlignment.Center
+        };
+        _suggestions = new ListBox
+        {
+            MaxHeight = 240,
+            ItemTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<Contact>(BuildSuggestionItem)
+        };
+        _popup = new Popup
+        {
+            PlacementTarget = _input,
+            Placement = PlacementMode.Bottom,
+            Child = new Border { Background = Brushes.White, BorderBrush = Brushes.DarkGray, BorderThickness = new Thickness(1), Child = _suggestions }
+        };
+        _chips = new WrapPanel { Children = { _input, _popup } };
+        BorderBrush = Brushes.DarkGray;
+        BorderThickness = new Thickness(1);
+        Background = Brushes.White;
+        Child = _chips;
+
+        _input.TextChanged += OnTextChanged;
+        _input.AddHandler(KeyDownEvent, OnPreviewKeyDown, RoutingStrategies.Tunnel);
+        _input.LostFocus += OnInputLostFocus;
+        _suggestions.AddHandler(PointerPressedEvent, OnSuggestionPressed, RoutingStrategies.Tunnel);
+        PointerPressed += OnContainerPointerPressed;
+    }
+
     public void FocusInput() => _input.Focus();
 
     private static string Display(MailboxAddress box)

@@ -110,7 +110,7 @@ public sealed class RulesWindow : Window
     }
 
     private List<Folder> Targets() =>
-        _store.GetFolders(_account.Id).Where(f => f is { Kind: FolderKind.Mail, ServerPath: null } or { Kind: FolderKind.Spam }).ToList();
+        _store.GetFolders(_account.Id).Where(f => f is { Kind: FolderKind.Normal, ServerPath: null } or { Kind: FolderKind.Junk }).ToList();
 
     /// <summary>Create-or-edit one rule (field / contains text / move-to folder).</summary>
     private async Task Edit(Rule rule)
@@ -126,7 +126,7 @@ public sealed class RulesWindow : Window
             var all = Targets();
             folder.ItemsSource = all;
             folder.SelectedItem = all.FirstOrDefault(f => f.Id == selectId)
-                ?? all.FirstOrDefault(f => f.Kind == FolderKind.Mail);
+                ?? all.FirstOrDefault(f => f.Kind == FolderKind.Normal);
         }
 
         FillFolders(rule.FolderId);
@@ -174,7 +174,7 @@ public sealed class RulesWindow : Window
             // Creating a folder marks the window changed even if the rule dialog is later
             // cancelled, since the folder persists.
             _changed = true;
-            FillFolders(_store.EnsureFolder(_account.Id, name).Id);
+            FillFolders(_store.EnsureFolder(_account.Id, name, null, FolderKind.Normal).Id);
         };
         ok.Click += (_, _) =>
         {

@@ -49,9 +49,9 @@ public sealed class TemplatesWindow : Window
         statusText = new TextBlock { Foreground = Avalonia.Media.Brushes.DarkGreen, TextWrapping = Avalonia.Media.TextWrapping.Wrap };
 
         var newButton = ControlFactory.CreateButton(StringTable.GetString130());
-        var saveButton = ControlFactory.CreateButton(StringTable.GetString131(), primary: true);
+        var saveButton = ControlFactory.CreateButton(StringTable.GetString131(), isDefault: true);
         var deleteButton = ControlFactory.CreateButton(StringTable.GetString115());
-        var closeButton = ControlFactory.CreateButton(StringTable.GetString116(), destructive: true);
+        var closeButton = ControlFactory.CreateButton(StringTable.GetString116(), isCancel: true);
         var actions = new DockPanel { Margin = new Avalonia.Thickness(0, 10, 0, 0) };
         DockPanel.SetDock(closeButton, Avalonia.Controls.Dock.Right);
         actions.Children.Add(closeButton);

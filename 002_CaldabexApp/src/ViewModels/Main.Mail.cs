@@ -11,11 +11,11 @@ namespace Caldabex.App.ViewModels;
 public sealed partial class MainViewModel
 {
     /// <summary>
-    /// Outbox and Templates are left out of the tree, and folder-count checks elsewhere use the
+    /// Virtual folders (aggregate views) are left out of the tree, and folder-count checks elsewhere use the
     /// same filter.
     /// </summary>
     private static bool FolderInMailboxTree(Folder f)
-        => f.Kind is not (FolderKind.Outbox or FolderKind.Templates);
+        => f.Kind is not FolderKind.Virtual;
 
     /// <summary>Rebuilds the folder tree from the store, keeping account nodes expanded/collapsed.</summary>
     public void ReloadTree(long? selectFolderId = null)
@@ -291,18 +291,27 @@ public sealed partial class MainViewModel
         SelectedMessage = Messages[to];
     }
 
-    public bool OpenNextUnread()
+    public bool OpenNextUnread(int direction = 1)
     {
         int from = IndexOf(SelectedMessage);
+        // Searching backwards with nothing selected starts at the last row.
+        if (from < 0 && direction < 0) from = Messages.Count;
 
         // Wraps past the end and stops after one full lap; from -1 the search starts at row 0.
         for (int step = 1; step <= Messages.Count; step++)
         {
-            var row = Messages[(from + step + Messages.Count) % Messages.Count];
+            var row = Messages[((from + direction * step) % Messages.Count + Messages.Count) % Messages.Count];
             if (!row.IsRead) { SelectedMessage = row; return true; }
         }
         Status = StringTable.GetString544();
         return false;
+    }
+
+    /// <summary>Opens the next (1) or previous (-1) unread message.</summary>
+    public Task JumpUnreadAsync(int direction)
+    {
+        OpenNextUnread(direction);
+        return Task.CompletedTask;
     }
 
     /// <summary>Every message in the same thread as <paramref name="row"/>, for "mark thread".</summary>

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
+using System.Threading.Tasks;
 using MimeKit;
 using Caldabex.Core;
 using Resources;
@@ -110,7 +111,7 @@ public sealed partial class MainViewModel
                 // No UID means it came from a file import, not a server.
                 if (row.Header.Uid > 0 && _folderById.TryGetValue(row.Header.FolderId, out var f) && f.ServerPath is not null)
                     Store.AddPendingOp(row.Header.AccountId, f.ServerPath, row.Header.Uid,
-                        isRead ? PendingOpKind.SetRead : PendingOpKind.SetUnread);
+                        isRead ? PendingOpKind.SetSeen : PendingOpKind.SetUnseen);
             }
         });
 
@@ -172,9 +173,9 @@ public sealed partial class MainViewModel
                 Store.EnsureStandardFolders(h.AccountId);
                 var trash = Store.GetFolderByKind(h.AccountId, FolderKind.Trash);
 
-                // Only a copy is queued here; the local move into trash follows it.
+                // The server move into trash is queued here; the local move follows it.
                 if (h.Uid > 0 && folder.ServerPath is not null)
-                    Store.AddPendingOp(h.AccountId, folder.ServerPath, h.Uid, PendingOpKind.Copy);
+                    Store.AddPendingOp(h.AccountId, folder.ServerPath, h.Uid, PendingOpKind.MoveToTrash);
 
                 Store.MoveMessage(h.Id, trash);
             }
@@ -195,6 +196,42 @@ public sealed partial class MainViewModel
 
         SelectedMessage = null;
         ForceReload();
+    }
+
+    /// <summary>Deletes the selected message, as <see cref="Delete"/> does, and opens the next one.</summary>
+    public Task DeleteMessageAsync()
+    {
+        if (SelectedMessage is { } row) Delete(new[] { row }, 1);
+        return Task.CompletedTask;
+    }
+
+    public Task ToggleFlagAsync()
+    {
+        if (SelectedMessage is { } row)
+        {
+            row.Header.IsFlagged = !row.Header.IsFlagged;
+            Store.SetFlagged(row.Header.Id, row.Header.IsFlagged);
+        }
+        return Task.CompletedTask;
+    }
+
+    public Task MarkJunkAsync() => MoveSelectionAsync(FolderKind.Junk);
+
+    public Task MarkNotJunkAsync() => MoveSelectionAsync(FolderKind.Inbox);
+
+    /// <summary>Moves the selected message to its account's folder of that kind, if it has one.</summary>
+    public Task MoveSelectionAsync(FolderKind kind)
+    {
+        if (SelectedMessage is { } row && Store.GetFolderByKind(row.Header.AccountId, kind) is { } target)
+            MoveTo(new[] { row }, target);
+        return Task.CompletedTask;
+    }
+
+    public Task MoveSelectionAsync(long folderId)
+    {
+        if (SelectedMessage is { } row && _folderById.TryGetValue(folderId, out var target))
+            MoveTo(new[] { row }, target);
+        return Task.CompletedTask;
     }
 
     public IEnumerable<Folder> FoldersOf(long accountId)

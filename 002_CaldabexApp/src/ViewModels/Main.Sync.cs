@@ -18,7 +18,7 @@ public sealed partial class MainViewModel
 
         // Mbox accounts have no server and are never fetched.
         List<Account> targets = (all ? Accounts.Where(_ => true) : Accounts.Where(a => a.Id == CurrentAccount?.Id))
-                                .Where(a => a.Protocol != IncomingProtocol.Mbox)
+                                .Where(a => a.Protocol != IncomingProtocol.None)
                                 .ToList();
 
         if (targets.Count == 0)
@@ -85,6 +85,8 @@ public sealed partial class MainViewModel
         };
     }
 
+    public Task ReceiveAllAsync() => ReceiveAsync(true);
+
     public void CancelReceive() => _cancel?.Cancel();
 
     /// <summary>Imports one or more mbox files into the current account, into the current folder.</summary>
@@ -96,8 +98,8 @@ public sealed partial class MainViewModel
         var target = CurrentFolder;
         // Imports go only into a local custom folder; otherwise the named import folder is created
         // or reused.
-        if (target is null || target.ServerPath is not null || target.Kind != FolderKind.Custom)
-            target = Store.EnsureFolder(account.Id, StringTable.GetString675(), null, FolderKind.Custom);
+        if (target is null || target.ServerPath is not null || target.Kind != FolderKind.Normal)
+            target = Store.EnsureFolder(account.Id, StringTable.GetString675(), null, FolderKind.Normal);
 
         IsBusy = true;
         var progress = new Progress<int>(n => Status = $"{StringTable.GetString721()}{n}{StringTable.GetString705()}");

@@ -17,6 +17,9 @@ public sealed class MessageRow : ObservableObject
 
     public MessageHeader Header { get; }
 
+    /// <summary>The row's account and folder as "accountId/folderId"; see Account.Matches.</summary>
+    public string FolderPath => $"{Header.AccountId}/{Header.FolderId}";
+
     public int Depth { get; }                  // thread depth, for the indent
     /// <summary>
     /// Depth is capped at 20, so the indent never exceeds 240 pixels; depth 3 gives a 36-pixel left

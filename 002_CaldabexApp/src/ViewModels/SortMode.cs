@@ -1,0 +1,4 @@
+namespace Caldabex.App.ViewModels;
+
+/// <summary>How the message list is ordered.</summary>
+public enum SortMode { Subject, From, Date, Thread }
