@@ -455,7 +455,7 @@ public sealed class MailStore : IDisposable
         // Only the four kinds created by EnsureStandardFolders are ever adopted.
         if (kind is not (FolderKind.Inbox or FolderKind.Sent or FolderKind.Drafts or FolderKind.Trash)) { return; }
         // Only folders without a server path are renamed, which are the ones created locally.
-        lock (gate) { Exec("UPDATE folders SET name=@n WHERE account_id=@a AND kind=@k AND path IS NULL",
+        lock (gate) { Exec("UPDATE folders SET name=@n,path=@n WHERE account_id=@a AND kind=@k AND path IS NULL",
                 ("a", accountId), ("k", (int)kind), ("n", serverName)); }
     }
 

@@ -50,6 +50,9 @@ listen = 127.0.0.1
 ssl = no
 disable_plaintext_auth = no
 auth_mechanisms = plain login
+# no delay after a failed login and no growing penalty for 127.0.0.1, so one test of a wrong
+# password does not slow down the logins that follow it
+auth_failure_delay = 0
 default_internal_user = $ME
 default_internal_group = $MYGROUP
 default_login_user = $LOGIN_USER
@@ -90,6 +93,9 @@ service pop3-login {
 }
 service anvil {
   chroot =
+  unix_listener anvil-auth-penalty {
+    mode = 0
+  }
 }
 namespace inbox {
   inbox = yes
