@@ -9,6 +9,8 @@ using Caldabex.Core;
 using MimeKit;
 
 [assembly: AvaloniaTestApplication(typeof(Caldabex.Tests.Windows.TestAppBuilder))]
+// The window tests share process-wide settings (the licence marker's variable, Licensing.BaseUrl).
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Caldabex.Tests.Windows;
 
