@@ -1,0 +1,150 @@
+using System.Reflection;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
+using Avalonia.Platform.Storage;
+using Caldabex.App;
+using Caldabex.App.ViewModels;
+using Caldabex.Core;
+using Caldabex.Tests.Mail;
+using Xunit;
+using S = Resources.StringTable;
+
+namespace Caldabex.Tests.Windows;
+
+/// <summary>Licence window, backup/restore, view settings kept across restarts, keyboard shortcuts.</summary>
+public class LicenceAndSettingsTests(StandIns stubs) : IClassFixture<StandIns>
+{
+    /// <summary>Pumps the dispatcher until the condition holds (work on other threads posts back to it).</summary>
+    static void Until(Func<bool> done)
+    {
+        for (int i = 0; i < 400 && !done(); i++) { WindowTestKit.Pump(); Thread.Sleep(25); }
+        Assert.True(done());
+    }
+
+    static T Logical<T>(ILogical root, Func<T, bool>? match = null) where T : class
+        => root.GetLogicalDescendants().OfType<T>().First(c => match?.Invoke(c) ?? true);
+
+    static void Click(ILogical root, string content)
+        => Logical<Button>(root, b => (b.Content as string) == content).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+    static IEnumerable<MenuItem> All(ItemsControl parent)
+        => parent.Items.OfType<MenuItem>().SelectMany(m => All(m).Prepend(m));
+
+    static void Menu(MainWindow w, string header)
+    {
+        All(w.FindControl<Menu>(S.GetString287())!).First(m => (string?)m.Header == header).RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+        WindowTestKit.Pump();
+    }
+
+    static Window Owned<T>(MainWindow w) where T : Window
+    {
+        Until(() => w.OwnedWindows.OfType<T>().Any());
+        return w.OwnedWindows.OfType<T>().Last();
+    }
+
+    /// <summary>The program started again over the same data folder: a staged restore applied, new store, view model and window.</summary>
+    sealed class Restarted : IDisposable
+    {
+        public MailStore Store { get; }
+        public MainViewModel ViewModel { get; }
+        public MainWindow Window { get; }
+
+        public Restarted(WindowTestKit kit)
+        {
+            kit.Window!.Close();
+            kit.ViewModel!.Dispose();
+            kit.Store.Dispose();
+            MailStore.ApplyPendingRestore(kit.DataDir);
+            Store = new MailStore(kit.DataDir);
+            ViewModel = new MainViewModel(Store);
+            Window = new MainWindow(ViewModel, KeyMap.Load(kit.DataDir));
+            Window.Show();
+            WindowTestKit.Pump();
+        }
+
+        public void Dispose() { Window.Close(); ViewModel.Dispose(); Store.Dispose(); }
+    }
+
+    /// <summary>Stands in for the system's file picker: every pick answers with <see cref="Path"/>.</summary>
+    public class Picker : DispatchProxy
+    {
+        public string Path = "";
+
+        protected override object? Invoke(MethodInfo? m, object?[]? args) => m!.Name switch
+        {
+            "SaveFilePickerAsync" => Task.FromResult<IStorageFile?>(File()),
+            "OpenFilePickerAsync" => Task.FromResult<IReadOnlyList<IStorageFile>>([File()]),
+            "get_Path" => new Uri(Path),
+            "get_Name" => System.IO.Path.GetFileName(Path),
+            _ => throw new NotSupportedException(m.Name),
+        };
+
+        IStorageFile File()
+        {
+            var f = Create<IStorageFile, Picker>();
+            ((Picker)(object)f).Path = Path;
+            return f;
+        }
+
+        public static Picker Install(TopLevel window)
+        {
+            var p = Create<IStorageProvider, Picker>();
+            typeof(TopLevel).GetField("_storageProvider", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(window, p);
+            return (Picker)(object)p;
+        }
+    }
+
+    [AvaloniaFact]
+    public void Licence_window_shows_the_trial_and_a_refused_key_leaves_it_running()
+    {
+        using var kit = new WindowTestKit();
+        string saved = Licensing.BaseUrl;
+        try
+        {
+            Licensing.BaseUrl = $"http://127.0.0.1:{stubs.Licence}";
+            var window = kit.Open();
+            string suffix = S.GetString502() + 30 + S.GetString503();
+            Assert.EndsWith(suffix, window.Title);
+
+            Menu(window, S.GetString384());
+            var lic = Owned<LicenseWindow>(window);
+            string summary = S.GetString508() + 30 + S.GetString509() + 30 + S.GetString510();
+            Assert.Contains(lic.GetLogicalDescendants().OfType<TextBlock>(), t => t.Text == summary);
+            Logical<TextBox>(lic).Text = " ABCD-1234 ";
+            Click(lic, S.GetString135());
+            Until(() => lic.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text == Naming.ErrUnknownKey()));
+
+            Assert.Contains(lic.GetLogicalDescendants().OfType<TextBlock>(), t => t.Text == summary);
+            Assert.False(kit.ViewModel!.License.IsLicensed);
+            Assert.Null(kit.Store.GetSetting(SettingsKeys.LicenseKey));
+            Assert.EndsWith(suffix, window.Title);
+            Click(lic, S.GetString116());
+            WindowTestKit.Pump();
+        }
+        finally { Licensing.BaseUrl = saved; }
+    }
+
+    [AvaloniaFact]
+    public void An_expired_trial_shows_its_notice_on_open_and_offers_the_licence_window()
+    {
+        using var kit = new WindowTestKit();
+        string start = DateTimeOffset.Now.AddDays(-31).ToUnixTimeSeconds().ToString();
+        kit.Store.SetSetting(SettingsKeys.TrialStartedAt, start);
+        File.WriteAllText(Path.Combine(kit.DataDir, "trial.marker"), start);
+        var window = kit.Open();
+
+        Assert.EndsWith(S.GetString501(), window.Title);
+        var notice = Owned<Window>(window);
+        Assert.Contains(notice.GetLogicalDescendants().OfType<TextBlock>(), t => t.Text == S.GetString694());
+        Click(notice, S.GetString695());
+        var lic = Owned<LicenseWindow>(window);
+        Assert.Contains(lic.GetLogicalDescendants().OfType<TextBlock>(), t => t.Text == S.GetString507());
+        Click(lic, S.GetString116());
+        WindowTestKit.Pump();
+    }
+}
