@@ -69,6 +69,13 @@ public partial class MainWindow : Window
             EventHandler<RoutedEventArgs>? click = null)
         {
             var item = new MenuItem { Header = header, ToggleType = type };
+            // A menu item does not flip its own check mark: one without a click handler flips it
+            // here, and its binding writes the new state back to the view model.
+            if (click == null)
+            {
+                isChecked.Mode = BindingMode.TwoWay;
+                item.Click += (_, _) => item.SetCurrentValue(MenuItem.IsCheckedProperty, !item.IsChecked);
+            }
             item.Bind(MenuItem.IsCheckedProperty, isChecked);
             if (click != null)
                 item.Click += click;

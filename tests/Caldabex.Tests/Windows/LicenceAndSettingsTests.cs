@@ -147,4 +147,71 @@ public class LicenceAndSettingsTests(StandIns stubs) : IClassFixture<StandIns>
         Click(lic, S.GetString116());
         WindowTestKit.Pump();
     }
+
+    [AvaloniaFact]
+    public void Backup_writes_a_restorable_file_and_a_scheduled_restore_is_applied_on_the_next_start()
+    {
+        using var kit = new WindowTestKit();
+        kit.AddMail("Kept");
+        var window = kit.Open();
+        var picker = Picker.Install(window);
+        picker.Path = Path.Combine(kit.DataDir, "backup.db");
+
+        Menu(window, S.GetString337());
+        Until(() => kit.ViewModel!.Status == S.BackupSaved() + picker.Path);
+        Assert.True(MailStore.IsBackupFile(picker.Path));
+        kit.AddMail("Later");
+
+        // A file that is no backup is refused with its message and nothing is scheduled.
+        string bogus = picker.Path = Path.Combine(kit.DataDir, "notes.txt");
+        File.WriteAllText(bogus, "not a database");
+        Menu(window, S.GetString338());
+        var refusal = Owned<Window>(window);
+        Assert.Contains(refusal.GetLogicalDescendants().OfType<TextBlock>(), t => t.Text == S.RestoreInvalid());
+        refusal.Close();
+        Assert.Null(MailStore.ApplyPendingRestore(Path.Combine(kit.DataDir, "none")));
+
+        picker.Path = Path.Combine(kit.DataDir, "backup.db");
+        Menu(window, S.GetString338());
+        var done = Owned<Window>(window);
+        Assert.Contains(done.GetLogicalDescendants().OfType<TextBlock>(), t => t.Text == S.RestoreScheduled());
+        done.Close();
+
+        using var again = new Restarted(kit);
+        var inbox = again.Store.GetFolderByKind(again.Store.GetAccounts().Single().Id, FolderKind.Inbox)!;
+        Assert.Equal(["Kept"], again.Store.GetHeaders(inbox.Id).Select(h => h.Subject));
+    }
+
+    [AvaloniaFact]
+    public void Font_bars_html_and_confirm_send_settings_are_kept_across_a_restart_and_focus_mode_folds_the_panes()
+    {
+        using var kit = new WindowTestKit();
+        var window = kit.Open();
+
+        Menu(window, S.GetString371());
+        var dialog = Owned<Window>(window);
+        var fonts = Logical<ComboBox>(dialog);
+        fonts.SelectedItem = fonts.Items.OfType<string>().Last();
+        Logical<NumericUpDown>(dialog).Value = 18;
+        Click(dialog, S.OK());
+        WindowTestKit.Pump();
+        Assert.Equal(18, window.FindControl<SelectableTextBlock>(S.GetString306())!.FontSize);
+
+        foreach (var toggle in new[] { S.GetString363(), S.GetString364(), S.GetString377(), S.GetString380() })
+            Menu(window, toggle);
+        var vm = kit.ViewModel!;
+        Assert.Equal((false, false, false, false), (vm.ShowToolbar, vm.ShowStatusBar, vm.ConfirmSend, vm.ShowHtml));
+
+        var panes = window.FindControl<Grid>(S.GetString293())!;
+        Menu(window, S.GetString374());
+        Assert.Equal(0, panes.ColumnDefinitions[0].Width.Value);
+        window.KeyPress(Key.Escape, RawInputModifiers.None, PhysicalKey.Escape, null);
+        Assert.Equal(239, panes.ColumnDefinitions[0].Width.Value);
+
+        using var again = new Restarted(kit);
+        var v = again.ViewModel;
+        Assert.Equal((false, false, false, false, 18d, fonts.SelectedItem), (v.ShowToolbar, v.ShowStatusBar, v.ConfirmSend, v.ShowHtml, v.ViewFontSize, (object)v.ViewFont));
+        Assert.Equal(18, again.Window.FindControl<SelectableTextBlock>(S.GetString306())!.FontSize);
+        Assert.False(Logical<Border>(again.Window, b => b.Child is Grid { ColumnDefinitions.Count: 3 }).IsVisible);
+    }
 }
