@@ -169,7 +169,7 @@ public class LicenceAndSettingsTests(StandIns stubs) : IClassFixture<StandIns>
         var refusal = Owned<Window>(window);
         Assert.Contains(refusal.GetLogicalDescendants().OfType<TextBlock>(), t => t.Text == S.RestoreInvalid());
         refusal.Close();
-        Assert.Null(MailStore.ApplyPendingRestore(Path.Combine(kit.DataDir, "none")));
+        Assert.False(File.Exists(Path.Combine(kit.DataDir, "caldabex.restore.db")));
 
         picker.Path = Path.Combine(kit.DataDir, "backup.db");
         Menu(window, S.GetString338());
@@ -213,5 +213,68 @@ public class LicenceAndSettingsTests(StandIns stubs) : IClassFixture<StandIns>
         Assert.Equal((false, false, false, false, 18d, fonts.SelectedItem), (v.ShowToolbar, v.ShowStatusBar, v.ConfirmSend, v.ShowHtml, v.ViewFontSize, (object)v.ViewFont));
         Assert.Equal(18, again.Window.FindControl<SelectableTextBlock>(S.GetString306())!.FontSize);
         Assert.False(Logical<Border>(again.Window, b => b.Child is Grid { ColumnDefinitions.Count: 3 }).IsVisible);
+    }
+
+    static void Press(MainWindow w, Key key, PhysicalKey physical, string? text)
+    {
+        w.KeyPress(key, RawInputModifiers.None, physical, text);
+        WindowTestKit.Pump();
+    }
+
+    [AvaloniaFact]
+    public void The_first_start_writes_keymap_json_and_a_key_rebound_there_takes_effect_after_a_restart()
+    {
+        using var kit = new WindowTestKit();
+        long id = kit.AddMail("Star me", read: true);
+        kit.Open();
+        string file = Path.Combine(kit.DataDir, "keymap.json");
+        var written = System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, string[]>>(File.ReadAllText(file))!;
+        Assert.Equal(KeyMap.Defaults.Select(d => d.Action), written.Keys);
+        Assert.Equal(["s"], written["toggleStar"]);
+
+        written["toggleStar"] = ["g"];
+        File.WriteAllText(file, System.Text.Json.JsonSerializer.Serialize(written));
+        using var again = new Restarted(kit);
+        again.ViewModel.SelectedMessage = again.ViewModel.Messages.Single();
+        Press(again.Window, Key.S, PhysicalKey.S, "s");
+        Assert.False(again.Store.GetHeader(id)!.IsFlagged);
+        Press(again.Window, Key.G, PhysicalKey.G, "g");
+        Assert.True(again.Store.GetHeader(id)!.IsFlagged);
+    }
+
+    [AvaloniaFact]
+    public void Bound_keys_run_their_commands()
+    {
+        using var kit = new WindowTestKit(a => a.SmtpHost = "127.0.0.1");
+        long a = kit.AddMail("A", read: true), b = kit.AddMail("B");
+        var junk = kit.Store.EnsureFolder(kit.Account.Id, "Junk", null, FolderKind.Junk);
+        File.WriteAllText(Path.Combine(kit.DataDir, "keymap.json"),
+            "{\"markUnread\": [\"u\"], \"headers\": [\"h\"], \"focusMode\": [\"z\"], \"junk\": [\"x\"], \"delete\": [\"d\"]}");
+        var window = kit.Open();
+        var vm = kit.ViewModel!;
+        vm.SelectedMessage = vm.Messages.Single(r => r.Header.Id == a);
+        WindowTestKit.Pump();
+
+        Press(window, Key.S, PhysicalKey.S, "s");
+        Press(window, Key.U, PhysicalKey.U, "u");
+        var stored = kit.Store.GetHeader(a)!;
+        Assert.True(stored.IsFlagged && !stored.IsRead);
+
+        Press(window, Key.H, PhysicalKey.H, "h");
+        Assert.Contains(window.OwnedWindows, w => w.Title == Strings.Tr("HeadersTitle"));
+        var panes = window.FindControl<Grid>(S.GetString293())!;
+        Press(window, Key.Z, PhysicalKey.Z, "z");
+        Assert.Equal(0, panes.ColumnDefinitions[0].Width.Value);
+        Press(window, Key.Escape, PhysicalKey.Escape, null);
+        Assert.Equal(239, panes.ColumnDefinitions[0].Width.Value);
+
+        Press(window, Key.C, PhysicalKey.C, "c");
+        Owned<ComposeWindow>(window).Close();
+
+        Press(window, Key.X, PhysicalKey.X, "x");
+        Assert.Equal(junk.Id, kit.Store.GetHeader(a)!.FolderId);
+        vm.SelectedMessage = vm.Messages.Single(r => r.Header.Id == b);
+        Press(window, Key.D, PhysicalKey.D, "d");
+        Assert.Equal(kit.Folder(FolderKind.Trash).Id, kit.Store.GetHeader(b)!.FolderId);
     }
 }
