@@ -485,9 +485,16 @@ public sealed partial class ComposeWindow : Window
             Title = "Attach",
             AllowMultiple = true,
         });
-        // Picked files without a local path are dropped, and paths already attached are not added
-        // twice.
-        foreach (var path in files.Select(file => file.TryGetLocalPath()).OfType<string>())
+        // Picked files without a local path are dropped.
+        AttachFiles(files.Select(file => file.TryGetLocalPath()).OfType<string>());
+    }
+
+    /// <summary>
+    /// adds files by path; paths already attached are not added twice.
+    /// </summary>
+    internal void AttachFiles(IEnumerable<string> paths)
+    {
+        foreach (var path in paths)
         {
             if (!draft.AttachmentPaths.Contains(path))
             {
