@@ -91,4 +91,183 @@ public class ComposeWindowTests(MailServers servers)
         Assert.Contains(("Hello from a template", false), await servers.List("compose"));
         Assert.Empty(kit.Store.GetHeaders(kit.Folder(FolderKind.Drafts).Id));
     }
+
+    [AvaloniaFact]
+    public void Reply_reply_all_and_forward_fill_the_window_from_the_selected_message()
+    {
+        using var kit = Kit();
+        var m = new MimeMessage { Subject = "Plans", MessageId = "plans@example.org" };
+        m.From.Add(MailboxAddress.Parse("Bob <bob@example.org>"));
+        m.To.AddRange([MailboxAddress.Parse("alice@localhost"), MailboxAddress.Parse("dave@example.org")]);
+        m.Cc.Add(MailboxAddress.Parse("erin@example.org"));
+        var body = new BodyBuilder { TextBody = "Line one" };
+        body.Attachments.Add("plan.txt", "the plan"u8.ToArray());
+        m.Body = body.ToMessageBody();
+        kit.Store.AddMessage(MessageParser.Parse(m), kit.Folder(FolderKind.Inbox), 0, false);
+        var window = kit.Open();
+        kit.ViewModel!.SelectedMessage = kit.ViewModel.Messages.Single();
+        WindowTestKit.Pump();
+
+        ComposeWindow Run(string entry)
+        {
+            Click(MainMenu(window, S.GetString341(), entry));
+            var c = Owned<ComposeWindow>(window);
+            WindowTestKit.Pump();
+            return c;
+        }
+        string[] Fields(ComposeWindow c) => [.. c.GetVisualDescendants().OfType<RecipientBox>().Take(2)
+            .Select(r => string.Join(", ", Compose.ParseAddresses(r.Text, "").Mailboxes.Select(m => m.Address))), Subject(c).Text ?? ""];
+
+        var reply = Run(S.GetString344());
+        Assert.Equal(["bob@example.org", "", "Re: Plans"], Fields(reply));
+        Assert.Contains("> Line one", Body(reply).Text);
+        reply.Close();
+        var all = Run(S.GetString345());
+        Assert.Equal(["bob@example.org, dave@example.org", "erin@example.org", "Re: Plans"], Fields(all));
+        all.Close();
+        var forward = Run(S.GetString346());
+        Assert.Equal(["", "", "Fwd: Plans"], Fields(forward));
+        Assert.Contains(forward.GetVisualDescendants().OfType<Button>(), b => (b.Content as string)?.Contains("plan.txt") == true);
+    }
+
+    [AvaloniaFact]
+    public async Task A_saved_draft_reopens_from_Drafts_and_leaves_it_when_sent()
+    {
+        using var kit = Kit();
+        var window = kit.Open();
+        kit.ViewModel!.ConfirmSend = false;
+        Click(MainMenu(window, S.GetString341(), S.GetString343()));
+        var compose = Owned<ComposeWindow>(window);
+        To(compose).Text = "compose@localhost";
+        Subject(compose).Text = "Kept as draft";
+        compose.KeyPress(Key.S, RawInputModifiers.Control, PhysicalKey.S, "s");
+        var drafts = kit.Folder(FolderKind.Drafts);
+        Assert.Equal("Kept as draft", Assert.Single(kit.Store.GetHeaders(drafts.Id)).Subject);
+        compose.Close();
+        WindowTestKit.Pump();
+        Assert.False(compose.IsVisible);
+
+        kit.ViewModel.SelectedNode = kit.ViewModel.Tree.Single().Children.Single(n => n.Folder?.Kind == FolderKind.Drafts);
+        WindowTestKit.Pump();
+        kit.ViewModel.SelectedMessage = kit.ViewModel.Messages.Single();
+        Click(MainMenu(window, S.GetString341(), S.GetString347()));
+        var reopened = Owned<ComposeWindow>(window);
+        Assert.NotSame(compose, reopened);
+        Assert.Equal(("compose@localhost", "Kept as draft"), (To(reopened).Text, Subject(reopened).Text));
+
+        reopened.KeyPress(Key.Enter, RawInputModifiers.Control, PhysicalKey.Enter, null);
+        Until(() => !reopened.IsVisible);
+        Assert.Empty(kit.Store.GetHeaders(drafts.Id));
+        Assert.Single(kit.Store.GetHeaders(kit.Folder(FolderKind.Sent).Id));
+        Assert.Contains(("Kept as draft", false), await servers.List("compose"));
+    }
+
+    [AvaloniaFact]
+    public void An_invalid_address_is_refused_with_its_message_before_any_confirming()
+    {
+        using var kit = Kit();
+        var window = kit.Open();
+        Click(MainMenu(window, S.GetString341(), S.GetString343()));
+        var compose = Owned<ComposeWindow>(window);
+        To(compose).Text = "bob@";
+        Click(Entry(ComposeMenu(compose), "Edit", "Send"));
+        WindowTestKit.Pump();
+
+        var refused = Assert.Throws<FormatException>(() => Compose.Build(new Draft { From = kit.Account, To = "bob@" }));
+        Assert.Equal(refused.Message, Status(compose));
+        Assert.True(compose.IsVisible);
+        Assert.Empty(compose.OwnedWindows);
+        Assert.Empty(kit.Store.GetHeaders(kit.Folder(FolderKind.Sent).Id));
+    }
+
+    [AvaloniaFact]
+    public void Contacts_window_searches_adds_edits_deletes_and_composes_to_the_picked_contact()
+    {
+        using var kit = Kit();
+        kit.Store.SaveContact("ann@example.org", "Ann");
+        kit.Store.SaveContact("ben@example.org", "Ben");
+        var window = kit.Open();
+        Click(Entry(window.FindControl<ListBox>(S.GetString296())!.ContextMenu!, S.GetString409()));
+        var contacts = Owned<ContactsWindow>(window);
+        WindowTestKit.Pump();
+        var list = WindowTestKit.Find<ListBox>(contacts);
+        var search = Boxes(contacts).First();
+        List<Contact> Shown() => list.Items.OfType<Contact>().ToList();
+        void Pick(string email) { list.SelectedItems!.Clear(); list.SelectedItems.Add(Shown().Single(c => c.Email == email)); }
+        Window Edit(string button, string name, string email)
+        {
+            Click(ButtonOf(contacts, button));
+            var dialog = Owned<Window>(contacts);
+            var boxes = Boxes(dialog);
+            (boxes[0].Text, boxes[1].Text) = (name, email);
+            Click(ButtonOf(dialog, S.SaveDraft()));
+            WindowTestKit.Pump();
+            return dialog;
+        }
+
+        search.Text = "ben";
+        WindowTestKit.Pump();
+        Assert.Equal(["ben@example.org"], Shown().Select(c => c.Email));
+        search.Text = "";
+        WindowTestKit.Pump();
+        Assert.False(Edit(S.New(), "Cleo", "cleo@example.org").IsVisible);
+        Assert.Equal("Cleo", kit.Store.FindContact("cleo@example.org")?.Name);
+
+        Pick("cleo@example.org");
+        var dialog = Edit(S.Edit(), "Cleo", "cleo@");
+        string refused = Assert.Throws<FormatException>(() => Compose.ParseAddresses("cleo@", S.To())).Message;
+        Assert.Contains(dialog.GetVisualDescendants().OfType<TextBlock>(), t => t.Text == refused);
+        Boxes(dialog)[1].Text = "cleo@example.net";
+        Click(ButtonOf(dialog, S.SaveDraft()));
+        Assert.Null(kit.Store.FindContact("cleo@example.org"));
+        Assert.Equal("Cleo", kit.Store.FindContact("cleo@example.net")?.Name);
+
+        Pick("ben@example.org");
+        Click(ButtonOf(contacts, S.Delete()));
+        Assert.Null(kit.Store.FindContact("ben@example.org"));
+        Assert.DoesNotContain(Shown(), c => c.Email == "ben@example.org");
+
+        Pick("ann@example.org");
+        Click(ButtonOf(contacts, S.GetString657()));
+        var compose = Owned<ComposeWindow>(window);
+        Assert.Equal(new MailboxAddress("Ann", "ann@example.org").ToString(), To(compose).Text);
+    }
+
+    [AvaloniaFact]
+    public void Templates_window_adds_edits_and_deletes_and_the_compose_menu_follows()
+    {
+        using var kit = Kit();
+        var window = kit.Open();
+        Click(MainMenu(window, S.GetString375(), S.GetString378()));
+        var templates = Owned<TemplatesWindow>(window);
+        WindowTestKit.Pump();
+        var list = WindowTestKit.Find<ListBox>(templates);
+        void Save(string name)
+        {
+            var boxes = Boxes(templates);
+            (boxes[0].Text, boxes[1].Text, boxes[2].Text) = (name, "Subject " + name, "Body " + name);
+            Click(ButtonOf(templates, S.GetString131()));
+        }
+        List<string> Stored() => kit.Store.GetTemplates().Select(t => t.Name).ToList();
+
+        Click(ButtonOf(templates, S.GetString130()));
+        Save("Weekly");
+        Assert.Equal(["Weekly"], Stored());
+        Save("Weekly report");
+        Click(ButtonOf(templates, S.GetString130()));
+        Save("Spare");
+        Assert.Equal(["Weekly report", "Spare"], Stored());
+        list.SelectedItem = list.Items.OfType<Template>().Single(t => t.Name == "Spare");
+        Click(ButtonOf(templates, S.GetString115()));
+        Assert.Equal(["Weekly report"], Stored());
+        Assert.Equal("Body Weekly report", kit.Store.GetTemplates()[0].Body);
+        Click(ButtonOf(templates, S.GetString116()));
+        WindowTestKit.Pump();
+
+        Click(MainMenu(window, S.GetString341(), S.GetString343()));
+        var compose = Owned<ComposeWindow>(window);
+        var names = Entry(ComposeMenu(compose), "Edit", "Templates").Items.OfType<MenuItem>().Select(i => i.Header as string);
+        Assert.Contains("Weekly report", names);
+        Assert.DoesNotContain("Spare", names);
+    }
 }
