@@ -42,5 +42,7 @@ public sealed class Account
 	public bool CanSend => !string.IsNullOrWhiteSpace(SmtpHost);
 	/// <summary>True when a message row's FolderPath ("accountId/folderId") belongs to this account.</summary>
 	public bool Matches(string folderPath) => folderPath.StartsWith(Id + "/", StringComparison.Ordinal);
+	/// <summary>The compose window's sender choice: "Display Name <address>", or the bare address.</summary>
+	public string DisplayCombo => string.IsNullOrEmpty(DisplayName) ? Email : DisplayName + " <" + Email + ">";
 	public override string ToString() => string.IsNullOrEmpty(Name) ? Email : Name;
 }

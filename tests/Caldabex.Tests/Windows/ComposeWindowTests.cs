@@ -64,6 +64,7 @@ public class ComposeWindowTests(MailServers servers)
         Click(MainMenu(window, S.GetString341(), S.GetString343()));
         var compose = Owned<ComposeWindow>(window);
         WindowTestKit.Pump();
+        Assert.Contains(WindowTestKit.Find<ComboBox>(compose).GetVisualDescendants().OfType<TextBlock>(), t => t.Text == "Alice <alice@localhost>");
         var input = Boxes(To(compose)).Single();
         input.Focus();
         input.Text = "car";
