@@ -69,6 +69,8 @@ public partial class MainWindow : Window
             EventHandler<RoutedEventArgs>? click = null)
         {
             var item = new MenuItem { Header = header, ToggleType = type };
+            // A menu item's IsChecked binds one-way by default; the check boxes write the click back.
+            if (isChecked.Mode == BindingMode.Default) isChecked.Mode = BindingMode.TwoWay;
             item.Bind(MenuItem.IsCheckedProperty, isChecked);
             if (click != null)
                 item.Click += click;

@@ -202,9 +202,9 @@ public sealed partial class MainViewModel
                 break;
             }
 
-            default: // Date, in the store's order
+            default: // Date; the store lists newest first
             {
-                ordered = headers;
+                ordered = headers.OrderBy(h => h.Date);
                 break;
             }
         }
