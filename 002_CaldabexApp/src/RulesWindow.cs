@@ -15,7 +15,8 @@ namespace Caldabex.App;
 /// </summary>
 public sealed class RulesWindow : Window
 {
-    private static readonly string[] FieldLabels = [StringTable.Rules_FieldSubject(), StringTable.Rules_FieldFrom(), StringTable.Rules_FieldBody()];
+    // Indexed by RuleField (From, To, Subject).
+    private static readonly string[] FieldLabels = [StringTable.Rules_FieldFrom(), StringTable.Rules_FieldBody(), StringTable.Rules_FieldSubject()];
 
     private readonly MailStore _store;
     private readonly Account _account;
@@ -117,7 +118,9 @@ public sealed class RulesWindow : Window
     {
         var field = new ComboBox { ItemsSource = FieldLabels, SelectedIndex = (int)rule.Field, MinWidth = 180 };
         var value = new TextBox { Text = rule.Pattern, Watermark = StringTable.GetString620() };
-        var folder = new ComboBox { MinWidth = 220, DisplayMemberBinding = new Avalonia.Data.Binding(StringTable.GetString621()) };
+        // The member's name is a hidden string: one that names no property of Folder (the string table's
+        // stand-in gives entry numbers) leaves the folder's own text, Folder.ToString().
+        var folder = new ComboBox { MinWidth = 220, DisplayMemberBinding = typeof(Folder).GetProperty(StringTable.GetString621()) is null ? null : new Avalonia.Data.Binding(StringTable.GetString621()) };
         var folderNew = new Button { Content = StringTable.GetString622() };
         var error = new TextBlock { Foreground = Brushes.Firebrick, TextWrapping = TextWrapping.Wrap };
 
