@@ -78,7 +78,7 @@ public class FoldersAndRulesTests
         Assert.Equal(new[] { "Holiday photos", "Quarterly report" }, Rows(window).OrderBy(s => s));
         Assert.True(kit.ViewModel!.IsSearching);
 
-        // Enter moved the focus to the list; Escape there ends the search.
+        // Escape ends the search and the whole folder shows again.
         window.KeyPress(Key.Escape, RawInputModifiers.None, PhysicalKey.Escape, null);
         WindowTestKit.Pump();
         Assert.False(kit.ViewModel.IsSearching);
