@@ -69,13 +69,8 @@ public partial class MainWindow : Window
             EventHandler<RoutedEventArgs>? click = null)
         {
             var item = new MenuItem { Header = header, ToggleType = type };
-            // A menu item does not flip its own check mark: one without a click handler flips it
-            // here, and its binding writes the new state back to the view model.
-            if (click == null)
-            {
-                isChecked.Mode = BindingMode.TwoWay;
-                item.Click += (_, _) => item.SetCurrentValue(MenuItem.IsCheckedProperty, !item.IsChecked);
-            }
+            // A menu item's IsChecked binds one-way by default; the check boxes write the click back.
+            if (isChecked.Mode == BindingMode.Default) isChecked.Mode = BindingMode.TwoWay;
             item.Bind(MenuItem.IsCheckedProperty, isChecked);
             if (click != null)
                 item.Click += click;

@@ -41,6 +41,17 @@ public class LicenceAndSettingsTests(StandIns stubs) : IClassFixture<StandIns>
         WindowTestKit.Pump();
     }
 
+    /// <summary>Opens the menus on the way and clicks the entry with the mouse, as a user ticks a check item.</summary>
+    static void Tick(MainWindow w, string header)
+    {
+        var item = All(w.FindControl<Menu>(S.GetString287())!).First(m => (string?)m.Header == header);
+        foreach (var parent in item.GetLogicalAncestors().OfType<MenuItem>().Reverse()) { parent.Open(); WindowTestKit.Pump(); }
+        var at = item.TranslatePoint(new Point(10, item.Bounds.Height / 2), w)!.Value;
+        w.MouseDown(at, MouseButton.Left);
+        w.MouseUp(at, MouseButton.Left);
+        WindowTestKit.Pump();
+    }
+
     static Window Owned<T>(MainWindow w) where T : Window
     {
         Until(() => w.OwnedWindows.OfType<T>().Any());
@@ -198,7 +209,7 @@ public class LicenceAndSettingsTests(StandIns stubs) : IClassFixture<StandIns>
         Assert.Equal(18, window.FindControl<SelectableTextBlock>(S.GetString306())!.FontSize);
 
         foreach (var toggle in new[] { S.GetString363(), S.GetString364(), S.GetString377(), S.GetString380() })
-            Menu(window, toggle);
+            Tick(window, toggle);
         var vm = kit.ViewModel!;
         Assert.Equal((false, false, false, false), (vm.ShowToolbar, vm.ShowStatusBar, vm.ConfirmSend, vm.ShowHtml));
 
