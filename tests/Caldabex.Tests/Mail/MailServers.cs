@@ -19,7 +19,7 @@ public sealed class MailServersCollection : ICollectionFixture<MailServers> { }
 public sealed class MailServers : IDisposable
 {
     public const string Password = "secret";
-    public static readonly string[] Users = ["test", "imap", "pop", "send", "rcpt", "rules", "gmail"];
+    public static readonly string[] Users = ["test", "imap", "pop", "send", "rcpt", "rules", "gmail", "recv", "ops"];
     public static readonly string Root = FindRoot();
     readonly string dir = Directory.CreateTempSubdirectory("cdx-mail-").FullName;
     public int Imap { get; }
