@@ -500,9 +500,11 @@ public partial class MainWindow : Window
         ListMenuItem.IsEnabled = items.Count > 0;
     }
 
-    // Opens the list's context menu with its move submenu, for the move key.
+    // Opens the list's context menu with its move submenu, for the move key. Open() raises no
+    // Opening event, so the submenu is rebuilt here.
     private void OnMoveMenu()
     {
+        RebuildMoveMenu();
         ListContextMenu.Open(MessageList);
         ListMenuItem.Open();
     }

@@ -150,6 +150,74 @@ public class ReadAndReceiveTests(MailServers servers)
         Assert.Contains("<b>there</b>", File.ReadAllText(html));
     }
 
+    [AvaloniaFact]
+    public async Task Message_operations_change_the_store_and_reach_the_server_on_the_next_receive()
+    {
+        await servers.Put("ops", "INBOX", false, Msg.Mime("Root", id: "root@example.com"),
+            Msg.Mime("Re: Root", inReplyTo: "root@example.com"), Msg.Mime("A"), Msg.Mime("B"), Msg.Mime("C"), Msg.Mime("D"), Msg.Mime("E"));
+        using var kit = new WindowTestKit(Imap("ops"));
+        File.WriteAllText(Path.Combine(kit.DataDir, "keymap.json"), "{\"junk\": [\"F7\"], \"notJunk\": [\"F8\"], \"moveMenu\": [\"F9\"]}");
+        var later = kit.Store.EnsureFolder(kit.Account.Id, "Later", null, FolderKind.Normal);
+        var w = kit.Open();
+        var vm = kit.ViewModel!;
+        await Until(() => !vm.IsBusy && vm.Messages.Count == 7);
+        var ids = vm.Messages.ToDictionary(r => r.Subject, r => r.Header.Id);
+        MessageHeader H(string s) => kit.Store.GetHeader(ids[s])!;
+        void Key(Key key, PhysicalKey physical) { w.KeyPress(key, RawInputModifiers.None, physical, null); WindowTestKit.Pump(); }
+        void Open(FolderKind kind) => vm.SelectedNode = vm.Tree.Single().Children.Single(n => n.Folder?.Kind == kind);
+        var list = w.FindControl<ListBox>(S.GetString296())!;
+
+        Select(kit, "Root");
+        Click(ListMenu(w, S.GetString411()));
+        Assert.Equal(2, list.SelectedItems!.Count);
+        Click(ListMenu(w, S.GetString412()));
+        Assert.True(H("Re: Root").IsRead);
+
+        Select(kit, "A");
+        Assert.True(H("A").IsRead);
+        Click(ListMenu(w, S.GetString349()));
+        Assert.False(H("A").IsRead);
+        Key(Avalonia.Input.Key.S, PhysicalKey.S);
+        Assert.True(H("A").IsFlagged);
+
+        Select(kit, "B");
+        Click(Tool(w, S.GetString400()));                       // delete: to the trash
+        Select(kit, "C");
+        Key(Avalonia.Input.Key.F9, PhysicalKey.F9);            // the move menu
+        Click(w.FindControl<MenuItem>(S.GetString298())!.ItemsSource!.OfType<MenuItem>().Single(m => (string?)m.Header == "Later"));
+        list.ContextMenu!.Close();
+        Select(kit, "D");
+        Key(Avalonia.Input.Key.F7, PhysicalKey.F7);            // junk
+        Select(kit, "E");
+        Key(Avalonia.Input.Key.Delete, PhysicalKey.Delete);    // archive
+        WindowTestKit.Pump();
+        Assert.Equal(["B", "E"], Subjects(kit, FolderKind.Trash));
+        Assert.Equal(later.Id, H("C").FolderId);
+        Assert.Equal(["D"], Subjects(kit, FolderKind.Junk));
+
+        Open(FolderKind.Junk);
+        Select(kit, "D");
+        Key(Avalonia.Input.Key.F8, PhysicalKey.F8);            // not junk
+        Open(FolderKind.Trash);
+        Select(kit, "B");
+        Click(Menu(w, S.GetString341(), S.GetString351()));     // delete for good, after confirming
+        WindowTestKit.Pump();
+        Click(WindowTestKit.Find<Button>(w.OwnedWindows.Single(), b => b.Content as string == S.DeleteLabel()));
+        WindowTestKit.Pump();
+        Assert.Null(kit.Store.GetHeader(ids["B"]));
+
+        Open(FolderKind.Inbox);
+        Assert.Equal(["A", "D", "Re: Root", "Root"], Subjects(kit, FolderKind.Inbox));
+        Click(Menu(w, S.GetString81(), S.GetString330()));      // mark all read
+        Assert.True(H("A").IsRead);
+
+        Click(Tool(w, S.GetString387()));
+        await Until(() => !vm.IsBusy);
+        Assert.Equal(["A", "D", "Re: Root", "Root"], Subjects(kit, FolderKind.Inbox));
+        Assert.Equal([("A", true), ("C", true), ("D", true), ("Re: Root", true), ("Root", true)], await servers.List("ops"));
+        Assert.Equal([("B", true), ("E", true)], await servers.List("ops", "Trash"));
+    }
+
     /// <summary>The save picker, answered with a file at a chosen path as the user would pick it. Avalonia's
     /// storage interfaces can't be implemented in code, so a proxy answers the calls the window makes.</summary>
     public class SavePicker : DispatchProxy
