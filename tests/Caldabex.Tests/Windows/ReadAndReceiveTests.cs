@@ -3,7 +3,6 @@ using System.Reflection;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Documents;
-using Avalonia.Controls.Platform;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
@@ -56,7 +55,13 @@ public class ReadAndReceiveTests(MailServers servers)
 
     static List<string> Subjects(WindowTestKit kit, FolderKind kind) => kit.Store.GetHeaders(kit.Folder(kind).Id).Select(h => h.Subject).Order().ToList();
 
-    static void Select(WindowTestKit kit, string subject) => kit.ViewModel!.SelectedMessage = kit.ViewModel.Messages.Single(r => r.Subject == subject);
+    /// <summary>Picks a row in the message list, as a click on it does.</summary>
+    static void Select(Window w, string subject)
+    {
+        var list = w.FindControl<ListBox>(S.GetString296())!;
+        list.SelectedItem = list.Items.OfType<MessageRow>().Single(r => r.Subject == subject);
+        WindowTestKit.Pump();
+    }
 
     [AvaloniaFact]
     public async Task Toolbar_menu_and_timer_receive_new_mail_and_cancel_stops_a_running_receive()
@@ -114,9 +119,7 @@ public class ReadAndReceiveTests(MailServers servers)
         string saved = Path.Combine(kit.DataDir, "saved.txt");
         var w = kit.Open();
         typeof(TopLevel).GetField("_storageProvider", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(w, SavePicker.For(saved));
-        var list = w.FindControl<ListBox>(S.GetString296())!;
-        list.SelectedItem = list.Items.OfType<MessageRow>().Single();
-        WindowTestKit.Pump();
+        Select(w, "Look");
         var vm = kit.ViewModel!;
 
         Assert.True(kit.Store.GetHeader(id)!.IsRead);
@@ -164,31 +167,31 @@ public class ReadAndReceiveTests(MailServers servers)
         var ids = vm.Messages.ToDictionary(r => r.Subject, r => r.Header.Id);
         MessageHeader H(string s) => kit.Store.GetHeader(ids[s])!;
         void Key(Key key, PhysicalKey physical) { w.KeyPress(key, RawInputModifiers.None, physical, null); WindowTestKit.Pump(); }
-        void Open(FolderKind kind) => vm.SelectedNode = vm.Tree.Single().Children.Single(n => n.Folder?.Kind == kind);
+        void Open(FolderKind kind) => w.FindControl<TreeView>(S.GetString294())!.SelectedItem = vm.Tree.Single().Children.Single(n => n.Folder?.Kind == kind);
         var list = w.FindControl<ListBox>(S.GetString296())!;
 
-        Select(kit, "Root");
+        Select(w, "Root");
         Click(ListMenu(w, S.GetString411()));
         Assert.Equal(2, list.SelectedItems!.Count);
         Click(ListMenu(w, S.GetString412()));
         Assert.True(H("Re: Root").IsRead);
 
-        Select(kit, "A");
+        Select(w, "A");
         Assert.True(H("A").IsRead);
         Click(ListMenu(w, S.GetString349()));
         Assert.False(H("A").IsRead);
         Key(Avalonia.Input.Key.S, PhysicalKey.S);
         Assert.True(H("A").IsFlagged);
 
-        Select(kit, "B");
+        Select(w, "B");
         Click(Tool(w, S.GetString400()));                       // delete: to the trash
-        Select(kit, "C");
+        Select(w, "C");
         Key(Avalonia.Input.Key.F9, PhysicalKey.F9);            // the move menu
         Click(w.FindControl<MenuItem>(S.GetString298())!.ItemsSource!.OfType<MenuItem>().Single(m => (string?)m.Header == "Later"));
         list.ContextMenu!.Close();
-        Select(kit, "D");
+        Select(w, "D");
         Key(Avalonia.Input.Key.F7, PhysicalKey.F7);            // junk
-        Select(kit, "E");
+        Select(w, "E");
         Key(Avalonia.Input.Key.Delete, PhysicalKey.Delete);    // archive
         WindowTestKit.Pump();
         Assert.Equal(["B", "E"], Subjects(kit, FolderKind.Trash));
@@ -196,10 +199,10 @@ public class ReadAndReceiveTests(MailServers servers)
         Assert.Equal(["D"], Subjects(kit, FolderKind.Junk));
 
         Open(FolderKind.Junk);
-        Select(kit, "D");
+        Select(w, "D");
         Key(Avalonia.Input.Key.F8, PhysicalKey.F8);            // not junk
         Open(FolderKind.Trash);
-        Select(kit, "B");
+        Select(w, "B");
         Click(Menu(w, S.GetString341(), S.GetString351()));     // delete for good, after confirming
         WindowTestKit.Pump();
         Click(WindowTestKit.Find<Button>(w.OwnedWindows.Single(), b => b.Content as string == S.DeleteLabel()));
