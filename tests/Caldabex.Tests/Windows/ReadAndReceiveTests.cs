@@ -78,7 +78,7 @@ public class ReadAndReceiveTests(MailServers servers)
         await Until(() => !vm.IsBusy);
         Assert.Equal(["R1", "R2"], Subjects(kit, FolderKind.Inbox));
         Assert.EndsWith($"{S.GetString732()}1{S.GetString705()}", vm.Status);
-        Assert.Equal(S.GetString538() + 2, WindowTestKit.Find<TextBlock>(w, t => t.Text == S.GetString538() + 2).Text);
+        Assert.NotNull(WindowTestKit.Find<TextBlock>(w, t => t.Text == S.GetString538() + 2));   // the status bar's total
         Assert.Equal(2, vm.Tree.Single().Children.Single(n => n.Folder?.Kind == FolderKind.Inbox).Unread);
         Assert.Contains(vm.Messages, r => r.Subject == "R2");
 
