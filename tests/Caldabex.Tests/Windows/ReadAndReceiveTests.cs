@@ -75,7 +75,7 @@ public class ReadAndReceiveTests(MailServers servers)
 
         await servers.Put("recv", "INBOX", false, Msg.Mime("R2"));
         Click(Tool(w, S.GetString387()));
-        await Until(() => !vm.IsBusy);
+        await Until(() => !vm.IsBusy && Subjects(kit, FolderKind.Inbox).Contains("R2"));
         Assert.Equal(["R1", "R2"], Subjects(kit, FolderKind.Inbox));
         Assert.EndsWith($"{S.GetString732()}1{S.GetString705()}", vm.Status);
         Assert.NotNull(WindowTestKit.Find<TextBlock>(w, t => t.Text == S.GetString538() + 2));   // the status bar's total
@@ -84,7 +84,7 @@ public class ReadAndReceiveTests(MailServers servers)
 
         await servers.Put("recv", "INBOX", false, Msg.Mime("R3"));
         Click(Menu(w, S.GetString341(), S.GetString348()));
-        await Until(() => !vm.IsBusy);
+        await Until(() => !vm.IsBusy && Subjects(kit, FolderKind.Inbox).Contains("R3"));
         Assert.Contains("R3", Subjects(kit, FolderKind.Inbox));
 
         // The auto-receive timer runs on the interval from the setting; here it is shortened to tick at once.
