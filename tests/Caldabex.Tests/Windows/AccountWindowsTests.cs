@@ -8,6 +8,7 @@ using Caldabex.App.ViewModels;
 using Caldabex.Core;
 using Caldabex.Tests.Mail;
 using Xunit;
+using static Caldabex.Tests.Windows.WindowTestKit;
 using S = Resources.StringTable;
 
 namespace Caldabex.Tests.Windows;
@@ -18,13 +19,7 @@ public class AccountWindowsTests(MailServers servers)
 {
     const string Email = "setup@localhost";
 
-    static void Until(Func<bool> done)
-    {
-        for (var end = DateTime.Now.AddSeconds(30); !done() && DateTime.Now < end; Thread.Sleep(20)) WindowTestKit.Pump();
-        Assert.True(done());
-    }
-
-    static void Click(Control c) => c.RaiseEvent(new RoutedEventArgs(c is MenuItem ? MenuItem.ClickEvent : Button.ClickEvent));
+    static void Until(Func<bool> done) => WindowTestKit.Until(done, 30);
     static Button Btn(Window w, string text) => WindowTestKit.Find<Button>(w, b => b.Content as string == text);
     static List<T> All<T>(Window w) => w.GetVisualDescendants().OfType<T>().ToList();
     static List<TextBox> Boxes(Window w) => All<TextBox>(w).Where(t => t.FindAncestorOfType<ComboBox>() is null).ToList();

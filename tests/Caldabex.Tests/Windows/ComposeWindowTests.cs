@@ -10,6 +10,7 @@ using Caldabex.Core;
 using Caldabex.Tests.Mail;
 using MimeKit;
 using Xunit;
+using static Caldabex.Tests.Windows.WindowTestKit;
 using S = Resources.StringTable;
 
 namespace Caldabex.Tests.Windows;
@@ -20,14 +21,6 @@ public class ComposeWindowTests(MailServers servers)
 {
     WindowTestKit Kit() => new(a => (a.SmtpHost, a.SmtpPort, a.SmtpSecurity) = ("127.0.0.1", servers.Smtp, SecureMode.None));
 
-    static void Click(Interactive c) => c.RaiseEvent(new RoutedEventArgs(c is MenuItem ? MenuItem.ClickEvent : Button.ClickEvent));
-
-    static void Until(Func<bool> done)
-    {
-        var watch = Stopwatch.StartNew();
-        while (!done() && watch.Elapsed < TimeSpan.FromSeconds(20)) { WindowTestKit.Pump(); Thread.Sleep(20); }
-        Assert.True(done());
-    }
 
     static T Owned<T>(Window owner) where T : Window
     {

@@ -19,12 +19,7 @@ namespace Caldabex.Tests.Windows;
 /// <summary>Licence window, backup/restore, view settings kept across restarts, keyboard shortcuts.</summary>
 public class LicenceAndSettingsTests(StandIns stubs) : IClassFixture<StandIns>
 {
-    /// <summary>Pumps the dispatcher until the condition holds (work on other threads posts back to it).</summary>
-    static void Until(Func<bool> done)
-    {
-        for (int i = 0; i < 400 && !done(); i++) { WindowTestKit.Pump(); Thread.Sleep(25); }
-        Assert.True(done());
-    }
+    static void Until(Func<bool> done) => WindowTestKit.Until(done, 10);
 
     static T Logical<T>(ILogical root, Func<T, bool>? match = null) where T : class
         => root.GetLogicalDescendants().OfType<T>().First(c => match?.Invoke(c) ?? true);

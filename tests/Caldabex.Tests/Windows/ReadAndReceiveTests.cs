@@ -16,6 +16,7 @@ using Caldabex.Core;
 using Caldabex.Tests.Mail;
 using MimeKit;
 using Xunit;
+using static Caldabex.Tests.Windows.WindowTestKit;
 using Msg = Caldabex.Tests.Core.Mail;
 using S = Resources.StringTable;
 
@@ -42,7 +43,6 @@ public class ReadAndReceiveTests(MailServers servers)
         WindowTestKit.Pump();
     }
 
-    static void Click(Control c) => c.RaiseEvent(new RoutedEventArgs(c is MenuItem ? MenuItem.ClickEvent : Button.ClickEvent));
 
     /// <summary>The entry of a main-menu menu found by the two headers.</summary>
     static MenuItem Menu(Window w, string top, string item) => w.FindControl<Menu>(S.GetString287())!.Items.OfType<MenuItem>()

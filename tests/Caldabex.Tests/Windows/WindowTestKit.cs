@@ -1,6 +1,7 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
+using Avalonia.Interactivity;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Caldabex.App;
@@ -69,6 +70,16 @@ public sealed class WindowTestKit : IDisposable
     {
         for (int i = 0; i < 5; i++) { Dispatcher.UIThread.RunJobs(); AvaloniaHeadlessPlatform.ForceRenderTimerTick(); }
     }
+
+    /// <summary>Pumps the dispatcher until the condition holds (work on other threads posts back to it).</summary>
+    public static void Until(Func<bool> done, int seconds = 20)
+    {
+        for (var end = DateTime.Now.AddSeconds(seconds); !done() && DateTime.Now < end; Thread.Sleep(20)) Pump();
+        Xunit.Assert.True(done());
+    }
+
+    /// <summary>Clicks a button or a menu entry.</summary>
+    public static void Click(Interactive c) => c.RaiseEvent(new RoutedEventArgs(c is MenuItem ? MenuItem.ClickEvent : Button.ClickEvent));
 
     public static T Find<T>(Visual root, Func<T, bool>? match = null) where T : Visual
         => root.GetVisualDescendants().OfType<T>().First(c => match?.Invoke(c) ?? true);
