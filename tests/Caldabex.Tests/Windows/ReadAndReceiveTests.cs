@@ -93,8 +93,9 @@ public class ReadAndReceiveTests(MailServers servers)
         Assert.Equal(TimeSpan.FromMinutes(2), timer.Interval);
         await servers.Put("recv", "INBOX", false, Msg.Mime("R4"));
         timer.Interval = TimeSpan.FromMilliseconds(50);
-        await Until(() => !vm.IsBusy && Subjects(kit, FolderKind.Inbox).Contains("R4"));
-        timer.Stop();
+        await Until(() => Subjects(kit, FolderKind.Inbox).Contains("R4"));
+        timer.Stop();   // stopped before the wait, so no later tick starts a receive that the cancel below would meet
+        await Until(() => !vm.IsBusy);
         Assert.Equal(S.GetString539() + 4, vm.UnreadText);
 
         // Cancel from the File menu right after the receive starts: nothing new is stored.
