@@ -25,15 +25,7 @@ public static class GmailImport
         int imported = 0, duplicates = 0, failed = 0;
         using ImapClient client = new();
         await client.ConnectAsync(Host, Port, Security, ct).ConfigureAwait(false);
-        if (useOAuth)
-        {
-            string token = await GoogleOAuth.GetAccessTokenAsync(secret ?? "", ct).ConfigureAwait(false);
-            await client.AuthenticateAsync(new SaslMechanismOAuth2(user ?? "", token), ct).ConfigureAwait(false);
-        }
-        else
-        {
-            await client.AuthenticateAsync(user ?? "", secret ?? "", ct).ConfigureAwait(false);
-        }
+        await MailSync.AuthenticateAsync(client, useOAuth, user ?? "", secret ?? "", ct).ConfigureAwait(false);
         IList<IMailFolder> folders = await client.GetFoldersAsync(client.PersonalNamespaces[0], false, ct).ConfigureAwait(false);
         if (!folders.Contains(client.Inbox)) { folders.Insert(0, client.Inbox); }
         foreach (IMailFolder folder in folders)

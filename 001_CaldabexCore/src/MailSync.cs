@@ -32,9 +32,12 @@ public sealed class MailSync
     /// <summary>
     /// Authenticate either way: password, or an OAuth bearer token for OAuth accounts.
     /// </summary>
-    private static async Task AuthenticateAsync(IMailService service, Account account, string user, string secret, CancellationToken ct)
+    private static Task AuthenticateAsync(IMailService service, Account account, string user, string secret, CancellationToken ct)
+        => AuthenticateAsync(service, account.UseOAuth, user, secret, ct);
+
+    internal static async Task AuthenticateAsync(IMailService service, bool useOAuth, string user, string secret, CancellationToken ct)
     {
-        if (account.UseOAuth)
+        if (useOAuth)
         {
             // For OAuth accounts the saved secret is passed to GoogleOAuth to obtain the access
             // token, rather than being used as a password.
