@@ -32,6 +32,7 @@ public class ReadAndReceiveTests(MailServers servers)
         (a.Email, a.InUser, a.InPassword) = (user + "@localhost", user + "@localhost", MailServers.Password);
     };
 
+    /// <summary>Waits by awaiting, so the window's async handlers run between checks; the kit's blocking wait starves them here.</summary>
     static async Task Until(Func<bool> done)
     {
         var sw = Stopwatch.StartNew();
