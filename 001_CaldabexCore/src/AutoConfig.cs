@@ -97,14 +97,14 @@ public static partial class AutoConfig
         a.SmtpPort = outPort;
         a.SmtpSecurity = AutoConfig.MapSecurity(outgoing.Element(("socketType"))?.Value);
         string smtpUser = AutoConfig.Substitute(outgoing.Element(("username"))?.Value, a, local);
-        a.SmtpUser = smtpUser == a.InUser ? "%EMAILADDRESS%" : smtpUser;
+        a.SmtpUser = smtpUser == a.InUser ? "" : smtpUser;
         return a.InHost.Length > 0 && a.SmtpHost.Length > 0;
     }
 
     /// <summary>Fills in placeholder tokens in a configuration string from the account's address.</summary>
     private static string Substitute(string? s, Account a, string local)
     {
-        return (s ?? "%EMAILADDRESS%").Replace("%EMAILADDRESS%", a.Email).Replace("%EMAILDOMAIN%", local).Replace("%EMAILLOCALPART%", a.Email.Substring(local.Length + 1));
+        return (s ?? "%EMAILADDRESS%").Replace("%EMAILADDRESS%", a.Email).Replace("%EMAILDOMAIN%", a.Email.Substring(local.Length + 1)).Replace("%EMAILLOCALPART%", local);
     }
 
     /// <summary>Maps a provider socket-type string (<c>ssl</c>, <c>starttls</c>, <c>plain</c>) to a <see cref="SecureMode"/>.</summary>

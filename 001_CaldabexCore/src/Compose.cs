@@ -281,7 +281,9 @@ public static class Compose
         var list = new InternetAddressList();
         if (string.IsNullOrWhiteSpace(text)) return list;
 
-        var normalized = text.Replace(';', ',').Replace('；', ',').Replace('，', ',').Replace('、', ',').Replace('\n', ',').Trim().Trim(',');
+        // Quoted display names are kept as they are, so a full-width comma in a name stays part of it.
+        var normalized = System.Text.RegularExpressions.Regex.Replace(text, @"""(?:[^""\\]|\\.)*""|[;；，、\n]",
+            m => m.Value[0] == '"' ? m.Value : ",").Trim().Trim(',');
         if (!InternetAddressList.TryParse(normalized, out var parsed))
             throw new FormatException($"{fieldName}里的地址写法看不懂：{text}");
         foreach (var mailbox in parsed.Mailboxes)

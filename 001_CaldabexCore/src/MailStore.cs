@@ -352,6 +352,7 @@ public sealed class MailStore : IDisposable
     {
         Exec("DELETE FROM accounts WHERE id=@id", ("id", accountId));
         Exec("DELETE FROM folders WHERE account_id=@id", ("id", accountId));
+        Exec("DELETE FROM message_fts WHERE rowid NOT IN (SELECT id FROM messages)");
     });
 
     // ---------- folders ----------
@@ -486,6 +487,7 @@ public sealed class MailStore : IDisposable
     {
         Exec("DELETE FROM folders WHERE id=@f", ("f", folderId));
         Exec("DELETE FROM messages WHERE folder_id=@f", ("f", folderId));
+        Exec("DELETE FROM message_fts WHERE rowid NOT IN (SELECT id FROM messages)");
     });
 
     public void SetAllRead(long folderId)
@@ -501,6 +503,7 @@ public sealed class MailStore : IDisposable
     public void ResetFolderSyncState(long folderId) => InTransaction(() =>
     {
         Exec("DELETE FROM messages WHERE folder_id=@f", ("f", folderId));
+        Exec("DELETE FROM message_fts WHERE rowid NOT IN (SELECT id FROM messages)");
         Exec("UPDATE folders SET uidvalidity=0 WHERE id=@f", ("f", folderId));
     });
 

@@ -359,7 +359,7 @@ public sealed class MailSync
                 foreach (int index in fresh)
                 {
                     ct.ThrowIfCancellationRequested();
-                    progress?.Report($"{account} のメール {added + 1}/{fresh.Count} 件目を受信中");
+                    progress?.Report($"{account} のメール {fresh.IndexOf(index) + 1}/{fresh.Count} 件目を受信中");
                     var message = await client.GetMessageAsync(index, ct).ConfigureAwait(false);
                     using var owned = message;
                     var parsed = MessageParser.Parse(message);
@@ -402,9 +402,9 @@ public sealed class MailSync
             {
                 if (client.IsConnected)
                 {
-                    // QUIT, which commits the marked deletions, is sent only when not cancelled; a
-                    // cancelled session leaves the server untouched.
-                    try { await client.DisconnectAsync(!ct.IsCancellationRequested, CancellationToken.None).ConfigureAwait(false); }
+                    // QUIT commits the marked deletions even when cancelled: each was marked only after
+                    // its message was stored and its key recorded as seen.
+                    try { await client.DisconnectAsync(true, CancellationToken.None).ConfigureAwait(false); }
                     catch (Exception) { }
                 }
             }

@@ -65,8 +65,7 @@ public static class Mbox
 				// A missing X-Mailer becomes an empty string, which IsPrescribed always rejects,
 				// so every name check below is false for unmarked mail.
 				var mailer = msg.Headers[HeaderId.XMailer] ?? "";
-				if (IsPrescribed(mailer, "Caldabex", "SquirrelMail")
-					|| IsPrescribed(mailer, "mailproc", "printmail", "Courier"))
+				if (IsPrescribed(mailer, "mailproc", "printmail", "Courier"))
 				{ duplicates++; continue; }
 
 				var mid = msg.MessageId ?? "";

@@ -42,6 +42,9 @@ public class ComposeTests
         Assert.Equal(["list@example.com", "bob@example.net"], InternetAddressList.Parse(all.To).Mailboxes.Select(m => m.Address));
         Assert.Equal("carol@example.com", Assert.Single(InternetAddressList.Parse(all.Cc).Mailboxes).Address);
 
+        var named = Mail.Mime("Hi", from: "\"张，三\" <zhang@example.com>");
+        Assert.Equal("张，三", Assert.Single(Compose.ParseAddresses(Compose.Reply(named, Accounts, Me, false).To, "To").Mailboxes).Name);
+
         var again = Original();
         again.Subject = "RE: Plans";
         Assert.Equal("RE: Plans", Compose.Reply(again, Accounts, Me, false).Subject);

@@ -52,6 +52,11 @@ public class MailboxFormatTests
         Assert.Equal(new ImportResult(2, 1, 0), r);
         Assert.Equal("from me", Assert.Single(t.Store.GetHeaders(t.Kind(a, FolderKind.Sent).Id)).Subject);
         Assert.Contains(t.Store.GetHeaders(inbox.Id), h => h.Subject == "to me");
+
+        string marked = Path.Combine(t.Dir, "marked.mbox");   // a sent-marking mailer files the mail under Sent
+        File.WriteAllText(marked, Entry("13", "sent there", "O").Replace("Status: O", "Status: O\nX-Mailer: SquirrelMail"));
+        Assert.Equal(new ImportResult(1, 0, 0), Mbox.Import(t.Store, a, inbox, marked));
+        Assert.Contains(t.Store.GetHeaders(t.Kind(a, FolderKind.Sent).Id), h => h.Subject == "sent there");
     }
 
     [Fact]

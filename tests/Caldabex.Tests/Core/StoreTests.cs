@@ -28,9 +28,11 @@ public class StoreTests
         var back = Assert.Single(t.Reopen().GetAccounts());
         Assert.Equal(("Work 2", "in-s3cret", "out-s3cret", 7, true), (back.Name, back.InPassword, back.SmtpPassword, back.ServerKeepDays, back.UseOAuth));
 
+        t.Store.AddMessage(Mail.Parsed("old"), t.Store.GetFolderByKind(back.Id, FolderKind.Inbox)!, 1, isRead: false);
         t.Store.DeleteAccount(back.Id);
         Assert.Empty(t.Store.GetAccounts());
         Assert.Empty(t.Store.GetFolders(back.Id));
+        t.Store.AddMessage(Mail.Parsed("new"), t.Kind(t.AddAccount(), FolderKind.Inbox), 1, isRead: false);   // takes the freed id
     }
 
     [Fact]
@@ -53,6 +55,13 @@ public class StoreTests
         Assert.Null(t.Store.GetFolder(projects.Id));
         Assert.False(t.Store.GetFolderCounts().ContainsKey(projects.Id));
         Assert.Empty(t.Store.Search("one"));
+
+        // New messages take the freed ids again, after a folder delete and after a sync reset.
+        var inbox = t.Kind(a, FolderKind.Inbox);
+        t.Store.AddMessage(Mail.Parsed("three"), inbox, 3, isRead: false);
+        t.Store.ResetFolderSyncState(inbox.Id);
+        t.Store.AddMessage(Mail.Parsed("four"), inbox, 4, isRead: false);
+        Assert.Equal("four", Assert.Single(t.Store.Search("four")).Subject);
     }
 
     [Fact]
