@@ -441,7 +441,7 @@ public sealed partial class ComposeWindow : Window
     {
         if (fromBox.SelectedItem is Account account)
         {
-            statusText.Text = "From: " + (string.IsNullOrEmpty(account.DisplayName) ? "" : account.DisplayName + " <") + account.Email + ">  |  SMTP: " + account.SmtpHost
+            statusText.Text = "From: " + (string.IsNullOrEmpty(account.DisplayName) ? account.Email : account.DisplayName + " <" + account.Email + ">") + "  |  SMTP: " + account.SmtpHost
                 + (string.IsNullOrEmpty(account.BccAddress) ? "" : "  |  archive copy to: " + account.BccAddress);
         }
     }

@@ -20,7 +20,7 @@ public sealed class KeyMap
     [
         ("compose", "New message", ["c"]),
         ("quickOpen", "Quick open", ["ctrl+k", "ctrl+p"]),
-        ("commands", "Command palette", ["ctrl+P"]),
+        ("commands", "Command palette", ["ctrl+shift+P"]),
         ("nextMessage", "Next message", ["n", "Down", "j"]),
         ("prevMessage", "Previous message", ["p", "Up", "k"]),
         ("down", "Move down", ["Down"]),

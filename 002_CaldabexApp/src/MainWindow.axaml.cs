@@ -251,10 +251,10 @@ public partial class MainWindow : Window
         if (linkSpans.Count == 0) return;
         var hit = BodyText.TextLayout.HitTestPoint(e.GetPosition(BodyText));
         if (!hit.IsInside) return;
-        var pos = hit.TextPosition;
+        var pos = hit.CharacterHit.FirstCharacterIndex;   // the clicked character, not the caret gap nearest it
         // When no span contains the position, FirstOrDefault returns a default tuple whose Url is
         // null, which the next check catches.
-        var s = linkSpans.FirstOrDefault(sp => sp.Start <= pos && pos <= sp.Start + sp.Length).Url;
+        var s = linkSpans.FirstOrDefault(sp => sp.Start <= pos && pos < sp.Start + sp.Length).Url;
         if (s is null) return;
         try
         {

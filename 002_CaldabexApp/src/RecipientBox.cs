@@ -226,6 +226,7 @@ public sealed class RecipientBox : Border
             // Flushing first keeps the reopened chip's text from being mixed with text that was
             // already typed.
             CommitInput();        // a half-typed address alongside the edit flushed to a chip
+            if (!string.IsNullOrWhiteSpace(_input.Text)) return;   // unparseable typed text stays; the chip is not opened over it
             _recipients.Remove(address);
             // The full form keeps the name, so committing it again gives the same recipient.
             _input.Text = Display(address);

@@ -136,15 +136,16 @@ public sealed partial class MainViewModel
             var headers = Store.GetHeaders(folder.Id);
 
             // Many events can land in one sync tick; only rebuild when the contents
-            // actually changed.
-            if (!force && _lastFolderId == folder.Id && _lastCount == headers.Count) return;
+            // actually changed, which the count alone misses when one message goes and another comes.
+            int contents = headers.Aggregate(headers.Count, (key, h) => HashCode.Combine(key, h.Id));
+            if (!force && _lastFolderId == folder.Id && _lastCount == contents) return;
 
             switchedFolder = _lastFolderId != folder.Id;
             // Sent and Drafts show the recipient instead of the sender.
             bool sentView = folder.Kind is FolderKind.Sent or FolderKind.Drafts;
             rows = BuildRows(headers, sentView);
             _lastFolderId = folder.Id;
-            _lastCount = headers.Count;
+            _lastCount = contents;
         }
         else
         {

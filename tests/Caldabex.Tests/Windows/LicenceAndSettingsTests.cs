@@ -237,6 +237,9 @@ public class LicenceAndSettingsTests(StandIns stubs) : IClassFixture<StandIns>
         var written = System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, string[]>>(File.ReadAllText(file))!;
         Assert.Equal(KeyMap.Defaults.Select(d => d.Action), written.Keys);
         Assert.Equal(["s"], written["toggleStar"]);
+        var keys = KeyMap.Load(kit.DataDir);
+        Assert.Equal("quickOpen", keys.Find(new KeyEventArgs { Key = Key.P, KeyModifiers = KeyModifiers.Control }));
+        Assert.Equal("commands", keys.Find(new KeyEventArgs { Key = Key.P, KeyModifiers = KeyModifiers.Control | KeyModifiers.Shift }));
 
         written["toggleStar"] = ["g"];
         File.WriteAllText(file, System.Text.Json.JsonSerializer.Serialize(written));
