@@ -31,7 +31,7 @@ using SB = System.Text.StringBuilder;
 
 
 
-namespace Caldabex.Core.A
+namespace Caldabex.Core
 {
     /// <summary>
     /// CreateSpan reinterprets the memory at buffer as length elements of TTo without checking
