@@ -45,7 +45,7 @@ public partial class MainWindow : Window
         Account ordinal = viewModel.CurrentAccount is { CanSend: true } current
             ? current : viewModel.Accounts.First(a => a.CanSend);
         Draft draft = Compose.New(ordinal);
-        draft.To = string.Join(StringTable.GetString259(), contacts.Select(DelegateCache.Instance.FormatMailbox));
+        draft.To = string.Join(StringTable.GetString259(), contacts.Select(FormatMailbox));
         new ComposeWindow(viewModel, draft, null, 0L).Show(this);
     }
 

@@ -22,8 +22,6 @@ public partial class MainWindow : Window
     private static readonly Regex PatternRegex = new(@"(?:https?://|mailto:)[^\s<>""]*[^\s<>"".,;:!?)]", RegexOptions.Compiled);
 
     private static readonly FilePickerFileType MessageFileType = new("ZIP Archive") { Patterns = new[] { "*.zip", "*.caldabex.zip" } };
-    private static readonly FilePickerFileType AttachmentFileType = new("JSON") { Patterns = new[] { "*.json" } };
-    private static readonly FilePickerFileType ArchiveFileType = new("CSV") { Patterns = new[] { "*.csv" } };
 
     private void OnWebViewEnvironmentRequested(object? sender, WebViewEnvironmentRequestedEventArgs e)
     {

@@ -591,14 +591,14 @@ public sealed class MigrationWindow : Window
 		IReadOnlyList<IStorageFile> files = await StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions
 		{
 			Title = StringTable.GetString699(),
-			FileTypeFilter = new ReadOnlyArrayView<FilePickerFileType>(new[]
+			FileTypeFilter = new[]
 			{
 				new FilePickerFileType(StringTable.GetString308())
 				{
-					Patterns = new ReadOnlyArrayView<string>(new[] { StringTable.GetString309(), StringTable.GetString310() })
+					Patterns = new[] { StringTable.GetString309(), StringTable.GetString310() }
 				},
 				FilePickerFileTypes.All
-			})
+			}
 		});
 		// Only local files are accepted. A picked item with no local path leaves the previous
 		// choice unchanged.
