@@ -17,13 +17,13 @@ public static class Cmd
     public const string NextUnread = "nextUnread";
     public const string Delete = "delete";
     public const string Flag = "toggleStar";
-    public const string TrashNotInbox = "trash";
-    public const string ArchiveDel = "archive";
+    public const string Trash = "trash";
+    public const string Archive = "archive";
     public const string Print = "print";
-    public const string MarkThread = "selectThread";
+    public const string SelectThread = "selectThread";
     public const string ThreadRead = "markThreadRead";
     public const string MoveMenu = "moveMenu";
     public const string Headers = "headers";
     public const string Source = "source";
-    public const string LockRight = "focusMode";
+    public const string FocusMode = "focusMode";
 }

@@ -20,17 +20,17 @@ public partial class MainWindow : Window
 {
     private static string FormatMailbox(Contact contact) => new MailboxAddress(contact.Name, contact.Email).ToString();
 
-    private sealed class MessageEventHandlers
+    private sealed class WindowEventHandlers
     {
         public MainWindow Owner;
         public MainViewModel ViewModel;
 
-        internal void OnClosing(object? sender, CancelEventArgs e)
+        internal void OnListContextMenuOpening(object? sender, CancelEventArgs e)
         {
             Owner.RebuildMoveMenu();
         }
 
-        internal void OnMessageAdded(MessageRow row)
+        internal void OnScrollRequested(MessageRow row)
         {
             // Posted at Background priority so the list has laid out the new row before scrolling;
             // scrolling at once can target a row with no container yet.
@@ -62,25 +62,25 @@ public partial class MainWindow : Window
             }
         }
 
-        internal void RefreshLayout()
+        internal void OnTrialExpiredNotice()
         {
             Dispatcher.UIThread.Post(Owner.CheckTrial);
         }
 
-        internal async void OnLoaded(object? sender, EventArgs e)
+        internal async void OnOpened(object? sender, EventArgs e)
         {
             // Not awaited, so the licence recheck and its dialog run alongside account setup or
             // the first receive rather than before them.
-            Owner.LoadFoldersAsync();
+            Owner.RecheckLicenseAsync();
             // With no accounts, setup opens first instead of receiving mail.
             if (ViewModel.Accounts.Count == 0)
-                await Owner.EditAccountAsync(null);
+                await Owner.ShowMigrationWindowAsync(null);
             else
                 await ViewModel.ReceiveAsync(true, true);
         }
     }
 
-    private sealed class AttachmentPicker
+    private sealed class DatabaseBackup
     {
         public MainWindow Owner;
         public string Path;
@@ -98,7 +98,7 @@ public partial class MainWindow : Window
         internal bool IsBackup() => MailStore.IsBackupFile(Path);
     }
 
-    private async Task LoadFoldersAsync()
+    private async Task RecheckLicenseAsync()
     {
         // Counts refresh and the notice shows only when the recheck returns true.
         if (await viewModel.License.RecheckAsync(DateTimeOffset.Now))
@@ -108,7 +108,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private async Task SetReadStateAsync(List<MessageRow> rows, int mode)
+    private async Task DeleteRowsAsync(List<MessageRow> rows, int mode)
     {
         // An empty selection returns before any dialog or delete call, so nothing is prompted or
         // changed.
@@ -122,12 +122,12 @@ public partial class MainWindow : Window
         viewModel.Delete(rows, mode);
     }
 
-    private async Task SyncAccountAsync(int mode)
+    private async Task DeleteSelectedAsync(int mode)
     {
-        await SetReadStateAsync(SelectedMessages(), mode);
+        await DeleteRowsAsync(SelectedMessages(), mode);
     }
 
-    private async Task ReloadAccountAsync(Account? account)
+    private async Task ShowAccountWindowAsync(Account? account)
     {
         var dialog = new AccountWindow(viewModel.Store, account);
         // The tree reloads and mail is received only when the dialog returns true.
@@ -143,7 +143,7 @@ public partial class MainWindow : Window
     /// The tree is reloaded even when the dialog is cancelled, so changes saved before cancelling
     /// still show.
     /// </summary>
-    private async Task EditAccountAsync(Account? account)
+    private async Task ShowMigrationWindowAsync(Account? account)
     {
         bool saved = await new MigrationWindow(viewModel.Store, account).ShowDialog<bool>(this);
         viewModel.ReloadTree(null);
@@ -181,9 +181,9 @@ public partial class MainWindow : Window
         // Both branches make the same call, so settings open with the current account or, when
         // there is none, with null.
         if (account != null)
-            await ReloadAccountAsync(account);
+            await ShowAccountWindowAsync(account);
         else
-            await ReloadAccountAsync(null);
+            await ShowAccountWindowAsync(null);
     }
 
     // Writes a copy of the database to a file the user picks.
@@ -192,7 +192,7 @@ public partial class MainWindow : Window
         var file = await StorageProvider.SaveFilePickerAsync(new FilePickerSaveOptions { SuggestedFileName = MailStore.DbFileName });
         string? path = file?.TryGetLocalPath();
         if (path == null) return;
-        await Task.Run(new AttachmentPicker { Owner = this, Path = path }.Run);
+        await Task.Run(new DatabaseBackup { Owner = this, Path = path }.Run);
         viewModel.Status = StringTable.BackupSaved() + path;
     }
 

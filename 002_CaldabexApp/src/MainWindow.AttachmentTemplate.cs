@@ -13,9 +13,9 @@ public partial class MainWindow : Window
     /// Builds an attachment's button by hand; the caller passes a service provider whose root
     /// object must be a MainWindow, or the cast throws.
     /// </summary>
-    private partial class MainWindowContentFactory
+    private partial class ItemTemplates
     {
-        public static object CreateContent(IServiceProvider serviceProvider)
+        public static object BuildAttachmentButton(IServiceProvider serviceProvider)
         {
             var rootProvider = (IRootObjectProvider)serviceProvider.GetService(typeof(IRootObjectProvider))!;
             var owner = (MainWindow)rootProvider.RootObject;

@@ -15,9 +15,9 @@ public partial class MainWindow : Window
     /// async void methods are event-style entry points; exceptions from the awaited call are not
     /// returned to a caller.
     /// </summary>
-    private async void ReloadAccountsAsync()
+    private async void AddAccountAsync()
     {
-        await ReloadAccountAsync(null);
+        await ShowAccountWindowAsync(null);
     }
 
     /// <summary>Copies the selected text of the message body.</summary>
@@ -42,16 +42,16 @@ public partial class MainWindow : Window
         if (contacts == null || contacts.Count == 0 || !HasAccounts()) return;
         // Prefers the current account when it can send, otherwise the first account that can;
         // First throws if no account can send, so this relies on HasAccounts having passed.
-        Account ordinal = viewModel.CurrentAccount is { CanSend: true } current
+        Account from = viewModel.CurrentAccount is { CanSend: true } current
             ? current : viewModel.Accounts.First(a => a.CanSend);
-        Draft draft = Compose.New(ordinal);
+        Draft draft = Compose.New(from);
         draft.To = string.Join(StringTable.GetString259(), contacts.Select(FormatMailbox));
         new ComposeWindow(viewModel, draft, null, 0L).Show(this);
     }
 
-    private async void CheckMailAsync()
+    private async void DeleteAndOpenNextAsync()
     {
-        await SyncAccountAsync(1);
+        await DeleteSelectedAsync(1);
     }
 
     private async void EmptyFolderAsync()
@@ -112,7 +112,7 @@ public partial class MainWindow : Window
 
     private async void RenameFolderAsync()
     {
-        Folder? folder = await LoadFolderAsync(StringTable.GetString671());
+        Folder? folder = await GetSelectedUserFolderAsync(StringTable.GetString671());
         if (folder == null) return;
         string? name = await Dialogs.Prompt(this, StringTable.GetString671(), StringTable.GetString669(), folder.Name);
         // Renaming to the unchanged name returns early; without this the duplicate check would
@@ -130,7 +130,7 @@ public partial class MainWindow : Window
 
     private async void DeleteFolderAsync()
     {
-        Folder? folder = await LoadFolderAsync(StringTable.GetString666());
+        Folder? folder = await GetSelectedUserFolderAsync(StringTable.GetString666());
         if (folder == null) return;
         if (!await Dialogs.Confirm(this, StringTable.GetString666(),
                 StringTable.GetString659() + folder.Name + StringTable.GetString667(), StringTable.GetString115())) return;

@@ -13,7 +13,7 @@ public partial class MainWindow : Window
     /// <summary>
     /// Every call builds new controls, because a control can have only one parent.
     /// </summary>
-    private partial class MainWindowContentFactory
+    private partial class ItemTemplates
     {
         public static object BuildFolderItem(IServiceProvider services)
         {

@@ -219,7 +219,7 @@ public partial class MainWindow : Window
             Header = StringTable.GetString81(),
             Items =
             {
-                Item(StringTable.GetString324(), (_, _) => window.ReloadAccountsAsync()),
+                Item(StringTable.GetString324(), (_, _) => window.AddAccountAsync()),
                 new Separator(),
                 Item(StringTable.GetString325(), window.OnDeleteAccountClicked),
                 Item(StringTable.GetString326(), window.OnAccountSettingsClicked),
@@ -234,7 +234,7 @@ public partial class MainWindow : Window
                 Item(StringTable.GetString333(), window.OnImport),
                 Item(StringTable.GetString334(), window.OnCreateRule),
                 new Separator(),
-                Item(StringTable.GetString335(), window.OnSendOutboxClicked),
+                Item(StringTable.GetString335(), window.OnReceiveAllClicked),
                 Item(StringTable.GetString336(), window.OnCancelReceiveClicked),
                 new Separator(),
                 Item(StringTable.GetString337(), window.OnBackupClicked),
@@ -260,9 +260,9 @@ public partial class MainWindow : Window
                 new Separator(),
                 Item(StringTable.GetString349(), window.OnMarkUnreadClicked),
                 Item(StringTable.GetString350(), window.OnMarkReadClicked),
-                Item(StringTable.GetString351(), (_, _) => window.CheckMailAsync()),
+                Item(StringTable.GetString351(), (_, _) => window.DeleteAndOpenNextAsync()),
                 new Separator(),
-                Item(StringTable.GetString223(), window.OnMarkThread),
+                Item(StringTable.GetString223(), window.OnDeleteThreadClicked),
                 Item(StringTable.GetString226(), window.OnMarkThreadReadClicked),
             }
         });
@@ -318,7 +318,7 @@ public partial class MainWindow : Window
             Header = StringTable.GetString375(),
             Items =
             {
-                Item(StringTable.GetString376(), window.OnSend),
+                Item(StringTable.GetString376(), window.OnMigrationClicked),
                 Toggle(StringTable.GetString377(), MenuItemToggleType.CheckBox, new Binding("ConfirmSend")),
                 Item(StringTable.GetString378(), window.OnTemplatesClicked),
                 Item(StringTable.GetString379(), window.OnDataFileInfo),
@@ -332,7 +332,7 @@ public partial class MainWindow : Window
             Items =
             {
                 Item(StringTable.GetString383(), window.OnHelpClicked),
-                Item(StringTable.GetString384(), window.OnAccounts),
+                Item(StringTable.GetString384(), window.OnLicenseClicked),
                 Item(StringTable.GetString385(), window.OnAboutClicked),
             }
         });
@@ -372,12 +372,12 @@ public partial class MainWindow : Window
                     Children =
                     {
                         ToolButton(StringTable.GetString387(), StringTable.GetString388(), StringTable.GetString19(), window.OnCheckNewMail),
-                        ToolButton(StringTable.GetString389(), StringTable.GetString390(), StringTable.GetString243(), window.OnSendOutboxClicked),
+                        ToolButton(StringTable.GetString389(), StringTable.GetString390(), StringTable.GetString243(), window.OnReceiveAllClicked),
                         ToolButton(StringTable.GetString391(), StringTable.GetString392(), StringTable.GetString234(), window.OnNewMessageClicked),
                         ToolButton(StringTable.GetString393(), StringTable.GetString394(), StringTable.GetString236(), window.OnReplyClicked),
                         ToolButton(StringTable.GetString395(), StringTable.GetString396(), StringTable.GetString240(), window.OnForwardClicked),
                         ToolButton(StringTable.GetString397(), StringTable.GetString398(), StringTable.GetString399(), window.OnShowToolbarClicked),
-                        ToolButton(StringTable.GetString400(), StringTable.GetString401(), StringTable.GetString115(), (_, _) => window.CheckMailAsync()),
+                        ToolButton(StringTable.GetString400(), StringTable.GetString401(), StringTable.GetString115(), (_, _) => window.DeleteAndOpenNextAsync()),
                     }
                 },
             }
@@ -417,7 +417,7 @@ public partial class MainWindow : Window
         // Each node's content comes from the factory, and the node becomes its DataContext.
         // node.Children supplies the next level, so the tree's depth follows the data.
         folderTree.ItemTemplate = new FuncTreeDataTemplate<FolderNode>(
-            (node, _) => (Control)MainWindowContentFactory.BuildFolderItem(services),
+            (node, _) => (Control)ItemTemplates.BuildFolderItem(services),
             node => node.Children);
         folderTree.ContextMenu = new ContextMenu
         {
@@ -472,14 +472,14 @@ public partial class MainWindow : Window
         ScrollViewer.SetHorizontalScrollBarVisibility(messageList, ScrollBarVisibility.Disabled);
         messageList.DoubleTapped += window.OnDraftTapped;
         messageList.ItemTemplate = new FuncDataTemplate<MessageRow>(
-            (row, _) => (Control)MainWindowContentFactory.BuildMessageRow(services));
+            (row, _) => (Control)ItemTemplates.BuildMessageRow(services));
         messageList.ContextMenu = Named(new ContextMenu
         {
             Items =
             {
                 Item(StringTable.GetString349(), window.OnMarkUnreadClicked),
                 Item(StringTable.GetString407(), window.OnMarkReadClicked),
-                Item(StringTable.GetString351(), (_, _) => window.CheckMailAsync()),
+                Item(StringTable.GetString351(), (_, _) => window.DeleteAndOpenNextAsync()),
                 new Separator(),
                 Item(StringTable.GetString344(), window.OnReplyClicked),
                 Item(StringTable.GetString345(), window.OnReplyAllClicked),
@@ -489,7 +489,7 @@ public partial class MainWindow : Window
                 Item(StringTable.GetString410(), window.OnSaveContactClicked),
                 new Separator(),
                 Item(StringTable.GetString411(), window.OnSelectThreadClicked),
-                Item(StringTable.GetString223(), window.OnMarkThread),
+                Item(StringTable.GetString223(), window.OnDeleteThreadClicked),
                 Item(StringTable.GetString412(), window.OnMarkThreadReadClicked),
                 new Separator(),
                 Named(new MenuItem { Header = StringTable.GetString413() }, StringTable.GetString298()),
@@ -598,9 +598,9 @@ public partial class MainWindow : Window
         {
             Margin = new Thickness(4, 2, 4, 2),
             ItemsPanel = new FuncTemplate<Panel?>(
-                () => (Panel)MainWindowContentFactory.BuildItemsPanel(services)),
+                () => (Panel)ItemTemplates.BuildItemsPanel(services)),
             ItemTemplate = new FuncDataTemplate<AttachmentItem>(
-                (item, _) => (Control)MainWindowContentFactory.CreateContent(services)),
+                (item, _) => (Control)ItemTemplates.BuildAttachmentButton(services)),
         };
         attachmentList.Bind(ItemsControl.ItemsSourceProperty, new Binding("Attachments"));
 
@@ -648,13 +648,13 @@ public partial class MainWindow : Window
     private Grid RootGrid = null!;
     private Grid ContentGrid = null!;
     private TextBox SearchBox = null!;
-    private Button SearchButton = null!;
-    private Button RefreshButton = null!;
-    private TextBlock StatusText = null!;
-    private Panel SidePanel = null!;
-    private Border DetailBorder = null!;
+    private Button RawToggleButton = null!;
+    private Button LoadRemoteButton = null!;
+    private TextBlock HtmlBarText = null!;
+    private Panel BodyHost = null!;
+    private Border HtmlBar = null!;
     private ContextMenu ListContextMenu = null!;
-    private MenuItem ListMenuItem = null!;
+    private MenuItem MoveMenuItem = null!;
 
     // Builds the window and takes the named controls from its name scope, by the names they were
     // registered under.
@@ -669,13 +669,13 @@ public partial class MainWindow : Window
         RootGrid = names.Find<Grid>(StringTable.GetString293())!;
         ContentGrid = names.Find<Grid>(StringTable.GetString295())!;
         SearchBox = names.Find<TextBox>(StringTable.GetString292())!;
-        SearchButton = names.Find<Button>(StringTable.GetString302())!;
-        RefreshButton = names.Find<Button>(StringTable.GetString301())!;
-        StatusText = names.Find<TextBlock>(StringTable.GetString300())!;
-        SidePanel = names.Find<Panel>(StringTable.GetString303())!;
-        DetailBorder = names.Find<Border>(StringTable.GetString299())!;
+        RawToggleButton = names.Find<Button>(StringTable.GetString302())!;
+        LoadRemoteButton = names.Find<Button>(StringTable.GetString301())!;
+        HtmlBarText = names.Find<TextBlock>(StringTable.GetString300())!;
+        BodyHost = names.Find<Panel>(StringTable.GetString303())!;
+        HtmlBar = names.Find<Border>(StringTable.GetString299())!;
         ListContextMenu = names.Find<ContextMenu>(StringTable.GetString297())!;
-        ListMenuItem = names.Find<MenuItem>(StringTable.GetString298())!;
+        MoveMenuItem = names.Find<MenuItem>(StringTable.GetString298())!;
     }
 
     /// <summary>The services the content factory reads: the window as the root object.</summary>

@@ -19,7 +19,7 @@ public partial class MainWindow : Window
 {
     private static readonly IBrush GreenBrush = new SolidColorBrush(Color.FromRgb(0, 128, 0));
     private static readonly IBrush BlueBrush = new SolidColorBrush(Color.FromRgb(0, 0, 128));
-    private static readonly Regex PatternRegex = new(@"(?:https?://|mailto:)[^\s<>""]*[^\s<>"".,;:!?)]", RegexOptions.Compiled);
+    private static readonly Regex LinkRegex = new(@"(?:https?://|mailto:)[^\s<>""]*[^\s<>"".,;:!?)]", RegexOptions.Compiled);
 
     private static readonly FilePickerFileType MessageFileType = new("ZIP Archive") { Patterns = new[] { "*.zip", "*.caldabex.zip" } };
 

@@ -77,13 +77,13 @@ public partial class MainWindow : Window
         OnOpenDataFolderClicked(sender, e);
     }
 
-    private async void OnAccounts(object? sender, RoutedEventArgs e) => await LoadAccountsAsync();
+    private async void OnLicenseClicked(object? sender, RoutedEventArgs e) => await ShowLicenseWindowAsync();
 
     private async void OnCheckMail(object? sender, RoutedEventArgs e) => await viewModel.ReceiveAsync(true, false);
 
     private async void OnCheckNewMail(object? sender, RoutedEventArgs e) => await viewModel.ReceiveAsync(false, false);
 
-    private async void OnSend(object? sender, RoutedEventArgs e)
+    private async void OnMigrationClicked(object? sender, RoutedEventArgs e)
     {
         var acc = viewModel.CurrentAccount;
         // Returns silently for accounts that cannot send or whose address ends with the excluded
@@ -91,12 +91,12 @@ public partial class MainWindow : Window
         if (acc is null || !acc.CanSend || acc.Email.EndsWith(StringTable.GetString682(), StringComparison.OrdinalIgnoreCase)) return;
         if (!await Dialogs.Confirm(this, StringTable.GetString435(), StringTable.GetString683() + acc.Email + StringTable.GetString684(), StringTable.GetString685())) return;
         // Runs only after the user confirms the prompt naming the account's address.
-        await EditAccountAsync(acc);
+        await ShowMigrationWindowAsync(acc);
     }
 
-    private async void OnMarkThread(object? sender, RoutedEventArgs e)
+    private async void OnDeleteThreadClicked(object? sender, RoutedEventArgs e)
     {
-        if (viewModel.SelectedMessage is not null) await SetReadStateAsync(viewModel.ThreadOf(viewModel.SelectedMessage), 1);
+        if (viewModel.SelectedMessage is not null) await DeleteRowsAsync(viewModel.ThreadOf(viewModel.SelectedMessage), 1);
     }
 
     private async void OnEditRules(object? sender, RoutedEventArgs e)

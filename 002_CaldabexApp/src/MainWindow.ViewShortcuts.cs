@@ -12,7 +12,7 @@ public partial class MainWindow : Window
         await new TemplatesWindow(viewModel.Store, null).ShowDialog(this);
     }
 
-    private async Task LoadAccountsAsync()
+    private async Task ShowLicenseWindowAsync()
     {
         await new LicenseWindow(viewModel).ShowDialog(this);
         // Counts are refreshed after the licence dialog closes, whatever the user did in it.
@@ -29,7 +29,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private async Task<Folder?> LoadFolderAsync(string message)
+    private async Task<Folder?> GetSelectedUserFolderAsync(string message)
     {
         var folder = viewModel.CurrentFolder;
         // Only a selected user folder (kind Normal) with no server path is accepted. Anything else,
@@ -72,9 +72,9 @@ public partial class MainWindow : Window
             else
                 ReaderScroller.PageDown();
         }
-        else if (command == StringTable.bn()) await SyncAccountAsync(0);
-        else if (command == StringTable.bP()) await SyncAccountAsync(-1);
-        else if (command == StringTable.bq()) await SyncAccountAsync(1);
+        else if (command == StringTable.bn()) await DeleteSelectedAsync(0);
+        else if (command == StringTable.bP()) await DeleteSelectedAsync(-1);
+        else if (command == StringTable.bq()) await DeleteSelectedAsync(1);
         else if (command == StringTable.bs())
         {
             // In the HTML view a page step is 0.9 of a page, so some context stays visible. The
@@ -112,7 +112,7 @@ public partial class MainWindow : Window
         else if (command == StringTable.Cd()) viewModel.MarkAllRead();
         else if (command == StringTable.Ce()) OnShowHeadersClicked(null, null);
         else if (command == StringTable.CG()) OnSelectThreadClicked(null, null);
-        else if (command == StringTable.CH()) OnMarkThread(null, null!);
+        else if (command == StringTable.CH()) OnDeleteThreadClicked(null, null!);
         else if (command == StringTable.Ci()) OnMarkThreadReadClicked(null, null);
         else if (command == StringTable.Cj()) viewModel.OpenThreadLeader(-1);
         else if (command == StringTable.CL()) viewModel.OpenThreadLeader(1);
@@ -140,7 +140,7 @@ public partial class MainWindow : Window
         try
         {
             if (await Dialogs.Notice(this, StringTable.aC(), StringTable.GetString694(), StringTable.GetString695()))
-                await LoadAccountsAsync();
+                await ShowLicenseWindowAsync();
         }
         finally
         {

@@ -50,15 +50,15 @@ public partial class MainWindow : Window
         // Keyboard shortcuts fire regardless of which control has focus; the handler ignores
         // keys while an editable text box is focused so normal typing is unaffected.
         AddHandler(KeyDownEvent, OnKeyDown, RoutingStrategies.Tunnel);
-        var handlers = new MessageEventHandlers { Owner = this, ViewModel = vm };
+        var handlers = new WindowEventHandlers { Owner = this, ViewModel = vm };
         // The move submenu is rebuilt every time the menu opens, so it always reflects the current
         // selection.
-        ListContextMenu.Opening += handlers.OnClosing;
-        viewModel.ScrollRequested += handlers.OnMessageAdded;
+        ListContextMenu.Opening += handlers.OnListContextMenuOpening;
+        viewModel.ScrollRequested += handlers.OnScrollRequested;
         viewModel.PropertyChanged += handlers.OnViewModelPropertyChanged;
         ApplyBodyFont();
-        viewModel.TrialExpiredNotice += handlers.RefreshLayout;
-        Opened += handlers.OnLoaded;
+        viewModel.TrialExpiredNotice += handlers.OnTrialExpiredNotice;
+        Opened += handlers.OnOpened;
         Opened += (_, _) => CheckTrial();
     }
 
@@ -94,14 +94,14 @@ public partial class MainWindow : Window
                        (viewModel.CurrentMessage is not null) && RenderHtml(viewModel.CurrentMessage);
         ReaderScroller.IsVisible = !showHtml;
         if (htmlView is not null) htmlView.IsVisible = showHtml;
-        DetailBorder.IsVisible = viewModel.HasHtml;
+        HtmlBar.IsVisible = viewModel.HasHtml;
         var offerRemote = showHtml && !remoteAllowed && HtmlExport.HasRemoteContent(viewModel.CurrentMessage);
-        StatusText.Text = !showHtml ? Strings.Tr("MailViewText")
+        HtmlBarText.Text = !showHtml ? Strings.Tr("MailViewText")
             : offerRemote ? Strings.Tr("MailViewRemote")
             : Strings.Tr("MailViewView");
-        RefreshButton.IsVisible = offerRemote;
-        SearchButton.IsVisible = !htmlFailed && viewModel.ShowHtml;
-        SearchButton.Content = isPlainView ? Strings.Tr("MailViewHtml") : Strings.Tr("MailViewSource");
+        LoadRemoteButton.IsVisible = offerRemote;
+        RawToggleButton.IsVisible = !htmlFailed && viewModel.ShowHtml;
+        RawToggleButton.Content = isPlainView ? Strings.Tr("MailViewHtml") : Strings.Tr("MailViewSource");
         // While the HTML view is shown, the text pane is hidden and holds only a loading
         // placeholder instead of the body.
         var text = showHtml ? Strings.Tr("MailViewLoading") : viewModel.ViewBody;
@@ -133,7 +133,7 @@ public partial class MainWindow : Window
                 else
                 {
                     var pos = 0;
-                    foreach (Match m in PatternRegex.Matches(line))
+                    foreach (Match m in LinkRegex.Matches(line))
                     {
                         if (m.Index > pos) inlines.Add(new Avalonia.Controls.Documents.Run(line[pos..m.Index]));
                         inlines.Add(new Avalonia.Controls.Documents.Run(m.Value)
@@ -184,7 +184,7 @@ public partial class MainWindow : Window
                 htmlView.EnvironmentRequested += OnWebViewEnvironmentRequested;
                 htmlView.NavigationStarted += OnWebViewNavigationStarting;
                 htmlView.NewWindowRequested += OnWebViewNewWindowRequested;
-                SidePanel.Children.Add(htmlView);
+                BodyHost.Children.Add(htmlView);
             }
             var html = HtmlExport.Build(m, remoteAllowed, false);
             // HTML under 1,000,000 characters is passed inline. Larger documents go through a
@@ -321,15 +321,15 @@ public partial class MainWindow : Window
             case Cmd.NextUnread: await viewModel.JumpUnreadAsync(1); break;
             case Cmd.Delete: await viewModel.DeleteMessageAsync(); break;
             case Cmd.Flag: await viewModel.ToggleFlagAsync(); break;
-            case Cmd.TrashNotInbox: await viewModel.MoveSelectionAsync(FolderKind.Trash); break;
-            case Cmd.ArchiveDel: CheckMailAsync(); break;
+            case Cmd.Trash: await viewModel.MoveSelectionAsync(FolderKind.Trash); break;
+            case Cmd.Archive: DeleteAndOpenNextAsync(); break;
             case Cmd.Print: OpenInBrowser(remoteAllowed); break;
-            case Cmd.MarkThread: OnSelectThreadClicked(null, null!); break;
+            case Cmd.SelectThread: OnSelectThreadClicked(null, null!); break;
             case Cmd.ThreadRead: OnMarkThreadReadClicked(null, null!); break;
             case Cmd.MoveMenu: OnMoveMenu(); break;
             case Cmd.Headers: OnShowHeadersClicked(null, null!); break;
             case Cmd.Source: OnShowSourceClicked(null, null!); break;
-            case Cmd.LockRight: ToggleFocusMode(); break;
+            case Cmd.FocusMode: ToggleFocusMode(); break;
             default: await RunViewShortcutAsync(cmd); break;
         }
     }
@@ -370,7 +370,7 @@ public partial class MainWindow : Window
         isFocusMode = !isFocusMode;
     }
 
-    private async void OnSendOutboxClicked(object? s, RoutedEventArgs e) => await viewModel.ReceiveAllAsync();
+    private async void OnReceiveAllClicked(object? s, RoutedEventArgs e) => await viewModel.ReceiveAllAsync();
     private void OnCancelReceiveClicked(object? s, RoutedEventArgs e) => viewModel.CancelReceive();
 
     private bool HasAccounts()
@@ -496,8 +496,8 @@ public partial class MainWindow : Window
                 items.Add(item);
             }
         }
-        ListMenuItem.ItemsSource = items;                 // replaces — no duplication
-        ListMenuItem.IsEnabled = items.Count > 0;
+        MoveMenuItem.ItemsSource = items;                 // replaces — no duplication
+        MoveMenuItem.IsEnabled = items.Count > 0;
     }
 
     // Opens the list's context menu with its move submenu, for the move key. Open() raises no
@@ -506,7 +506,7 @@ public partial class MainWindow : Window
     {
         RebuildMoveMenu();
         ListContextMenu.Open(MessageList);
-        ListMenuItem.Open();
+        MoveMenuItem.Open();
     }
 
     private void OnShowHeadersClicked(object? s, RoutedEventArgs e)

@@ -138,14 +138,14 @@ public sealed partial class MainViewModel
             // Many events can land in one sync tick; only rebuild when the contents
             // actually changed, which the count alone misses when one message goes and another comes.
             int contents = headers.Aggregate(headers.Count, (key, h) => HashCode.Combine(key, h.Id));
-            if (!force && _lastFolderId == folder.Id && _lastCount == contents) return;
+            if (!force && _lastFolderId == folder.Id && _lastContentsKey == contents) return;
 
             switchedFolder = _lastFolderId != folder.Id;
             // Sent and Drafts show the recipient instead of the sender.
             bool sentView = folder.Kind is FolderKind.Sent or FolderKind.Drafts;
             rows = BuildRows(headers, sentView);
             _lastFolderId = folder.Id;
-            _lastCount = contents;
+            _lastContentsKey = contents;
         }
         else
         {

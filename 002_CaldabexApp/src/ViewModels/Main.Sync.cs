@@ -39,7 +39,7 @@ public sealed partial class MainViewModel
 
         // The clock tick shows new mail while a receive runs; ReloadMessages sees the header count
         // change.
-        _clockTimer.Start(); // refresh counts and the list while mail arrives
+        _refreshTimer.Start(); // refresh counts and the list while mail arrives
 
         try
         {
@@ -64,7 +64,7 @@ public sealed partial class MainViewModel
         }
         finally
         {
-            _clockTimer.Stop();
+            _refreshTimer.Stop();
             _cancel.Dispose();
             _cancel = null;
             IsBusy = false;
@@ -144,7 +144,7 @@ public sealed partial class MainViewModel
         }
     }
 
-    private void OnClockTick(object? sender, EventArgs e)
+    private void OnRefreshTick(object? sender, EventArgs e)
     {
         RefreshCounts();
         ReloadMessages();
