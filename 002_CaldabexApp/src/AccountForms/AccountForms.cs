@@ -77,7 +77,7 @@ internal static class ControlFactory
         return grid;
     }
     /// <summary>Transport-security selector.</summary>
-    public static ComboBox CreateProtocolCombo()
+    public static ComboBox CreateSecurityCombo()
     {
         return new ComboBox
         {
@@ -87,7 +87,7 @@ internal static class ControlFactory
         };
     }
     /// <summary>Incoming-protocol selector.</summary>
-    public static ComboBox CreateAuthCombo()
+    public static ComboBox CreateProtocolCombo()
     {
         return new ComboBox
         {
@@ -97,7 +97,7 @@ internal static class ControlFactory
         };
     }
     /// <summary>Server retention selector.</summary>
-    public static ComboBox CreateSecurityCombo()
+    public static ComboBox CreateKeepDaysCombo()
     {
         return new ComboBox
         {
@@ -149,22 +149,17 @@ internal static class ControlFactory
 /// </summary>
 internal sealed class AccountEditorView
 {
-    /// <summary>
-    /// The factory names do not match what they build. CreateAuthCombo supplies the
-    /// incoming-protocol list with index 1 preselected, and CreateSecurityCombo supplies the
-    /// keep-days list.
-    /// </summary>
-    public readonly ComboBox ProtocolBox = ControlFactory.CreateAuthCombo();
+    public readonly ComboBox ProtocolBox = ControlFactory.CreateProtocolCombo();
     public readonly TextBox InHostBox = new() { Watermark = StringTable.G() };
     public readonly TextBox InPortBox = new() { Text = StringTable.g(), Width = 70 };
-    public readonly ComboBox InSecurityBox = ControlFactory.CreateProtocolCombo();
+    public readonly ComboBox InSecurityBox = ControlFactory.CreateSecurityCombo();
     public readonly TextBox InUserBox = new() { Watermark = StringTable.H() };
     public readonly CheckBox LeaveOnServerCheck = new() { Content = StringTable.h(), IsChecked = true };
-    public readonly ComboBox KeepDaysBox = ControlFactory.CreateSecurityCombo();
+    public readonly ComboBox KeepDaysBox = ControlFactory.CreateKeepDaysCombo();
     // OUTGOING sheet
     public readonly TextBox SmtpHostBox = new() { Watermark = StringTable.G() };
     public readonly TextBox SmtpPortBox = new() { Text = StringTable.I(), Width = 70 };
-    public readonly ComboBox SmtpSecurityBox = ControlFactory.CreateProtocolCombo();
+    public readonly ComboBox SmtpSecurityBox = ControlFactory.CreateSecurityCombo();
     public readonly TextBox SmtpUserBox = new() { Watermark = StringTable.i() };
     public readonly TextBox SmtpPasswordBox = new() { PasswordChar = '●', Watermark = StringTable.i() };
     /// <summary>Builds and wires the controls once.</summary>
@@ -178,11 +173,11 @@ internal sealed class AccountEditorView
     }
     private void UpdateRetentionState()
     {
-        // Only protocol index 1 enables the leave-on-server option. The keep-days box also
+        // Only POP3 enables the leave-on-server option. The keep-days box also
         // requires the check to be ticked. A null (indeterminate) check counts as unticked.
-        bool leaving = ProtocolBox.SelectedIndex == 1;
-        LeaveOnServerCheck.IsEnabled = leaving;
-        KeepDaysBox.IsEnabled = leaving && (LeaveOnServerCheck.IsChecked ?? false);
+        bool isPop3 = ProtocolBox.SelectedIndex == (int)IncomingProtocol.Pop3;
+        LeaveOnServerCheck.IsEnabled = isPop3;
+        KeepDaysBox.IsEnabled = isPop3 && (LeaveOnServerCheck.IsChecked ?? false);
     }
     /// <summary>Builds the form, optionally with the retention row.</summary>
     public Control BuildLayout(bool includeRetention = true)
@@ -285,9 +280,9 @@ internal sealed class AccountEditorView
         // Swaps the default port only while the port box still holds one of the known defaults for
         // the other protocol, so a port the user typed is never overwritten. Index 0 and 1 are the
         // first two entries of the protocol combo.
-        if (ProtocolBox.SelectedIndex == 0 && (InPortBox.Text == StringTable.g() || InPortBox.Text == StringTable.p()))
+        if (ProtocolBox.SelectedIndex == (int)IncomingProtocol.Imap && (InPortBox.Text == StringTable.g() || InPortBox.Text == StringTable.p()))
             InPortBox.Text = StringTable.Q();
-        else if (ProtocolBox.SelectedIndex == 1 && (InPortBox.Text == StringTable.Q() || InPortBox.Text == StringTable.q()))
+        else if (ProtocolBox.SelectedIndex == (int)IncomingProtocol.Pop3 && (InPortBox.Text == StringTable.Q() || InPortBox.Text == StringTable.q()))
             InPortBox.Text = StringTable.g();
         UpdateRetentionState();
     }
