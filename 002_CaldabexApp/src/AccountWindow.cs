@@ -91,8 +91,7 @@ public sealed class AccountWindow : Window
             }
         };
 
-        var scroll = new ScrollViewer { Content = form };
-        Content = scroll;
+        Content = new ScrollViewer { Content = form };
 
         // The button is shown when Google sign-in is available, or when this account already uses
         // it so that the user can turn it off again.

@@ -14,7 +14,7 @@ public static class Dialogs
     {
         // The height follows the content and the width is fixed, so wrapped text grows the window
         // downward instead of widening it.
-        var win = new Window
+        return new Window
         {
             Title = title,
             Width = width,
@@ -24,7 +24,6 @@ public static class Dialogs
             ShowInTaskbar = false,
             Content = body
         };
-        return win;
     }
 
     private static StackPanel Buttons(params Button[] buttons)

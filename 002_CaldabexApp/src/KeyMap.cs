@@ -100,11 +100,11 @@ public sealed class KeyMap
         {
             if (File.Exists(path))
             {
-                var file = JsonSerializer.Deserialize<Dictionary<string, string[]>>(File.ReadAllText(path));
+                var overrides = JsonSerializer.Deserialize<Dictionary<string, string[]>>(File.ReadAllText(path));
                 // A null array for an action keeps its default keys, while an empty array unbinds
                 // the action.
-                if (file != null) // overlay: unknown actions are ignored; listed actions replace their keys
-                    foreach (var (action, keys) in file)
+                if (overrides != null) // overlay: unknown actions are ignored; listed actions replace their keys
+                    foreach (var (action, keys) in overrides)
                         if (bindings.ContainsKey(action) && keys != null) bindings[action] = keys;
             }
             else

@@ -43,7 +43,7 @@ public sealed class LicenseWindow : Window
             {
                 summary,
                 ControlFactory.CreateFormGrid(new (string, Control)[] { (StringTable.GetString137(), keyBox) }),
-                ControlFactory.CreateCaption(StringTable.GetString138() + 30 + StringTable.GetString139()),
+                ControlFactory.CreateCaption(StringTable.GetString138() + Licensing.TrialDays + StringTable.GetString139()),
                 resultText,
                 actions,
             },

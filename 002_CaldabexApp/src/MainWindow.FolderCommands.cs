@@ -77,14 +77,13 @@ public partial class MainWindow : Window
             return;
         }
 
-        IStorageProvider sp = StorageProvider;
         var options = new FilePickerSaveOptions
         {
             Title = StringTable.GetString664(),
             SuggestedFileName = MakeSafeFileName(folder.DisplayName) + StringTable.GetString665(),
             FileTypeChoices = [MessageFileType],
         };
-        IStorageFile? file = await sp.SaveFilePickerAsync(options);
+        IStorageFile? file = await StorageProvider.SaveFilePickerAsync(options);
         // The picked file may have no local path, in which case nothing is exported.
         string? path = file?.TryGetLocalPath();
         if (path != null) await viewModel.ExportFolderAsync(folder, path);

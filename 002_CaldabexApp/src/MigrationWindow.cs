@@ -116,7 +116,7 @@ public sealed class MigrationWindow : Window
 			Content = new Border { Padding = new Thickness(18, 12), Child = stepHost } });
 		Content = shell;
 		// Back never goes below the first step shown: 2 for an existing account, 0 otherwise.
-		back.Click += (_, _) => { if (step > (existing != null ? 2 : 0)) Show(step - 1); };
+		back.Click += (_, _) => { if (step > (existing != null ? 2 : 0)) ShowStep(step - 1); };
 		next.Click += async (_, _) => await AdvanceAsync();
 		// Cancel closes the window - unless an import is running, where it stops that instead
 		cancel.Click += (_, _) =>
@@ -134,7 +134,7 @@ public sealed class MigrationWindow : Window
 		gmailImport.IsCheckedChanged += (_, _) => UpdateGmailFields();
 		mboxImport.IsCheckedChanged += (_, _) => UpdateGmailFields();
 		bcc.IsCheckedChanged += (_, _) => bccAddress.IsEnabled = bcc.IsChecked == true;
-		Show(step);
+		ShowStep(step);
 	}
 
 	private static TextBlock Text(string text)
@@ -154,7 +154,7 @@ public sealed class MigrationWindow : Window
 		status.Foreground = error ? Brushes.Firebrick : Brushes.DarkGreen;
 	}
 
-	private void Show(int newStep)
+	private void ShowStep(int newStep)
 	{
 		step = newStep;
 		SetStatus(StringTable.GetEmpty());
@@ -392,7 +392,7 @@ public sealed class MigrationWindow : Window
 		switch (step)
 		{
 			case 0:
-				Show(1);
+				ShowStep(1);
 				break;
 			case 1:
 				await ValidateAccountAsync();
@@ -487,7 +487,7 @@ public sealed class MigrationWindow : Window
 		// stored account and its folders.
 		store.SaveAccount(account);
 		saved = true;
-		Show(2);
+		ShowStep(2);
 	}
 
 	private Button SignInButton()
@@ -503,7 +503,7 @@ public sealed class MigrationWindow : Window
 		// time.
 		if (imported || skipImport.IsChecked == true)
 		{
-			Show(3);
+			ShowStep(3);
 			return;
 		}
 
@@ -624,8 +624,7 @@ public sealed class MigrationWindow : Window
 		SetStatus(StringTable.GetString573());
 		try
 		{
-			string token = await GoogleOAuth.SignInAsync(gmailUser.Text ?? StringTable.GetEmpty(), ControlFactory.OpenInBrowser, default);
-			oauthToken = token;
+			oauthToken = await GoogleOAuth.SignInAsync(gmailUser.Text ?? StringTable.GetEmpty(), ControlFactory.OpenInBrowser, default);
 			// Once a token is held, it is used instead of the password. The password box is
 			// cleared and locked so the two cannot be mixed.
 			gmailPassword.Text = StringTable.GetEmpty();
