@@ -78,7 +78,7 @@ public static partial class AutoConfig
                 return host;
             }
 
-            var reverseDns = ((IPEndPoint)client.Client.RemoteEndPoint!).Address;
+            var remoteAddress = ((IPEndPoint)client.Client.RemoteEndPoint!).Address;
             var names = new List<string>();
             X509SubjectAlternativeNameExtension? san = cert.Extensions.OfType<X509SubjectAlternativeNameExtension>().FirstOrDefault();
             if (san is not null)
@@ -96,7 +96,7 @@ public static partial class AutoConfig
             {
                 try
                 {
-                    if ((await System.Net.Dns.GetHostAddressesAsync(name, ct).ConfigureAwait(false)).Contains(reverseDns))
+                    if ((await System.Net.Dns.GetHostAddressesAsync(name, ct).ConfigureAwait(false)).Contains(remoteAddress))
                     {
                         return name;
                     }

@@ -7,7 +7,7 @@ public static partial class AutoConfig
     private static async Task<bool> ApplyMxAsync(Account a, string domain, CancellationToken ct)
     {
         string? host = null;
-        var p = IncomingProtocol.Imap;
+        var protocol = IncomingProtocol.Imap;
         string[] candidates = AutoConfig.Candidates("imap", domain);
         foreach (string candidate in candidates)
         {
@@ -19,7 +19,7 @@ public static partial class AutoConfig
 
         if (host is null)
         {
-            p = IncomingProtocol.Pop3;
+            protocol = IncomingProtocol.Pop3;
             candidates = AutoConfig.Candidates("pop3", domain);
             foreach (string candidate in candidates)
             {
@@ -35,9 +35,9 @@ public static partial class AutoConfig
             return false;
         }
 
-        a.Protocol = p;
+        a.Protocol = protocol;
         a.InHost = host;
-        a.InPort = p == IncomingProtocol.Imap ? 993 : 995;
+        a.InPort = protocol == IncomingProtocol.Imap ? 993 : 995;
         a.InSecurity = SecureMode.SslOnConnect;
         if (string.IsNullOrEmpty(a.InUser))
         {
@@ -47,9 +47,9 @@ public static partial class AutoConfig
         candidates = AutoConfig.Candidates("smtp", domain);
         foreach (string candidate in candidates)
         {
-            if (await AutoConfig.ProbeCertificateAsync(candidate, 465, ct).ConfigureAwait(false) is { } ssl)
+            if (await AutoConfig.ProbeCertificateAsync(candidate, 465, ct).ConfigureAwait(false) is { } smtpHost)
             {
-                a.SmtpHost = ssl;
+                a.SmtpHost = smtpHost;
                 a.SmtpPort = 465;
                 a.SmtpSecurity = SecureMode.SslOnConnect;
                 return true;

@@ -69,34 +69,34 @@ public static partial class AutoConfig
         }
 
         string document = await response.Content.ReadAsStringAsync(ct).ConfigureAwait(false);
-        XElement? server = System.Xml.Linq.XDocument.Parse(document).Root?.Element(("emailProvider"));
+        XElement? server = XDocument.Parse(document).Root?.Element("emailProvider");
         if (server is null)
         {
             return false;
         }
 
-        XElement? incoming = server.Elements(("incomingServer")).FirstOrDefault(x => (string?)x.Attribute(("type")) == ("imap"))
-            ?? server.Elements(("incomingServer")).FirstOrDefault(x => (string?)x.Attribute(("type")) == ("pop3"));
-        XElement? outgoing = server.Elements(("outgoingServer")).FirstOrDefault(x => (string?)x.Attribute(("type")) == ("smtp"));
-        if (incoming is null || outgoing is null || !incoming.Elements(("authentication")).Any(x => x.Value.StartsWith(("password"), StringComparison.OrdinalIgnoreCase)))
+        XElement? incoming = server.Elements("incomingServer").FirstOrDefault(x => (string?)x.Attribute("type") == "imap")
+            ?? server.Elements("incomingServer").FirstOrDefault(x => (string?)x.Attribute("type") == "pop3");
+        XElement? outgoing = server.Elements("outgoingServer").FirstOrDefault(x => (string?)x.Attribute("type") == "smtp");
+        if (incoming is null || outgoing is null || !incoming.Elements("authentication").Any(x => x.Value.StartsWith("password", StringComparison.OrdinalIgnoreCase)))
         {
             return false;
         }
 
-        if (!int.TryParse(incoming.Element(("port"))?.Value, out int inPort) || !int.TryParse(outgoing.Element(("port"))?.Value, out int outPort))
+        if (!int.TryParse(incoming.Element("port")?.Value, out int inPort) || !int.TryParse(outgoing.Element("port")?.Value, out int outPort))
         {
             return false;
         }
 
-        a.Protocol = (string?)incoming.Attribute(("type")) == ("imap") ? IncomingProtocol.Imap : IncomingProtocol.Pop3;
-        a.InHost = AutoConfig.Substitute(incoming.Element(("hostname"))?.Value, a, local);
+        a.Protocol = (string?)incoming.Attribute("type") == "imap" ? IncomingProtocol.Imap : IncomingProtocol.Pop3;
+        a.InHost = AutoConfig.Substitute(incoming.Element("hostname")?.Value, a, local);
         a.InPort = inPort;
-        a.InSecurity = AutoConfig.MapSecurity(incoming.Element(("socketType"))?.Value);
-        a.InUser = AutoConfig.Substitute(incoming.Element(("username"))?.Value, a, local);
-        a.SmtpHost = AutoConfig.Substitute(outgoing.Element(("hostname"))?.Value, a, local);
+        a.InSecurity = AutoConfig.MapSecurity(incoming.Element("socketType")?.Value);
+        a.InUser = AutoConfig.Substitute(incoming.Element("username")?.Value, a, local);
+        a.SmtpHost = AutoConfig.Substitute(outgoing.Element("hostname")?.Value, a, local);
         a.SmtpPort = outPort;
-        a.SmtpSecurity = AutoConfig.MapSecurity(outgoing.Element(("socketType"))?.Value);
-        string smtpUser = AutoConfig.Substitute(outgoing.Element(("username"))?.Value, a, local);
+        a.SmtpSecurity = AutoConfig.MapSecurity(outgoing.Element("socketType")?.Value);
+        string smtpUser = AutoConfig.Substitute(outgoing.Element("username")?.Value, a, local);
         a.SmtpUser = smtpUser == a.InUser ? "" : smtpUser;
         return a.InHost.Length > 0 && a.SmtpHost.Length > 0;
     }

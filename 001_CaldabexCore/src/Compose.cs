@@ -221,9 +221,9 @@ public static class Compose
         message.From.Add(new MailboxAddress(d.From.DisplayName, d.From.Email));
         // Raw text is stored in a header first, so an unparsable entry still survives a save and
         // reopen.
-        AddSavedField(message.To, d.To, ToHeader, ref message);
-        AddSavedField(message.Cc, d.Cc, CcHeader, ref message);
-        AddSavedField(message.Bcc, d.Bcc, BccHeader, ref message);
+        AddSavedField(message.To, d.To, ToHeader, message);
+        AddSavedField(message.Cc, d.Cc, CcHeader, message);
+        AddSavedField(message.Bcc, d.Bcc, BccHeader, message);
         message.Subject = d.Subject.Trim();
         message.Date = DateTimeOffset.Now;
         // Drafts use a fixed local domain because the sender address may be missing or malformed
@@ -344,7 +344,7 @@ public static class Compose
     }
 
     /// <summary>把一段（草稿记录里存的）地址写进消息的某个隐藏头部，再解析成真正可用的地址列表。</summary>
-    private static void AddSavedField(InternetAddressList target, string text, string header, ref MimeMessage message)
+    private static void AddSavedField(InternetAddressList target, string text, string header, MimeMessage message)
     {
         if (string.IsNullOrWhiteSpace(text)) return;
         // The header is written with UTF-8 so Chinese display names keep their characters.

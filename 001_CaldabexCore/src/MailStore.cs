@@ -174,23 +174,23 @@ public sealed class MailStore : IDisposable
         string replacement = Path.Combine(dataDir, RestoreFileName);
         if (!File.Exists(replacement)) { return null; }
 
-        string live = Path.Combine(dataDir, DbFileName), herAway;
-        herAway = Path.Combine(dataDir, $"caldabex.db.{DateTime.Now:yyyy-MM-dd-HH-mm-ss}.before-restore");
+        string live = Path.Combine(dataDir, DbFileName), movedAside;
+        movedAside = Path.Combine(dataDir, $"caldabex.db.{DateTime.Now:yyyy-MM-dd-HH-mm-ss}.before-restore");
         if (File.Exists(live))
         {
-            File.Move(live, herAway);
+            File.Move(live, movedAside);
             // The sidecars keep the same suffix after the moved-aside name, so the old database
             // can still be opened with its log.
             foreach (string sidecar in new[] { "-wal", "-shm" })
             {
-                if (File.Exists(live + sidecar)) { File.Move(live + sidecar, herAway + sidecar); }
+                if (File.Exists(live + sidecar)) { File.Move(live + sidecar, movedAside + sidecar); }
             }
         }
         // The live file and its -wal/-shm sidecars are moved aside before the replacement goes in.
         // If an old sidecar stayed next to the restored file, sqlite would replay that log into it
         // on open.
         File.Move(replacement, live);
-        return herAway;
+        return movedAside;
     }
 
     public void Dispose()
@@ -844,7 +844,7 @@ public sealed class MailStore : IDisposable
                 : Cmd("SELECT " + contactColumns + " FROM contacts " +
                       "WHERE email LIKE @f ESCAPE '^' OR name LIKE @m ESCAPE '^' OR name LIKE @p ESCAPE '^' " +
                       "ORDER BY sent_count+recv_count DESC LIMIT @lim",
-                    ("f", $"%{Like(text)}%"), ("m", $"{Like(text)}%"), ("p", $"% {Like(text)}%"), ("lim", limit));
+                    ("f", $"%{EscapeLike(text)}%"), ("m", $"{EscapeLike(text)}%"), ("p", $"% {EscapeLike(text)}%"), ("lim", limit));
             using SqliteDataReader reader = cmd.ExecuteReader();
             while (reader.Read()) { all.Add(ReadContact(reader)); }
             return all;
@@ -1048,7 +1048,7 @@ public sealed class MailStore : IDisposable
         else if (kind is FolderKind.Normal or FolderKind.Inbox or FolderKind.Archive
             // automated senders (no-reply, bounces...) would only clutter the address book
             && h.FromAddress.Split('@')[0] is var local
-            && !RemindersAddresses.Any(r => local.Contains(r, StringComparison.OrdinalIgnoreCase)))
+            && !AutomatedSenders.Any(r => local.Contains(r, StringComparison.OrdinalIgnoreCase)))
         {
             // A display name that only repeats the address is stored as empty, so it never
             // overwrites a real name.
@@ -1056,7 +1056,7 @@ public sealed class MailStore : IDisposable
         }
     }
 
-    private static readonly string[] RemindersAddresses = ["postmaster", "abuse", "mailer-daemon", "quarantine",
+    private static readonly string[] AutomatedSenders = ["postmaster", "abuse", "mailer-daemon", "quarantine",
         "dmarc", "noreply", "no-reply", "bounce"
     ];
 
@@ -1122,5 +1122,5 @@ public sealed class MailStore : IDisposable
 
     /// <summary>Escapes % _ ^ so user text cannot turn the query into a wildcard search</summary>
     /// <page>Composer</page>
-    private static string Like(string text) => text.Replace("^", "^^").Replace("%", "^%").Replace("_", "^_");
+    private static string EscapeLike(string text) => text.Replace("^", "^^").Replace("%", "^%").Replace("_", "^_");
 }

@@ -220,7 +220,7 @@ public sealed class MailSync
                     // offline edit is not undone before it is replayed.
                     if (pendingUids.Contains(summary.UniqueId.Id)) continue;
                     var read = summary.Flags?.HasFlag(MessageFlags.Seen) ?? false;
-                    if (read != known.Item2) _store.SetRead(known.Item1, read);
+                    if (read != known.read) _store.SetRead(known.id, read);
                 }
             });
             // Newest first, so the user sees fresh mail before the backlog.

@@ -62,10 +62,10 @@ public static class Mbox
 			{
 			try
 			{
-				// A missing X-Mailer becomes an empty string, which IsPrescribed always rejects,
+				// A missing X-Mailer becomes an empty string, which HeaderListContains always rejects,
 				// so every name check below is false for unmarked mail.
 				var mailer = msg.Headers[HeaderId.XMailer] ?? "";
-				if (IsPrescribed(mailer, "mailproc", "printmail", "Courier"))
+				if (HeaderListContains(mailer, "mailproc", "printmail", "Courier"))
 				{ duplicates++; continue; }
 
 				var mid = msg.MessageId ?? "";
@@ -78,14 +78,14 @@ public static class Mbox
 					{ duplicates++; continue; }
 				}
 
-				bool sent0 = IsPrescribed(mailer, "SquirrelMail", "Caldabex", "SquirrelMail");
+				bool markedSent = HeaderListContains(mailer, "SquirrelMail", "Caldabex");
 				// Only the From header decides sent status here; mail that neither comes from nor
 				// involves the address is counted under duplicates, not as a separate category.
 				if (onlyAddress != null)
 				{
 					bool fromMe = msg.From.Mailboxes.Any(m => m.Address.Equals(onlyAddress, StringComparison.OrdinalIgnoreCase));
 					if (!fromMe && !Involves(msg, onlyAddress)) { duplicates++; continue; }
-					sent0 = fromMe;
+					markedSent = fromMe;
 				}
 
 				// Ohne Kennzeichnung entscheidet die Status-Kopfzeile der Mbox („R“ = gelesen).
@@ -98,7 +98,7 @@ public static class Mbox
 					gelesen = status == null || status.Contains('R');
 				}
 				else
-					gelesen = !IsPrescribed(mailer, "SquirrelMail", "Caldabex");
+					gelesen = !HeaderListContains(mailer, "SquirrelMail", "Caldabex");
 
 				ParsedMessage parsed;
 				using (var mem = new MemoryStream())
@@ -115,7 +115,7 @@ public static class Mbox
 						parsed = MessageParser.Parse(msg, raw);
 				}
 
-				stapel.Add((parsed, sent0 ? sent : defaultFolder, gelesen));
+				stapel.Add((parsed, markedSent ? sent : defaultFolder, gelesen));
 			}
 			catch (OperationCanceledException) { throw; }
 			catch (Exception) { failed++; }
@@ -156,10 +156,10 @@ public static class Mbox
 	}
 
 	/// <summary>Prüft, ob die kommagetrennte Kopfzeile einen der Namen genau enthält (ohne Groß-/Kleinschreibung).</summary>
-	static bool IsPrescribed(string k, params string[] names)
+	static bool HeaderListContains(string header, params string[] names)
 	{
-		if (k.Length == 0) return false;
-		foreach (var part in MimeKit.Utils.Rfc2047.DecodeText(Encoding.UTF8.GetBytes(k)).Split(','))
+		if (header.Length == 0) return false;
+		foreach (var part in MimeKit.Utils.Rfc2047.DecodeText(Encoding.UTF8.GetBytes(header)).Split(','))
 		{
 			var value = part.Trim();
 			foreach (var n in names)

@@ -54,7 +54,7 @@ internal static class ControlFactory
         };
     }
     /// <summary>A two-column form grid from label/control rows.</summary>
-    public static Grid CreateFormGrid(params System.ValueTuple<string, Control>[] rows)
+    public static Grid CreateFormGrid(params (string Label, Control Input)[] rows)
     {
         // The column layout comes from the string table, and column 1 must exist because each
         // control is placed there.
@@ -64,15 +64,15 @@ internal static class ControlFactory
             // There is one Auto row per input pair, and each row index matches the pair's position
             // in rows.
             grid.RowDefinitions.Add(new RowDefinition(GridLength.Auto));
-            TextBlock label = CreateTextBlock(rows[i].Item1);
+            TextBlock label = CreateTextBlock(rows[i].Label);
             Grid.SetRow(label, i);
             // The control's Margin is overwritten, so any margin set by the caller is lost once
             // the control is placed in a form grid.
-            rows[i].Item2.Margin = new Thickness(0, 2);
-            Grid.SetRow(rows[i].Item2, i);
-            Grid.SetColumn(rows[i].Item2, 1);
+            rows[i].Input.Margin = new Thickness(0, 2);
+            Grid.SetRow(rows[i].Input, i);
+            Grid.SetColumn(rows[i].Input, 1);
             grid.Children.Add(label);
-            grid.Children.Add(rows[i].Item2);
+            grid.Children.Add(rows[i].Input);
         }
         return grid;
     }
