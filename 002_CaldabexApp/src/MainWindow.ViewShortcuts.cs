@@ -64,7 +64,7 @@ public partial class MainWindow : Window
                 // The script result decides the fallback: only a non-null result containing the
                 // marker string opens the next unread message. A null result or a script error
                 // leaves the view where it is.
-                if (!await RunHtmlExportAsync()) viewModel.OpenNextUnread();
+                if (!await PageDownHtmlAsync()) viewModel.OpenNextUnread();
             }
             else if (viewModel.SelectedMessage is null
                      || ReaderScroller.Offset.Y + ReaderScroller.Viewport.Height >= ReaderScroller.Extent.Height - 2)
@@ -149,7 +149,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private async Task<bool> RunHtmlExportAsync()
+    private async Task<bool> PageDownHtmlAsync()
     {
         try
         {
