@@ -12,7 +12,7 @@ using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using Avalonia.Styling;
 using Caldabex.App.ViewModels;
-using StringTable = global::Resources.StringTable;
+using StringTable = Resources.StringTable;
 
 namespace Caldabex.App;
 
