@@ -18,8 +18,6 @@ namespace Caldabex.App;
 
 public partial class MainWindow : Window
 {
-    private static string FormatMailbox(Contact contact) => new MailboxAddress(contact.Name, contact.Email).ToString();
-
     private sealed class WindowEventHandlers
     {
         public MainWindow Owner;

@@ -5,6 +5,7 @@ using Caldabex.Core;
 using Avalonia.Controls;
 using Avalonia.Input.Platform;
 using Avalonia.Platform.Storage;
+using MimeKit;
 using Resources;
 
 namespace Caldabex.App;
@@ -33,6 +34,8 @@ public partial class MainWindow : Window
         if (viewModel.CurrentMessage != null && Clipboard != null)
             await Clipboard.SetTextAsync(viewModel.ViewHeader + StringTable.GetString658() + viewModel.ViewBody);
     }
+
+    private static string FormatMailbox(Contact contact) => new MailboxAddress(contact.Name, contact.Email).ToString();
 
     private async void ComposeToContactsAsync()
     {

@@ -71,11 +71,6 @@ public partial class MainWindow : Window
         return account.Id == viewModel.SelectedMessage!.Header.AccountId;
     }
 
-    private bool MatchesSelectedMessageAccount(Account account)
-    {
-        return account.Id == viewModel.SelectedMessage!.Header.AccountId;
-    }
-
     private static string MakeSafeFileName(string path)
     {
         // Only the last path segment is kept, invalid file-name characters become '_', and leading

@@ -437,7 +437,7 @@ public partial class MainWindow : Window
         if (!HasAccounts()) return;
         var msg = LoadSelectedMime();
         if (msg is null) return;
-        var from = viewModel.Accounts.First(MatchesSelectedMessageAccount);
+        var from = viewModel.Accounts.First(IsSelectedMessageAccount);
         new ComposeWindow(viewModel, Compose.Forward(msg, viewModel.Accounts, from), msg).Show(this);
     }
 
